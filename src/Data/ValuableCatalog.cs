@@ -64,11 +64,11 @@ public static class ValuableCatalog
         var russian = TranslateToRussian(english);
 
         return new ValuableClassification(
-            PrefabKey: key,
-            DisplayNameEn: english,
-            DisplayNameRu: russian,
-            Category: category,
-            HackKind: hackKind);
+            prefabKey: key,
+            displayNameEn: english,
+            displayNameRu: russian,
+            category: category,
+            hackKind: hackKind);
     }
 
     // ---------- Categorization ----------

@@ -40,6 +40,8 @@ namespace RepoMarketHub.Data
 
         public bool IsSealedCryptoCase => HackKind == HackKind.CryptoUnlock;
 
+        public bool IsCryptoCoin => IsSealedCryptoCase && HackStatus != HackStatus.Unhacked;
+
         /// <summary>
         /// Only a sealed crypto case that is still Unhacked is sell-locked. Once its status
         /// changes, or for any other HackKind, this is false.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RepoMarketHub.Core;
 using UnityEngine;
 
 namespace RepoMarketHub.Drones;

@@ -258,8 +258,8 @@ namespace RepoMarketHub.Services
             {
                 var lootClass = new ValuableClassification(
                     prefabKey: "ValuableBoxBundle",
-                    en: "Valuable Box Bundle",
-                    ru: "Набор из кейса ценностей",
+                    displayNameEn: "Valuable Box Bundle",
+                    displayNameRu: "Набор из кейса ценностей",
                     category: ItemCategory.Misc,
                     hackKind: HackKind.Inspect
                 );
@@ -1324,7 +1324,7 @@ namespace RepoMarketHub.Services
             int currentTier = ExpeditionRules.GetNextRunTier(State.Expeditions, expeditionType);
             int runsDone = RunManager.instance != null ? RunManager.instance.levelsCompleted : 0;
             // Extraction's cap depends on completed levels, while other nodes stop at tier 2.
-            int extractCap = expeditionType == ExpeditionNodeType.Extraction
+            int extractCap = expeditionType == ExpeditionNodeType.Extractions
                 ? ExpeditionRules.GetMaxAllowedExtractionTier(runsDone, 1f)
                 : 2;
             if (currentTier >= extractCap)
@@ -1349,7 +1349,7 @@ namespace RepoMarketHub.Services
             int appliesTier = currentTier + 1;
             ExpeditionRules.SetNextRunTier(State.Expeditions, expeditionType, appliesTier);
 
-            var (labelEn, labelRu) = expeditionType == ExpeditionNodeType.Extraction
+            var (labelEn, labelRu) = expeditionType == ExpeditionNodeType.Extractions
                 ? ("Extractions & Sector", "Экстракции и Локация")
                 : ("Threats & Valuables", "Монстры и Куш");
 

@@ -8,7 +8,7 @@ namespace RepoMarketHub.Services
         /// <summary>
         /// Values are copied when recorded, so later changes to the valuable don't show up here.
         /// </summary>
-        public readonly List<(RepoMarketHub.Data.ValuableClassification C, float Original, float Current)> Absorbed = new();
+        public readonly List<(RepoMarketHub.Data.ValuableClassification Classification, float OriginalValue, float CurrentValue)> Absorbed = new();
 
         /// <summary>
         /// Every call appends, so recording the same valuable twice adds two entries.

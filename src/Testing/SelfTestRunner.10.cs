@@ -31,6 +31,30 @@ namespace RepoMarketHub.Testing
             public int measuredCount;
         }
 
+        /// <summary>
+        /// Measures one visible label after a mesh rebuild: its auto-sized font must stay at or
+        /// above minFontSize, and unless allowEllipsis is set its text must fit its box. Hidden
+        /// labels are skipped; a missing one is an issue.
+        /// </summary>
+        private static void CheckAndAccumulate(string label, TMP_Text text, bool allowEllipsis, float minFontSize, ref TypographySpan span)
+        {
+            if (text == null)
+            {
+                span.issues.Add($"{label}.Missing");
+                return;
+            }
+            if (!text.gameObject.activeInHierarchy) return;
+
+            text.ForceMeshUpdate(true);
+            span.measuredCount++;
+            float resolved = text.fontSize;
+            span.minResolvedFont = Mathf.Min(span.minResolvedFont, resolved);
+            if (resolved + 0.05f < minFontSize)
+                span.issues.Add($"{label}.Font({resolved:F1}<{minFontSize:F0})");
+            if (!allowEllipsis && text.isTextOverflowing)
+                span.issues.Add($"{label}.Overflow");
+        }
+
         private IEnumerator VerifyTypographyAndBlockFitCoroutine()
         {
             var terminal = FindFirstObjectByType<HubTerminalController>();

@@ -9,7 +9,6 @@ using RepoMarketHub.Crypto;
 using RepoMarketHub.Drones;
 using RepoMarketHub.Networking;
 using RepoMarketHub.UI;
-using RepoMarketHub.Values;
 using UnityEngine;
 
 namespace RepoMarketHub.Testing;
@@ -62,7 +61,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             $"dict={hasDronePool}, spPool={inLevelPool}, mpPool={inMultiPool}, icon={(droneIcon != null ? droneIcon.rect.size.ToString() : "null")}");
 
         // 4) Icon persistence: evict the in-memory sprite and its cache file, then rehydrate it
-        ItemIconProvider.EvictValuableCacheForTest("SealedCryptoCase", deleteCacheFile: true);
+        ItemIconProvider.EvictValuableCacheForTest("SealedCryptoCase", deleteDiskCache: true);
         // The cache file was just deleted, so the icon must be rendered again; a sprite that was
         // loaded but not rendered fails through the hydrated flag.
         var persistedOk = ItemIconProvider.TryHydrateValuableIcon("SealedCryptoCase", out var wbSprite, out var hydrated)

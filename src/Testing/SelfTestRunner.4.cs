@@ -68,12 +68,12 @@ namespace RepoMarketHub.Testing
                         Category = ItemCategory.Antiques,
                         OriginalValue = 12000,
                         ExtractedValue = 12000,
-                        HackKind = i == 0 ? HackKind.AllCategories : HackKind.Item
+                        HackKind = i == 0 ? HackKind.Hack : HackKind.None
                     });
                 }
                 terminal.SwitchTab(TerminalTab.Warehouse);
                 terminal.RefreshAll();
-                MarketSync.Instance.ResetTerminalUiForNewScreen();
+                MarketSync.Instance.ResetTerminalUiForNewScreen(false);
                 // Incoming sequences run 9 to 15, one higher per payload, so each is newer than
                 // the zeroed counter.
                 MarketSync.Instance.TerminalUi.Sequence = 0;
@@ -82,16 +82,17 @@ namespace RepoMarketHub.Testing
                 var scrollPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.WarehouseScroll | UiSyncMask.WarehouseSort | UiSyncMask.HackAllArm,
                     sequence: 9,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
+                    actorNumber: 2,
+                    actorName: "CoopMate",
                     warehouseSortMode: 1,
                     warehouseScrollY: 140f,
-                    expScrollY: 0f,
+                    blackMarketScrollY: 0f,
                     dismissedHackResultId: string.Empty,
-                    tab: 0,
-                    expView: 0,
+                    activeTab: 0,
+                    expInspectKind: 0, expInspectNode: 0, expInspectStep: 1,
+                    hoveredButtonSyncId: -1, cursorX: 0f, cursorY: 0f, cursorActive: false,
                     hackAllArmed: true);
-                // The sender actor 2 matches ownerActorNumber in every payload.
+                // The sender actor 2 matches actorNumber in every payload.
                 MarketSync.Instance.HandleMarketEventData(scrollPayload, 2);
                 // Terminal fields are read only after one frame has passed.
                 yield return null;
@@ -108,15 +109,15 @@ namespace RepoMarketHub.Testing
                 var inspectPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.Inspect | UiSyncMask.Pointer,
                     sequence: 10,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
-                    tab: 3,
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 3,
                     warehouseScrollY: 140f,
-                    expView: (int)ExpeditionViewMode.Escalation,
+                    blackMarketScrollY: 0f, dismissedHackResultId: string.Empty, expInspectNode: 0,
                     expInspectKind: (int)ExpeditionInspectKind.EscalationStep,
                     expInspectStep: 4,
-                    syncId: 24,
-                    pointerX: 120f, pointerY: -180f, pointerVisible: true);
+                    hoveredButtonSyncId: 24,
+                    cursorX: 120f, cursorY: -180f, cursorActive: true);
                 MarketSync.Instance.HandleMarketEventData(inspectPayload, 2);
                 yield return null;
 
@@ -127,24 +128,30 @@ namespace RepoMarketHub.Testing
                 var armOnlyPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.HackAllArm,
                     sequence: 11,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
-                    tab: 0,
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 0,
+                    warehouseScrollY: 0f, blackMarketScrollY: 0f, dismissedHackResultId: string.Empty,
+                    expInspectKind: 0, expInspectNode: 0, expInspectStep: 1,
+                    hoveredButtonSyncId: -1, cursorX: 0f, cursorY: 0f, cursorActive: false,
                     warehouseSortMode: 1,
                     hackAllArmed: true);
                 MarketSync.Instance.HandleMarketEventData(armOnlyPayload, 2);
                 yield return null;
                 var reArmedOk = terminal.HackAllArmed && MarketSync.Instance.TerminalUi.HackAllArmed;
 
-                // Only the WarehouseSort bit is set, so pointerVisible: false here must be
+                // Only the WarehouseSort bit is set, so cursorActive: false here must be
                 // ignored. Sort mode 2 is PriceDesc, and changing the sort must disarm.
                 var sortOnlyPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.WarehouseSort,
                     sequence: 12,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 0, warehouseScrollY: 0f, blackMarketScrollY: 0f, dismissedHackResultId: string.Empty,
+                    expInspectKind: 0, expInspectNode: 0, expInspectStep: 1,
+                    hoveredButtonSyncId: -1, cursorX: 0f, cursorY: 0f,
                     warehouseSortMode: 2,
-                    pointerVisible: false);
+                    cursorActive: false);
                 MarketSync.Instance.HandleMarketEventData(sortOnlyPayload, 2);
                 yield return null;
 
@@ -158,15 +165,15 @@ namespace RepoMarketHub.Testing
                 var pointerOnPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.Inspect | UiSyncMask.Pointer,
                     sequence: 13,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
-                    tab: 3,
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 3,
                     warehouseScrollY: 140f,
-                    expView: (int)ExpeditionViewMode.Escalation,
+                    blackMarketScrollY: 0f, dismissedHackResultId: string.Empty, expInspectNode: 0,
                     expInspectKind: (int)ExpeditionInspectKind.EscalationStep,
                     expInspectStep: 4,
-                    syncId: 24,
-                    pointerX: 120f, pointerY: -180f, pointerVisible: true);
+                    hoveredButtonSyncId: 24,
+                    cursorX: 120f, cursorY: -180f, cursorActive: true);
                 MarketSync.Instance.HandleMarketEventData(pointerOnPayload, 2);
                 yield return null;
 
@@ -193,11 +200,14 @@ namespace RepoMarketHub.Testing
                 var blackPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.Pointer,
                     sequence: 14,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
-                    tab: 2,
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 2,
                     warehouseScrollY: 140f,
-                    pointerVisible: false);
+                    blackMarketScrollY: 0f, dismissedHackResultId: string.Empty,
+                    expInspectKind: 0, expInspectNode: 0, expInspectStep: 1,
+                    hoveredButtonSyncId: -1, cursorX: 0f, cursorY: 0f,
+                    cursorActive: false);
                 MarketSync.Instance.HandleMarketEventData(blackPayload, 2);
                 yield return null;
 
@@ -211,11 +221,14 @@ namespace RepoMarketHub.Testing
                 var dismissPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Tab | UiSyncMask.DismissHack,
                     sequence: 15,
-                    ownerActorNumber: 2,
-                    ownerName: "CoopMate",
-                    tab: 0,
+                    actorNumber: 2,
+                    actorName: "CoopMate",
+                    activeTab: 0,
                     warehouseScrollY: 140f,
-                    dismissedHackResultId: "ui_sync_res_1");
+                    blackMarketScrollY: 0f,
+                    dismissedHackResultId: "ui_sync_res_1",
+                    expInspectKind: 0, expInspectNode: 0, expInspectStep: 1,
+                    hoveredButtonSyncId: -1, cursorX: 0f, cursorY: 0f, cursorActive: false);
                 MarketSync.Instance.HandleMarketEventData(dismissPayload, 2);
                 yield return null;
 
@@ -284,7 +297,7 @@ namespace RepoMarketHub.Testing
                 ItemDemandState DemandFor(string prefab, string name, ItemCategory category) => new ItemDemandState
                 {
                     PrefabKey = prefab,
-                    EnglishName = name,
+                    DisplayNameEn = name,
                     Category = category,
                     BaseMultiplier = 1f,
                     HubDrift = 0f,

@@ -469,13 +469,13 @@ namespace RepoMarketHub.Testing
                 var localPreSyncScroll = terminal.WarehouseScrollY;
 
                 MarketSync.Instance.SeedClientEpochPendingForTest(
-                    epochZeroPending: 0,
-                    syncedEpoch: 0,
-                    ackLocalSeq: 7,
-                    warehousePendingSharedSeq: 8,
-                    blackMarketPendingSharedSeq: 9,
-                    clientEditedUi: true,
-                    dragging: false);
+                    screenEpoch: 0,
+                    sequence: 0,
+                    lastAckedSharedSeq: 7,
+                    pendingWarehouseSharedSeq: 8,
+                    pendingBlackMarketSharedSeq: 9,
+                    clientEditedUiThisScene: true,
+                    terminalUiSyncedThisScene: false);
 
                 // Full-state host payload at epoch 1 with scrolls of 0. Leaving epoch 0 must keep
                 // the pending sequences 8 and 9, the edit flag and the local scroll.
@@ -503,13 +503,13 @@ namespace RepoMarketHub.Testing
                 // A drag is started so the reset on entering epoch 2 can be seen to end it.
                 terminal.InvokeBeginDragScrollForTest(0f);
                 MarketSync.Instance.SeedClientEpochPendingForTest(
-                    epochZeroPending: 1,
-                    syncedEpoch: 30,
-                    ackLocalSeq: 7,
-                    warehousePendingSharedSeq: 8,
-                    blackMarketPendingSharedSeq: 9,
-                    clientEditedUi: true,
-                    dragging: true);
+                    screenEpoch: 1,
+                    sequence: 30,
+                    lastAckedSharedSeq: 7,
+                    pendingWarehouseSharedSeq: 8,
+                    pendingBlackMarketSharedSeq: 9,
+                    clientEditedUiThisScene: true,
+                    terminalUiSyncedThisScene: true);
                 var ws1e2 = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.All,
                     30, 1, "Host",
@@ -603,13 +603,13 @@ namespace RepoMarketHub.Testing
                 // from epoch 3 also triggers the reset.
                 terminal.InvokeBeginDragScrollForTest(0f);
                 MarketSync.Instance.SeedClientEpochPendingForTest(
-                    epochZeroPending: 2,
-                    syncedEpoch: 33,
-                    ackLocalSeq: 7,
-                    warehousePendingSharedSeq: 10,
-                    blackMarketPendingSharedSeq: 11,
-                    clientEditedUi: true,
-                    dragging: true);
+                    screenEpoch: 2,
+                    sequence: 33,
+                    lastAckedSharedSeq: 7,
+                    pendingWarehouseSharedSeq: 10,
+                    pendingBlackMarketSharedSeq: 11,
+                    clientEditedUiThisScene: true,
+                    terminalUiSyncedThisScene: true);
                 var ptr3 = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Pointer,
                     0, 1, "Host",

@@ -1,6 +1,5 @@
 using BepInEx.Bootstrap;
 using RepoMarketHub.Data;
-using RepoMarketHub.Economy;
 using RepoMarketHub.Localization;
 using RepoMarketHub.Networking;
 using RepoMarketHub.Services;
@@ -222,7 +221,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             {
                 // The cached sprite and its file are removed first, so the PNG read below is a
                 // fresh render of this key.
-                ItemIconProvider.EvictValuableCacheForTest(key, deleteFile: true);
+                ItemIconProvider.EvictValuableCacheForTest(key, deleteDiskCache: true);
                 Sprite icon = ItemIconProvider.GetOrCreateValuableIcon(key);
                 string onDiskPath = Path.Combine(_testIconCacheDir, Hash128.Compute(key).ToString() + ".png");
 
@@ -357,7 +356,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 if (i == 1)
                 {
                     // 2件目のキャッシュを破棄し、後続フレームでのヒドレーションを再現
-                    ItemIconProvider.EvictValuableCacheForTest(biomeSamples[i], deleteFile: true);
+                    ItemIconProvider.EvictValuableCacheForTest(biomeSamples[i], deleteDiskCache: true);
                 }
                 fresh.Warehouse.Add(new WarehouseItem
                 {
@@ -365,7 +364,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                     PrefabKey = biomeSamples[i],
                     DisplayNameEn = biomeSamples[i],
                     DisplayNameRu = biomeSamples[i],
-                    Category = i == 0 ? ItemCategory.Loot : ItemCategory.Consumable,
+                    Category = i == 0 ? ItemCategory.Misc : ItemCategory.Appliances,
                     OriginalValue = (i + 2) * 3000f,
                     ExtractedValue = (i + 2) * 3000f
                 });

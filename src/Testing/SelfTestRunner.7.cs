@@ -1,13 +1,9 @@
 using BepInEx.Configuration;
 using Newtonsoft.Json;
-using RepoMarketHub.Accounting;
 using RepoMarketHub.Crypto;
-using RepoMarketHub.Core;
 using RepoMarketHub.Data;
-using RepoMarketHub.Game;
 using RepoMarketHub.Localization;
 using RepoMarketHub.Networking;
-using RepoMarketHub.Persistence;
 using RepoMarketHub.UI;
 using System;
 using System.Collections;
@@ -25,6 +21,9 @@ namespace RepoMarketHub.Testing
     /// <summary>Runtime smoke checks in-game.</summary>
     public sealed partial class SelfTestRunner : MonoBehaviour
     {
+        // Folder the showcase PNGs go to, set by CaptureShowcaseScreenshotsCoroutine.
+        private string captureDir;
+
         private IEnumerator CaptureShowcaseScreenshotsCoroutine(string captureDir)
         {
             this.captureDir = captureDir;
@@ -80,7 +79,7 @@ namespace RepoMarketHub.Testing
                 {
                     MessageEn = "[BULL] Top: Electronics (+48%) | Low: Misc Goods (-36%)",
                     MessageRu = "[ПАМП] Пик: Электроника (+48%) | Спад: Разное (-36%)",
-                    DeltaPercent = 48f
+                    DeltaPercent = 48
                 });
 
                 var showcaseRows = new[]
@@ -195,6 +194,65 @@ namespace RepoMarketHub.Testing
                 ui.SwitchWarehouseSort(WarehouseSortMode.Default);
                 ui.SwitchTab(TerminalTab.Warehouse);
                 ui.RefreshAll();
+            }
+        }
+
+        /// <summary>
+        /// Renders one frame from a temporary camera at cameraPosition looking at lookAt and writes
+        /// it as a PNG under captureDir. Returns false, with a warning, when the capture fails,
+        /// so one bad shot does not end the coroutine.
+        /// </summary>
+        private bool CaptureRenderTextureToPng(string fileName, int width, int height,
+            Vector3 cameraPosition, Vector3 lookAt, Vector3 up, float fieldOfView)
+        {
+            GameObject cameraGO = new GameObject("SelfTestCaptureCam");
+            Camera cam = null;
+            RenderTexture rt = null;
+            Texture2D tex = null;
+            RenderTexture prevActive = RenderTexture.active;
+            try
+            {
+                cameraGO.transform.position = cameraPosition;
+                cameraGO.transform.rotation = Quaternion.LookRotation(lookAt - cameraPosition, up);
+                cam = cameraGO.AddComponent<Camera>();
+                // Disabled so it renders only through the call below.
+                cam.enabled = false;
+                cam.fieldOfView = fieldOfView;
+                cam.aspect = (float)width / height;
+                cam.nearClipPlane = 0.01f;
+                cam.farClipPlane = 200f;
+
+                rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);
+                rt.Create();
+                cam.targetTexture = rt;
+                cam.Render();
+
+                // ReadPixels reads from the active render texture.
+                RenderTexture.active = rt;
+                tex = new Texture2D(width, height, TextureFormat.RGBA32, mipChain: false);
+                tex.ReadPixels(new Rect(0f, 0f, width, height), 0, 0);
+                tex.Apply();
+                File.WriteAllBytes(Path.Combine(captureDir, fileName), ImageConversion.EncodeToPNG(tex));
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning($"[SelfTest] Capture '{fileName}' failed: {ex.Message}");
+                return false;
+            }
+            finally
+            {
+                if (cam != null)
+                    cam.targetTexture = null;
+                RenderTexture.active = prevActive;
+                if (rt != null)
+                {
+                    rt.Release();
+                    UnityEngine.Object.DestroyImmediate(rt);
+                }
+                if (tex != null)
+                    UnityEngine.Object.DestroyImmediate(tex);
+                UnityEngine.Object.DestroyImmediate(cameraGO);
             }
         }
     }

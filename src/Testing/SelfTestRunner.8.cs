@@ -1,5 +1,6 @@
 #nullable disable
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using RepoMarketHub.Data;
@@ -30,7 +31,7 @@ namespace RepoMarketHub.Testing
         // Starts from an empty snapshot with a forced catalog seed so results do not depend on the
         // current run.
         MarketSync.Instance.ReplaceState(new HubSnapshot());
-        MarketManager.Instance.EnsureCatalogSeeded(force: true);
+        MarketManager.Instance.EnsureCatalogSeeded(allowInitialMacroRoll: true);
         MarketManager.Instance.CaptureSealedCryptoCase(null);
 
         WarehouseItem testVal = new WarehouseItem
@@ -149,11 +150,11 @@ namespace RepoMarketHub.Testing
           && !MarketSync.Instance.CurrentState.Warehouse
             .Any(i => i.Id == coopColdHold.Id);
         bool coopCryptoKept = MarketSync.Instance.CurrentState.Warehouse
-          .Any(i => !string.IsNullOrEmpty(i.CryptoAmountLabel));
+          .Any(i => i.IsSealedCryptoCase);
 
         SemiFunc.StatSetRunCurrency(100);
         WarehouseItem cryptoCase = MarketSync.Instance.CurrentState.Warehouse
-          .First(i => !string.IsNullOrEmpty(i.CryptoAmountLabel));
+          .First(i => i.IsSealedCryptoCase);
         MarketSync.Instance.HandleMarketEventData(
           new object?[] { (byte)5, cryptoCase.Id },
           2);
@@ -310,8 +311,7 @@ namespace RepoMarketHub.Testing
           // marker and a value of 55, so a value of 0 afterwards proves the RPC zeroed it.
           ItemAttributes? scene = UnityEngine.Object.FindObjectsByType<ItemAttributes>(
               FindObjectsSortMode.None)
-            .FirstOrDefault(i => ItemCatalog.IsQualifiedPrefab(
-              SanitizeEconomyPrefabKey(i.itemAssetName)));
+            .FirstOrDefault(i => i.GetComponent<BlackMarketFreeMarker>() != null);
           GameManager.instance?.SetGameMode(1);
 
           if (scene != null)
@@ -373,6 +373,95 @@ namespace RepoMarketHub.Testing
       if (!string.IsNullOrEmpty(captureDir))
       {
         yield return CaptureShowcaseScreenshotsCoroutine(captureDir);
+      }
+    }
+
+    /// <summary>
+    /// Last step of the shop chain. A sale must lower the demand it sold into, so an identical
+    /// second item pays less. A hack must charge its cost, and sell-all must pay its preview while
+    /// leaving the item being hacked and the sealed crypto case in the warehouse.
+    /// </summary>
+    private System.Collections.IEnumerator VerifyEconomyBalanceAndWarehouseActionsCoroutine()
+    {
+      if (MarketManager.Instance == null || MarketSync.Instance == null)
+      {
+        AssertCheck("EconomySaleLowersDemand", false, "MarketManager or MarketSync missing");
+        yield break;
+      }
+
+      string savedHubJson = JsonConvert.SerializeObject(MarketSync.Instance.CurrentState);
+      int savedMoney = SemiFunc.StatGetRunCurrency();
+      try
+      {
+        // Neutral demand everywhere and no item demand, so only the sale penalty moves prices.
+        HubSnapshot fresh = new HubSnapshot();
+        MarketSync.Instance.ReplaceState(fresh);
+        foreach (ItemCategory category in Enum.GetValues(typeof(ItemCategory)))
+        {
+          fresh.CategoryDemands[category] = new CategoryDemandState { Category = category, BaseMultiplier = 1f, HubDrift = 0f };
+        }
+        WarehouseItem EconomyItem(string id, HackKind kind) => new WarehouseItem
+        {
+          Id = id,
+          PrefabKey = "EconomyTestGoblet",
+          DisplayNameEn = id,
+          DisplayNameRu = id,
+          Category = ItemCategory.Antiques,
+          OriginalValue = 8000f,
+          ExtractedValue = 8000f,
+          HackKind = kind,
+          HackStatus = HackStatus.Unhacked,
+          HackValueMultiplier = 1f
+        };
+        WarehouseItem first = EconomyItem("eco_first", HackKind.None);
+        WarehouseItem second = EconomyItem("eco_second", HackKind.None);
+        WarehouseItem hacked = EconomyItem("eco_hacked", HackKind.Hack);
+        WarehouseItem sealedCase = EconomyItem("eco_sealed", HackKind.CryptoUnlock);
+        fresh.Warehouse.AddRange(new[] { first, second, hacked, sealedCase });
+        int Wallet() => SemiFunc.StatGetRunCurrency() * 1000 + fresh.PendingDollars;
+
+        // $8,000 at 1.0 pays 8 K (10 to 18). The category then drops by the sale penalty, so the
+        // identical second item must be priced lower.
+        SemiFunc.StatSetRunCurrency(10);
+        int firstPrice = MarketManager.Instance.GetSellPriceDollars(first);
+        MarketManager.Instance.SellItem(first.Id, "SelfTest");
+        int secondPrice = MarketManager.Instance.GetSellPriceDollars(second);
+        AssertCheck("EconomySaleLowersDemand",
+          firstPrice == 8000 && SemiFunc.StatGetRunCurrency() == 18 && secondPrice > 0 && secondPrice < firstPrice,
+          $"first=${firstPrice}, cash={SemiFunc.StatGetRunCurrency()}K, second=${secondPrice}");
+
+        // The hack is paid up front. While it runs, sell-all may only take the second item and
+        // must pay exactly its preview.
+        int hackCostK = MarketManager.Instance.GetHackCostK(hacked);
+        int cashBeforeHack = SemiFunc.StatGetRunCurrency();
+        MarketManager.Instance.StartHackOrInspect(hacked.Id, "SelfTest");
+        bool hackCharged = SemiFunc.StatGetRunCurrency() == cashBeforeHack - hackCostK
+          && fresh.ActiveHackItemId == hacked.Id;
+        int sellAllPreview = MarketManager.Instance.GetSellAllPayoutDollars();
+        int walletBeforeSellAll = Wallet();
+        MarketManager.Instance.SellAll("SelfTest");
+        int sellAllPaid = Wallet() - walletBeforeSellAll;
+        bool keptHackAndSealed = fresh.Warehouse.Count == 2
+          && fresh.Warehouse.Contains(hacked)
+          && fresh.Warehouse.Contains(sealedCase);
+
+        // Same 4 s unscaled wait as the crypto crack above, for the hack to resolve.
+        float hackWait = 4f;
+        while (hackWait > 0f && !string.IsNullOrEmpty(fresh.ActiveHackItemId))
+        {
+          hackWait -= Time.unscaledDeltaTime;
+          yield return null;
+        }
+        bool hackResolved = string.IsNullOrEmpty(fresh.ActiveHackItemId) && hacked.HackStatus != HackStatus.Unhacked;
+        AssertCheck("WarehouseActionsRespectHackAndSealedCase",
+          hackCharged && sellAllPreview > 0 && sellAllPaid == sellAllPreview && keptHackAndSealed && hackResolved,
+          $"hackCost={hackCostK}K charged={hackCharged}, sellAll=${sellAllPaid}/${sellAllPreview}, kept={keptHackAndSealed}, resolved={hackResolved} ({hacked.HackStatus})");
+      }
+      finally
+      {
+        HubSnapshot restored = JsonConvert.DeserializeObject<HubSnapshot>(savedHubJson);
+        MarketSync.Instance.ReplaceState(restored ?? new HubSnapshot());
+        SemiFunc.StatSetRunCurrency(savedMoney);
       }
     }
   }

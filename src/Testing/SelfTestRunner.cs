@@ -27,6 +27,14 @@ public sealed partial class SelfTestRunner : MonoBehaviour
     Harmony _testHarmony;
     int _passed;
     int _failed;
+    // Every [PASS]/[FAIL] line in the order the checks ran, and the Unity errors seen meanwhile;
+    // both end up in the report.
+    readonly List<string> _lines = new List<string>();
+    readonly List<string> _capturedUnityErrors = new List<string>();
+    // Set in Awake: <REPO_MARKETHUB_TEST_OUT or persistent data>/latest_report.txt.
+    string _reportPath;
+    // Per-run icon cache folder, set in Awake and emptied by CleanupTestIconDir.
+    string _testIconCacheDir;
 
     public static bool IsEnabled
     {
@@ -183,6 +191,34 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             _lines.Add(line);
             Plugin.Log.LogError($"[SelfTest] {line}");
         }
+    }
+
+    /// <summary>
+    /// Writes every check line, the captured Unity errors and the totals to the report file, then
+    /// quits the game. A failed write is logged and the game still quits.
+    /// </summary>
+    IEnumerator FinishAndQuitCoroutine()
+    {
+        // One frame lets log messages raised by the last check reach the capture list.
+        yield return null;
+
+        var report = new List<string>(_lines);
+        report.Add(string.Empty);
+        report.Add($"Unity errors captured: {_capturedUnityErrors.Count}");
+        report.AddRange(_capturedUnityErrors);
+        report.Add(string.Empty);
+        report.Add($"{_passed} passed, {_failed} failed");
+        try
+        {
+            File.WriteAllLines(_reportPath, report);
+            Plugin.Log.LogInfo($"[SelfTest] Finished: {_passed} passed, {_failed} failed. Report: {_reportPath}");
+        }
+        catch (Exception ex)
+        {
+            Plugin.Log.LogError($"[SelfTest] Failed writing report '{_reportPath}': {ex}");
+        }
+
+        UnityEngine.Application.Quit();
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ public static class HubFontHelper
             AttachFallbackFont(_nativeGameFont);
 
         // English skips the Cyrillic check and returns the native font whenever one exists.
-        if (ModLocalization.CurrentLanguage == ModLocalization.Language.English)
+        if (ModLocalization.CurrentLanguage == ModLanguage.English)
             return _nativeGameFont ?? GetOrCreateDynamicFallbackFont();
 
         if (_nativeGameFont != null && SupportsCyrillic(_nativeGameFont))

@@ -2456,7 +2456,7 @@ namespace RepoMarketHub.UI
                 steWidget.Button.Configure(
                     () => MarketSync.Instance.SendToMaster(MarketNetOp.RequestBuyEscalationStep, capturedStep.ToString()),
                     canBuy, frameCol, uiCol,
-                    onHoverChanged: (hovered) => {
+                    onHover: (hovered) => {
                         if (hovered) {
                             _localOwnsInspect = true;
                             _expInspectKind = ExpeditionInspectKind.EscalationStep;
@@ -2565,7 +2565,7 @@ namespace RepoMarketHub.UI
             refs.Button.Configure(
                 () => MarketSync.Instance.SendToMaster(MarketNetOp.RequestUpgradeExpeditionNode, $"{(int)node}:{nextTier}"),
                 canBuy, normalColor, uiCol,
-                onHoverChanged: (hovered) => {
+                onHover: (hovered) => {
                     if (hovered) {
                         _localOwnsInspect = true;
                         _expInspectKind = ExpeditionInspectKind.NextRunNode;

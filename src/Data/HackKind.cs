@@ -1,0 +1,14 @@
+namespace RepoMarketHub.Data;
+
+public enum HackKind
+{
+    None,
+    Hack,
+    Dismantle,
+    Inspect,
+    Decode,
+    Appraise,
+    Open,
+    CryptoUnlock,
+    BatchHack
+}

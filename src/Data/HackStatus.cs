@@ -1,0 +1,11 @@
+namespace RepoMarketHub.Data;
+
+public enum HackStatus
+{
+    Unhacked,
+    Dud,
+    Success,
+    Jackpot,
+    AccessKeyBurned,
+    CryptoOpened
+}

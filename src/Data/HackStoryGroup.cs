@@ -1,0 +1,11 @@
+namespace RepoMarketHub.Data;
+
+public enum HackStoryGroup
+{
+    DigitalElectronics,
+    CamerasAndVhs,
+    TechHardware,
+    AntiquesAndJewelry,
+    MysticRelics,
+    MysteryContainers
+}

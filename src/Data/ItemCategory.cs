@@ -1,0 +1,11 @@
+namespace RepoMarketHub.Data;
+
+public enum ItemCategory
+{
+    Electronics,
+    Antiques,
+    Appliances,
+    Mystic,
+    Jewelry,
+    Misc
+}

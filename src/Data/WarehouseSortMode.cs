@@ -1,0 +1,9 @@
+namespace RepoMarketHub.Data;
+
+public enum WarehouseSortMode
+{
+    Default,
+    CoeffDesc,
+    PriceDesc,
+    HackableFirst
+}

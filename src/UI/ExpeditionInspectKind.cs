@@ -1,0 +1,8 @@
+namespace RepoMarketHub.UI;
+
+public enum ExpeditionInspectKind
+{
+    None,
+    NextRunNode,
+    EscalationStep
+}

@@ -1,0 +1,9 @@
+namespace RepoMarketHub.UI;
+
+public enum TerminalTab
+{
+    Warehouse,
+    LiveMarket,
+    BlackMarket,
+    Expeditions
+}

@@ -1,0 +1,285 @@
+// Stand-in for the host game's shop classes (global namespace): ShopManager, UpgradeStand,
+// ItemUpgrade, ShopKeeper, CosmeticShopMachine, MapShopScreen, ShopCostUI and CurrencyUI.
+// Prices are in thousands, as the run currency is.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ShopManager : MonoBehaviour
+{
+    public static ShopManager instance;
+
+    /// <summary>Where bought items are extracted; set by the shop level.</summary>
+    public Transform extractionPoint;
+
+    /// <summary>The budget the shop stock is rolled against (thousands).</summary>
+    public int totalCurrency;
+
+    /// <summary>Cost of everything in the shopping list (thousands).</summary>
+    public int totalCost;
+
+    /// <summary>Multiplier from an item's dollar value to its shop price in thousands.</summary>
+    public float itemValueMultiplier = 4f;
+
+    /// <summary>Price increase per already-bought copy of an upgrade or crystal.</summary>
+    public float upgradeValueIncrease = 0.5f;
+
+    public int itemSpawnTargetAmount = 8;
+    public int itemConsumablesAmount = 6;
+    public int itemUpgradesAmount = 4;
+    public int itemHealthPacksAmount = 2;
+
+    public List<Item> potentialItems = new List<Item>();
+    public List<Item> potentialItemUpgrades = new List<Item>();
+    public List<Item> potentialItemConsumables = new List<Item>();
+    public List<Item> potentialItemHealthPacks = new List<Item>();
+
+    public List<ItemAttributes> shoppingList = new List<ItemAttributes>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShopInitialize(List<PunManager.ItemSpawn> _itemSpawns)
+    {
+        totalCurrency = SemiFunc.StatGetRunCurrency();
+        shoppingList.Clear();
+        totalCost = 0;
+        GetAllItemsFromStatsManager();
+    }
+
+    /// <summary>Base price in thousands of an item definition, before upgrade increases.</summary>
+    internal float BasePriceK(Item item)
+    {
+        float dollars = item.value != null ? item.value.valueMax : 0f;
+        return Mathf.Round(dollars / 1000f * itemValueMultiplier);
+    }
+
+    /// <summary>
+    /// Rebuilds the potential stock: every enabled item whose price fits totalCurrency, once per
+    /// allowed shop copy, sorted into upgrades, consumables (grenades, mines) and the rest.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetAllItemsFromStatsManager()
+    {
+        potentialItems.Clear();
+        potentialItemUpgrades.Clear();
+        potentialItemConsumables.Clear();
+        potentialItemHealthPacks.Clear();
+        if (StatsManager.instance == null)
+        {
+            return;
+        }
+
+        foreach (var item in StatsManager.instance.itemDictionary.Values)
+        {
+            if (item == null || item.disabled)
+            {
+                continue;
+            }
+
+            float price = BasePriceK(item);
+            if (item.itemType == SemiFunc.itemType.item_upgrade)
+            {
+                price = UpgradeValueGet(price, item);
+            }
+            else if (item.itemType == SemiFunc.itemType.power_crystal)
+            {
+                price = CrystalValueGet(price);
+            }
+
+            if (price > totalCurrency)
+            {
+                continue;
+            }
+
+            int copies = Mathf.Max(1, item.maxAmountInShop);
+            for (int i = 0; i < copies; i++)
+            {
+                switch (item.itemType)
+                {
+                    case SemiFunc.itemType.item_upgrade:
+                        potentialItemUpgrades.Add(item);
+                        break;
+                    case SemiFunc.itemType.grenade:
+                    case SemiFunc.itemType.mine:
+                        potentialItemConsumables.Add(item);
+                        break;
+                    default:
+                        potentialItems.Add(item);
+                        break;
+                }
+            }
+        }
+    }
+
+    /// <summary>Each copy already bought raises the price by upgradeValueIncrease of the base.</summary>
+    public float UpgradeValueGet(float _value, Item _item)
+    {
+        int bought = StatsManager.instance != null && _item != null
+            ? StatsManager.instance.itemsPurchased.GetValueOrDefault(_item.name, 0)
+            : 0;
+        return _value + _value * upgradeValueIncrease * bought;
+    }
+
+    /// <summary>Each power crystal already bought raises the price by upgradeValueIncrease of the base.</summary>
+    public float CrystalValueGet(float _value)
+    {
+        int bought = 0;
+        if (StatsManager.instance != null)
+        {
+            foreach (var item in StatsManager.instance.itemDictionary.Values)
+            {
+                if (item != null && item.itemType == SemiFunc.itemType.power_crystal)
+                {
+                    bought += StatsManager.instance.itemsPurchased.GetValueOrDefault(item.name, 0);
+                }
+            }
+        }
+
+        return _value + _value * upgradeValueIncrease * bought;
+    }
+}
+
+/// <summary>The shop stand that offers upgrades; one spawn point per child transform.</summary>
+public class UpgradeStand : MonoBehaviour
+{
+    private readonly List<GameObject> _spawnedUpgrades = new List<GameObject>();
+
+    /// <summary>
+    /// Picks a random affordable upgrade (price at most the run currency) that is not excluded.
+    /// Returns null when none fits.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Item GetWeightedUpgradeExcluding(List<Item> _excluded)
+    {
+        if (StatsManager.instance == null)
+        {
+            return null;
+        }
+
+        int budget = SemiFunc.StatGetRunCurrency();
+        var shop = ShopManager.instance;
+        var candidates = new List<Item>();
+        foreach (var item in StatsManager.instance.itemDictionary.Values)
+        {
+            if (item == null || item.disabled || item.itemType != SemiFunc.itemType.item_upgrade)
+            {
+                continue;
+            }
+
+            if (_excluded != null && _excluded.Contains(item))
+            {
+                continue;
+            }
+
+            float price = shop != null ? shop.UpgradeValueGet(shop.BasePriceK(item), item) : 0f;
+            if (price <= budget)
+            {
+                candidates.Add(item);
+            }
+        }
+
+        return candidates.Count == 0 ? null : candidates[Random.Range(0, candidates.Count)];
+    }
+
+    public void CacheAndDestroyUpgrades()
+    {
+        foreach (var go in _spawnedUpgrades)
+        {
+            if (go != null)
+            {
+                Destroy(go);
+            }
+        }
+
+        _spawnedUpgrades.Clear();
+    }
+
+    public void SpawnNewUpgrades()
+    {
+        int slots = Mathf.Max(1, transform.childCount);
+        var picked = new List<Item>();
+        for (int i = 0; i < slots; i++)
+        {
+            var item = GetWeightedUpgradeExcluding(picked);
+            if (item == null || item.prefab == null || item.prefab.Prefab == null)
+            {
+                break;
+            }
+
+            picked.Add(item);
+            Transform point = transform.childCount > 0 ? transform.GetChild(i) : transform;
+            var go = Instantiate(item.prefab.Prefab, point.position, point.rotation);
+            _spawnedUpgrades.Add(go);
+        }
+    }
+}
+
+/// <summary>Marks an item prefab as a player upgrade.</summary>
+public class ItemUpgrade : MonoBehaviour
+{
+}
+
+public class ShopKeeper : MonoBehaviour
+{
+    public static ShopKeeper instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+public class CosmeticShopMachine : MonoBehaviour
+{
+}
+
+public class MapShopScreen : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI text;
+}
+
+public class ShopCostUI : MonoBehaviour
+{
+    public static ShopCostUI instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+/// <summary>The run-currency HUD counter.</summary>
+public class CurrencyUI : MonoBehaviour
+{
+    public static CurrencyUI instance;
+
+    private int _currency;
+    private float _showTimer;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public void FetchCurrency()
+    {
+        _currency = SemiFunc.StatGetRunCurrency();
+    }
+
+    public void Show()
+    {
+        _showTimer = 2f;
+    }
+
+    private void Update()
+    {
+        if (_showTimer > 0f)
+        {
+            _showTimer -= Time.deltaTime;
+        }
+    }
+}
