@@ -73,9 +73,20 @@ public class CosmeticWorldObjectUI : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>Shows the popup for three seconds; the stand-in prints what it lists.</summary>
     public void Show()
     {
         _showTimer = 3f;
+        var rarities = new List<string>();
+        foreach (var element in elements)
+        {
+            if (element != null)
+            {
+                rarities.Add(element.rarity.ToString());
+            }
+        }
+
+        Debug.Log($"[ui] cosmetics extracted: {elements.Count} ({string.Join(", ", rarities)})");
     }
 
     private void Update()
@@ -92,6 +103,8 @@ public class CosmeticWorldObjectUIElement : MonoBehaviour
 {
     private SemiFunc.Rarity _rarity;
     private int _index;
+
+    public SemiFunc.Rarity rarity => _rarity;
 
     public void Setup(SemiFunc.Rarity _rarity, int _index)
     {

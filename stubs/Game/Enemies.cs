@@ -5,9 +5,11 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
 
-/// <summary>An enemy group definition.</summary>
+/// <summary>An enemy group definition: the enemy objects spawned together (prefabs loadable
+/// from Resources as "Enemies/" + name for networked spawns).</summary>
 public class EnemySetup : ScriptableObject
 {
+    public List<GameObject> spawnObjects = new List<GameObject>();
 }
 
 /// <summary>

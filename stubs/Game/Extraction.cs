@@ -6,9 +6,11 @@ using Photon.Pun;
 using UnityEngine;
 
 /// <summary>
-/// An extraction point. Host state machine: Active collects the haul (valuables in the
-/// extraction room), Extracting extracts cosmetics, TaxReturn pays out (or charges the shopping
-/// list in the shop), Complete destroys what was extracted and returns to Idle.
+/// An extraction point. Host state machine, started by ActivateExtraction: Active collects the
+/// haul (valuables and valuable boxes in the extraction room) for two seconds, Extracting extracts
+/// cosmetics, TaxReturn pays the haul out (in the shop: checks the shopping list is affordable),
+/// Complete destroys what was extracted (in the shop: charges and counts each bought item) and
+/// returns to Idle.
 /// </summary>
 public class ExtractionPoint : MonoBehaviour
 {
@@ -27,9 +29,24 @@ public class ExtractionPoint : MonoBehaviour
     /// <summary>The room volume object of the extraction room.</summary>
     public GameObject roomVolume;
 
+    /// <summary>Seconds the point stays Active before extracting.</summary>
+    public float activeTime = 2f;
+
+    private float _stateTimer;
+
     public void StateSet(State _state)
     {
         currentState = _state;
+        _stateTimer = 0f;
+    }
+
+    /// <summary>A player pressed the point's button: starts the extraction when idle.</summary>
+    public void ActivateExtraction()
+    {
+        if (currentState == State.Idle && SemiFunc.IsMasterClientOrSingleplayer())
+        {
+            StateSet(State.Active);
+        }
     }
 
     private void Update()
@@ -39,10 +56,16 @@ public class ExtractionPoint : MonoBehaviour
             return;
         }
 
+        _stateTimer += Time.deltaTime;
         switch (currentState)
         {
             case State.Active:
                 HaulListRefresh();
+                if (_stateTimer >= activeTime)
+                {
+                    StateSet(State.Extracting);
+                }
+
                 break;
             case State.Extracting:
                 ExtractCosmeticWorldObject(true);
@@ -66,34 +89,37 @@ public class ExtractionPoint : MonoBehaviour
 
         var haul = RoundDirector.instance.dollarHaulList;
         haul.Clear();
-        foreach (var valuable in FindObjectsOfType<ValuableObject>())
+        foreach (var physObject in FindObjectsOfType<PhysGrabObject>())
         {
-            var check = valuable != null ? valuable.GetComponent<RoomVolumeCheck>() : null;
+            if (physObject == null || (physObject.GetComponent<ValuableObject>() == null && physObject.GetComponent<ItemValuableBox>() == null))
+            {
+                continue;
+            }
+
+            var check = physObject.GetComponent<RoomVolumeCheck>();
             if (check != null && check.inExtractionPoint)
             {
-                haul.Add(valuable.gameObject);
+                haul.Add(physObject.gameObject);
             }
         }
     }
 
-    /// <summary>Adds the haul's value (thousands) to the run currency, or charges the shop cost.</summary>
+    /// <summary>
+    /// Level: adds the haul's value (thousands) to the run currency. Shop: goes on to Complete only
+    /// when the run currency covers the shopping list.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StateTaxReturn()
     {
         if (isShop)
         {
             var shop = ShopManager.instance;
-            if (shop != null)
+            SemiFunc.ShopUpdateCost();
+            if (shop != null && shop.totalCost > SemiFunc.StatGetRunCurrency())
             {
-                SemiFunc.ShopUpdateCost();
-                SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() - shop.totalCost);
-                foreach (var item in shop.shoppingList)
-                {
-                    if (item != null && item.item != null && StatsManager.instance != null)
-                    {
-                        StatsManager.instance.ItemPurchase(item.item.name);
-                    }
-                }
+                SemiFunc.UIBigMessage("NOT ENOUGH MONEY", "", 25f, Color.red, Color.red);
+                StateSet(State.Idle);
+                return;
             }
         }
         else if (RoundDirector.instance != null)
@@ -102,13 +128,19 @@ public class ExtractionPoint : MonoBehaviour
             foreach (var go in RoundDirector.instance.dollarHaulList)
             {
                 var valuable = go != null ? go.GetComponent<ValuableObject>() : null;
-                if (valuable != null)
-                {
-                    haul += valuable.dollarValueCurrent;
-                }
+                var box = go != null ? go.GetComponent<ItemValuableBox>() : null;
+                haul += valuable != null ? valuable.dollarValueCurrent : box != null ? box.ExtractionValue : 0f;
             }
 
-            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + Mathf.RoundToInt(haul / 1000f));
+            int before = SemiFunc.StatGetRunCurrency();
+            int after = SemiFunc.StatSetRunCurrency(before + Mathf.RoundToInt(haul / 1000f));
+            if (CurrencyUI.instance != null)
+            {
+                CurrencyUI.instance.FetchCurrency();
+                CurrencyUI.instance.Show();
+            }
+
+            SemiFunc.UIBigMessage($"+${after - before}K", "", 25f, Color.green, Color.green);
         }
 
         StateSet(State.Complete);
@@ -120,6 +152,11 @@ public class ExtractionPoint : MonoBehaviour
         if (isShop)
         {
             DestroyAllPhysObjectsInShoppingList();
+            if (CurrencyUI.instance != null)
+            {
+                CurrencyUI.instance.FetchCurrency();
+                CurrencyUI.instance.Show();
+            }
         }
         else
         {
@@ -162,6 +199,7 @@ public class ExtractionPoint : MonoBehaviour
         }
     }
 
+    /// <summary>Buys the first item of the shopping list: charges its price, counts the purchase and removes the object.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyTheFirstPhysObjectsInShopList()
     {
@@ -173,10 +211,21 @@ public class ExtractionPoint : MonoBehaviour
 
         var first = shop.shoppingList[0];
         shop.shoppingList.RemoveAt(0);
-        var physObject = first != null ? first.GetComponent<PhysGrabObject>() : null;
-        if (physObject != null)
+        if (first != null)
         {
-            physObject.DestroyPhysGrabObject();
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() - first.value);
+            if (first.item != null && StatsManager.instance != null)
+            {
+                StatsManager.instance.ItemPurchase(first.item.name);
+            }
+
+            shop.stock.Remove(first.gameObject);
+            Debug.Log($"[shop] bought {first.itemName} for ${first.value}K");
+            var physObject = first.GetComponent<PhysGrabObject>();
+            if (physObject != null)
+            {
+                physObject.DestroyPhysGrabObject();
+            }
         }
 
         SemiFunc.ShopUpdateCost();

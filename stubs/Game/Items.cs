@@ -196,7 +196,10 @@ public class ItemManager : MonoBehaviour
     }
 }
 
-/// <summary>A drone item: when activated it locks its magnet onto a target object.</summary>
+/// <summary>
+/// A drone item: switched on, it locks its magnet onto the nearest valuable within magnetRange
+/// and keeps it while the target exists; switched off, it lets go.
+/// </summary>
 public class ItemDrone : MonoBehaviour
 {
     public enum State
@@ -215,13 +218,66 @@ public class ItemDrone : MonoBehaviour
     public bool magnetActive;
     public PhysGrabObject magnetTargetPhysGrabObject;
     public LineBetweenTwoPoints lineBetweenTwoPoints;
+    public float magnetRange = 3f;
+
+    /// <summary>The player's toggle of the item.</summary>
+    public void ItemToggle(bool _on)
+    {
+        itemActivated = _on;
+        if (!_on)
+        {
+            magnetActive = false;
+            magnetTargetPhysGrabObject = null;
+        }
+    }
 
     private void Update()
     {
         currentState = itemActivated ? State.Active : State.Idle;
+        var battery = GetComponent<ItemBattery>();
+        if (hasBattery && battery != null && battery.batteryLife <= 0f)
+        {
+            magnetActive = false;
+            return;
+        }
+
+        if (!itemActivated)
+        {
+            return;
+        }
+
         if (magnetTargetPhysGrabObject == null)
         {
             magnetActive = false;
+            MagnetTargetFind();
+        }
+    }
+
+    private void MagnetTargetFind()
+    {
+        PhysGrabObject best = null;
+        float bestDistance = magnetRange;
+        foreach (var valuable in FindObjectsOfType<ValuableObject>())
+        {
+            var physObject = valuable != null ? valuable.GetComponent<PhysGrabObject>() : null;
+            if (physObject == null)
+            {
+                continue;
+            }
+
+            float distance = Vector3.Distance(physObject.transform.position, transform.position);
+            if (distance <= bestDistance)
+            {
+                best = physObject;
+                bestDistance = distance;
+            }
+        }
+
+        if (best != null)
+        {
+            magnetTargetPhysGrabObject = best;
+            magnetActive = true;
+            Debug.Log($"[game] drone {name.Replace("(Clone)", "")}: magnet on {best.name.Replace("(Clone)", "")}");
         }
     }
 }
@@ -269,11 +325,31 @@ public class LineBetweenTwoPoints : MonoBehaviour
     }
 }
 
-/// <summary>A box item that absorbs valuables and is extracted for their value.</summary>
+/// <summary>A box item that absorbs valuables put into it and is extracted for their value.</summary>
 public class ItemValuableBox : MonoBehaviour
 {
     /// <summary>Dollar value of everything absorbed so far.</summary>
     public float ExtractionValue;
+
+    /// <summary>Valuables closer than this to the box are inside it.</summary>
+    public float absorbRadius = 0.35f;
+
+    private void Update()
+    {
+        if (!SemiFunc.IsMasterClientOrSingleplayer())
+        {
+            return;
+        }
+
+        foreach (var valuable in FindObjectsOfType<ValuableObject>())
+        {
+            var physObject = valuable != null ? valuable.GetComponent<PhysGrabObject>() : null;
+            if (physObject != null && Vector3.Distance(physObject.transform.position, transform.position) < absorbRadius)
+            {
+                StartAbsorbLocal(physObject);
+            }
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartAbsorbLocal(PhysGrabObject target)
@@ -287,6 +363,7 @@ public class ItemValuableBox : MonoBehaviour
         if (valuable != null)
         {
             ExtractionValue += valuable.dollarValueCurrent;
+            Debug.Log($"[game] valuable box absorbed {target.name.Replace("(Clone)", "")} (${valuable.dollarValueCurrent:0}), holds ${ExtractionValue:0}");
         }
 
         target.DestroyPhysGrabObject();

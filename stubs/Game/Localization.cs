@@ -1,7 +1,8 @@
 // Stand-in for the host game's LocalizationManager (global namespace): holds the language the
-// player picked, as a Unity Localization locale.
+// player picked, as a Unity Localization locale, following LocalizationSettings.SelectedLocale.
 using UnityEngine;
 using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
 
 public class LocalizationManager : MonoBehaviour
 {
@@ -19,5 +20,21 @@ public class LocalizationManager : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        OnSelectedLocaleChanged(LocalizationSettings.SelectedLocale);
+    }
+
+    private void OnEnable()
+    {
+        LocalizationSettings.SelectedLocaleChanged += OnSelectedLocaleChanged;
+    }
+
+    private void OnDisable()
+    {
+        LocalizationSettings.SelectedLocaleChanged -= OnSelectedLocaleChanged;
+    }
+
+    private void OnSelectedLocaleChanged(Locale locale)
+    {
+        ActiveLocale = locale == null ? null : new LanguageEntry { LocaleReference = locale };
     }
 }

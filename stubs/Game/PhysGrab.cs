@@ -86,8 +86,8 @@ public class PhysGrabObjectImpactDetector : MonoBehaviourPun
     public bool isIndestructible;
     public bool destroyDisable;
 
-    /// <summary>Spawn protection: no breaks while above zero.</summary>
-    public float indestructibleSpawnTimer = 5f;
+    /// <summary>Spawn protection (seconds): no breaks while above zero.</summary>
+    public float indestructibleSpawnTimer = 1f;
 
     public int breakLevelHeavy = 0;
     public int breakLevelMedium = 1;

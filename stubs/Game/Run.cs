@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public class RunManager : MonoBehaviour
 {
@@ -101,6 +102,10 @@ public class RunManager : MonoBehaviour
         RestartScene();
     }
 
+    /// <summary>
+    /// Reloads the level scene: the scene objects go (DontDestroyOnLoad ones stay) and the new
+    /// scene is built for levelCurrent, whose LevelGenerator then generates it.
+    /// </summary>
     private void RestartScene()
     {
         restarting = true;
@@ -110,20 +115,18 @@ public class RunManager : MonoBehaviour
             GameDirector.instance.currentState = GameDirector.gameState.Load;
         }
 
+        SceneManager.LoadScene(LevelSceneName);
         StartCoroutine(RestartRoutine());
     }
 
+    /// <summary>The one scene every level is built in.</summary>
+    public const string LevelSceneName = "Main";
+
     private IEnumerator RestartRoutine()
     {
+        // The load completes at the start of the next frame, before coroutines resume.
         yield return null;
         restarting = false;
-        var generator = LevelGenerator.Instance;
-        if (generator != null)
-        {
-            generator.Generated = false;
-            generator.Level = levelCurrent;
-            generator.StartCoroutine(generator.Generate());
-        }
     }
 }
 

@@ -23,6 +23,7 @@ public static class SemiFunc
         cart,
         cart_laser,
         item_upgrade,
+        healthPack,
     }
 
     public enum itemSecretShopType
@@ -203,9 +204,10 @@ public static class SemiFunc
 
     // ---------- UI / input ----------
 
-    /// <summary>Shows a big centred message. The engine is not rebuilt, so nothing is drawn.</summary>
+    /// <summary>Shows a big centred message. The engine is not rebuilt: the stand-in prints it.</summary>
     public static void UIBigMessage(string message, string emoji, float size, Color colorMain, Color colorFlash)
     {
+        Debug.Log("[ui] big message: " + message);
     }
 
     /// <summary>The stand-in has no chat or name fields, so no text input is ever active.</summary>

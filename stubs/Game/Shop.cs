@@ -41,13 +41,151 @@ public class ShopManager : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>The shop room's objects (extraction point, shelves, upgrade stand), made by ShopInitialize.</summary>
+    internal readonly List<GameObject> fixtures = new List<GameObject>();
+
+    /// <summary>Shelf slots the stock is put on.</summary>
+    internal readonly List<Transform> itemVolumes = new List<Transform>();
+
+    /// <summary>The items on sale (shelves and upgrade stand) that were not bought yet.</summary>
+    internal readonly List<GameObject> stock = new List<GameObject>();
+
+    internal bool IsStock(GameObject go)
+    {
+        return go != null && stock.Contains(go);
+    }
+
+    /// <summary>
+    /// Host: builds the shop room, rolls the stock against the run currency, puts it on the
+    /// shelves and fills the upgrade stand. The item spawn list is the clients' copy of the stock
+    /// (the stand-in spawns networked items on every machine, so it is not used).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShopInitialize(List<PunManager.ItemSpawn> _itemSpawns)
     {
-        totalCurrency = SemiFunc.StatGetRunCurrency();
+        FixturesClear();
+        HostGame.ShopFixturesBuild(this);
         shoppingList.Clear();
         totalCost = 0;
+        if (!SemiFunc.IsMasterClientOrSingleplayer())
+        {
+            return;
+        }
+
+        totalCurrency = SemiFunc.StatGetRunCurrency();
         GetAllItemsFromStatsManager();
+        var picks = new List<Item>();
+        Pick(potentialItems, itemSpawnTargetAmount, picks);
+        Pick(potentialItemConsumables, itemConsumablesAmount, picks);
+        Pick(potentialItemHealthPacks, itemHealthPacksAmount, picks);
+        Pick(potentialItemUpgrades, itemUpgradesAmount, picks);
+        for (int i = 0; i < picks.Count && i < itemVolumes.Count; i++)
+        {
+            var go = SpawnItem(picks[i], itemVolumes[i].position, itemVolumes[i].rotation);
+            if (go != null)
+            {
+                stock.Add(go);
+            }
+        }
+
+        foreach (var stand in FindObjectsOfType<UpgradeStand>())
+        {
+            stand.SpawnNewUpgrades();
+        }
+
+        Debug.Log($"[shop] stock rolled against ${totalCurrency}K: {stock.Count} item(s)");
+    }
+
+    /// <summary>Takes up to amount random entries (each entry once) from a potential list.</summary>
+    private static void Pick(List<Item> from, int amount, List<Item> into)
+    {
+        var pool = new List<Item>(from);
+        for (int i = 0; i < amount && pool.Count > 0; i++)
+        {
+            int index = Random.Range(0, pool.Count);
+            into.Add(pool[index]);
+            pool.RemoveAt(index);
+        }
+    }
+
+    /// <summary>Spawns an item (networked as a room object in multiplayer).</summary>
+    internal static GameObject SpawnItem(Item item, Vector3 position, Quaternion rotation)
+    {
+        if (item == null || item.prefab == null)
+        {
+            return null;
+        }
+
+        rotation *= item.spawnRotationOffset;
+        if (SemiFunc.IsMultiplayer())
+        {
+            return Photon.Pun.PhotonNetwork.InstantiateRoomObject(item.prefab.ResourcePath, position, rotation);
+        }
+
+        return item.prefab.Prefab != null ? Instantiate(item.prefab.Prefab, position, rotation) : null;
+    }
+
+    private void FixturesClear()
+    {
+        foreach (var go in fixtures)
+        {
+            if (go != null)
+            {
+                Destroy(go);
+            }
+        }
+
+        foreach (var go in stock)
+        {
+            if (go != null)
+            {
+                Destroy(go);
+            }
+        }
+
+        fixtures.Clear();
+        itemVolumes.Clear();
+        stock.Clear();
+        shoppingList.Clear();
+        extractionPoint = null;
+    }
+
+    /// <summary>Keeps the shopping list (items lying in the extraction room) and its cost current;
+    /// leaving the shop removes its room.</summary>
+    private void Update()
+    {
+        if (!SemiFunc.RunIsShop())
+        {
+            if (fixtures.Count > 0 || stock.Count > 0)
+            {
+                FixturesClear();
+            }
+
+            return;
+        }
+
+        stock.RemoveAll(go => go == null);
+        shoppingList.RemoveAll(a => a == null);
+        foreach (var attributes in FindObjectsOfType<ItemAttributes>())
+        {
+            var check = attributes != null ? attributes.GetComponent<RoomVolumeCheck>() : null;
+            if (check == null)
+            {
+                continue;
+            }
+
+            bool inList = shoppingList.Contains(attributes);
+            if (check.inExtractionPoint && !inList)
+            {
+                shoppingList.Add(attributes);
+            }
+            else if (!check.inExtractionPoint && inList)
+            {
+                shoppingList.Remove(attributes);
+            }
+        }
+
+        SemiFunc.ShopUpdateCost();
     }
 
     /// <summary>Base price in thousands of an item definition, before upgrade increases.</summary>
@@ -106,6 +244,9 @@ public class ShopManager : MonoBehaviour
                     case SemiFunc.itemType.grenade:
                     case SemiFunc.itemType.mine:
                         potentialItemConsumables.Add(item);
+                        break;
+                    case SemiFunc.itemType.healthPack:
+                        potentialItemHealthPacks.Add(item);
                         break;
                     default:
                         potentialItems.Add(item);
@@ -212,8 +353,17 @@ public class UpgradeStand : MonoBehaviour
 
             picked.Add(item);
             Transform point = transform.childCount > 0 ? transform.GetChild(i) : transform;
-            var go = Instantiate(item.prefab.Prefab, point.position, point.rotation);
+            var go = ShopManager.SpawnItem(item, point.position, point.rotation);
+            if (go == null)
+            {
+                continue;
+            }
+
             _spawnedUpgrades.Add(go);
+            if (ShopManager.instance != null)
+            {
+                ShopManager.instance.stock.Add(go);
+            }
         }
     }
 }
@@ -270,9 +420,11 @@ public class CurrencyUI : MonoBehaviour
         _currency = SemiFunc.StatGetRunCurrency();
     }
 
+    /// <summary>Shows the counter for two seconds; the stand-in prints what it shows.</summary>
     public void Show()
     {
         _showTimer = 2f;
+        Debug.Log($"[ui] currency ${_currency}K");
     }
 
     private void Update()

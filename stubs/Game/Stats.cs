@@ -39,6 +39,7 @@ public class StatsManager : MonoBehaviour
 
     private void Start()
     {
+        HostGame.ShopManagersEnsure();
         LoadItemsFromFolder();
     }
 
@@ -46,6 +47,7 @@ public class StatsManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LoadItemsFromFolder()
     {
+        HostGame.ItemAssetsEnsure();
         foreach (var item in Resources.LoadAll<Item>("Items"))
         {
             if (item == null)
@@ -87,13 +89,23 @@ public class StatsManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveFileCreate()
     {
-        saveFileCurrent = "SAVE_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
+        saveFileCurrent = SaveFileNameNew();
         teamName = "Team";
         saveVersion = latestSaveVersion;
         PlayersAddAll();
         backupIndex = 0;
         saveFileReady = true;
         SaveGame(saveFileCurrent);
+    }
+
+    internal static string SaveFileNameNew()
+    {
+        return "SAVE_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
+    }
+
+    public bool SaveExists(string fileName)
+    {
+        return !string.IsNullOrEmpty(fileName) && File.Exists(SavePath(fileName));
     }
 
     private static string SavePath(string fileName)
@@ -111,6 +123,11 @@ public class StatsManager : MonoBehaviour
 
         var path = SavePath(fileName);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
+        if (RunManager.instance != null)
+        {
+            runStats["level"] = RunManager.instance.levelsCompleted;
+        }
+
         var lines = new List<string>
         {
             "meta|teamName|" + teamName,
@@ -140,6 +157,11 @@ public class StatsManager : MonoBehaviour
         }
 
         runStats.Clear();
+        foreach (var key in new List<string>(itemsPurchased.Keys))
+        {
+            itemsPurchased[key] = 0;
+        }
+
         foreach (var line in File.ReadAllLines(path))
         {
             var parts = line.Split('|');

@@ -32,6 +32,9 @@ public class ValuableDirector : MonoBehaviour
         public SemiFunc.Rarity rarity;
         public AnimationCurve chanceCurve = new AnimationCurve();
         public ValuableVolume.Type volume = ValuableVolume.Type.Medium;
+
+        /// <summary>The crate spawned for this rarity (resource path "Cosmetics/" + name).</summary>
+        public GameObject prefab;
     }
 
     public ValuableDebug valuableDebug;
@@ -49,6 +52,9 @@ public class ValuableDirector : MonoBehaviour
     public int cosmeticWorldObjectTargetAmount;
 
     public bool setupComplete;
+
+    /// <summary>The box that absorbs valuables; one is put in each run level (resource path "Items/" + name).</summary>
+    public GameObject valuableBoxPrefab;
 
     /// <summary>Value budget of the level, in thousands.</summary>
     public float totalMaxValue;
@@ -159,10 +165,17 @@ public class ValuableDirector : MonoBehaviour
 
         yield return null;
         CosmeticWorldObjectTargetRoll();
+        CosmeticWorldObjectsSpawn();
+        ValuableBoxSpawn();
         setupComplete = true;
         yield return null;
     }
 
+    /// <summary>
+    /// Spawns valuables size by size, biggest first, each from a random preset prefab of that
+    /// size into a shuffled volume, while the count cap and the value budget (totalMaxValue,
+    /// thousands, spent at each prefab's average preset value) allow.
+    /// </summary>
     private void SpawnValuables(int[] amounts)
     {
         var level = RunManager.instance != null ? RunManager.instance.levelCurrent : null;
@@ -173,7 +186,8 @@ public class ValuableDirector : MonoBehaviour
 
         var volumeLists = new[] { tinyVolumes, smallVolumes, mediumVolumes, bigVolumes, wideVolumes, tallVolumes, veryTallVolumes };
         int spawned = 0;
-        for (int size = 0; size < volumeLists.Length; size++)
+        float budget = totalMaxValue * 1000f;
+        for (int size = volumeLists.Length - 1; size >= 0; size--)
         {
             var prefabs = new List<PrefabRef>();
             foreach (var preset in level.ValuablePresets)
@@ -205,16 +219,120 @@ public class ValuableDirector : MonoBehaviour
             for (int i = 0; i < count && prefabs.Count > 0 && spawned < totalMaxAmount; i++)
             {
                 var prefabRef = prefabs[Random.Range(0, prefabs.Count)];
+                var prefab = prefabRef.Prefab;
+                var preset = prefab != null ? prefab.GetComponent<ValuableObject>()?.valuePreset : null;
+                float cost = preset != null ? (preset.valueMin + preset.valueMax) * 0.5f : 0f;
+                if (cost > budget)
+                {
+                    continue;
+                }
+
                 var volume = volumes[i];
                 GameObject go = SemiFunc.IsMultiplayer()
                     ? PhotonNetwork.InstantiateRoomObject(prefabRef.ResourcePath, volume.transform.position, volume.transform.rotation)
-                    : (prefabRef.Prefab != null ? Instantiate(prefabRef.Prefab, volume.transform.position, volume.transform.rotation) : null);
+                    : (prefab != null ? Instantiate(prefab, volume.transform.position, volume.transform.rotation) : null);
                 if (go != null)
                 {
                     spawned++;
+                    budget -= cost;
                 }
             }
         }
+    }
+
+    /// <summary>True when a grabbable object already lies at the volume.</summary>
+    private static bool VolumeFree(ValuableVolume volume)
+    {
+        foreach (var obj in FindObjectsOfType<PhysGrabObject>())
+        {
+            if ((obj.transform.position - volume.transform.position).sqrMagnitude < 0.25f)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    private ValuableVolume FreeVolume(ValuableVolume.Type type)
+    {
+        var lists = new[] { tinyVolumes, smallVolumes, mediumVolumes, bigVolumes, wideVolumes, tallVolumes, veryTallVolumes };
+        var free = lists[(int)type].FindAll(v => v != null && VolumeFree(v));
+        return free.Count == 0 ? null : free[Random.Range(0, free.Count)];
+    }
+
+    private static GameObject SpawnAt(GameObject prefab, string resourceFolder, ValuableVolume volume)
+    {
+        if (prefab == null || volume == null)
+        {
+            return null;
+        }
+
+        return SemiFunc.IsMultiplayer()
+            ? PhotonNetwork.InstantiateRoomObject(resourceFolder + prefab.name, volume.transform.position, volume.transform.rotation)
+            : Instantiate(prefab, volume.transform.position, volume.transform.rotation);
+    }
+
+    /// <summary>
+    /// Host: spawns cosmeticWorldObjectTargetAmount crates. Each picks its rarity by a draw in
+    /// which every setup rolls below its chance (percent, from its curve at the run progress) and
+    /// the highest roll wins (the earlier setup on a tie), and lies in a free volume of the
+    /// setup's size.
+    /// </summary>
+    private void CosmeticWorldObjectsSpawn()
+    {
+        if (cosmeticWorldObjectSetups.Count == 0)
+        {
+            return;
+        }
+
+        int loopsPerLevel = Mathf.Max(1, cosmeticWorldObjectsLevelLoop);
+        float x = (LevelsCompleted % loopsPerLevel) / (float)loopsPerLevel;
+        if (CosmeticWorldObjectLevelLoopsGet() > CosmeticWorldObjectLevelLoopsClampedGet())
+        {
+            x = 1f;
+        }
+
+        for (int n = 0; n < cosmeticWorldObjectTargetAmount; n++)
+        {
+            int best = -1;
+            int bestIndex = -1;
+            for (int i = 0; i < cosmeticWorldObjectSetups.Count; i++)
+            {
+                var setup = cosmeticWorldObjectSetups[i];
+                int chance = setup == null ? 0 : Mathf.Max(0, Mathf.RoundToInt(setup.chanceCurve.Evaluate(x) * 100f));
+                if (chance <= 0)
+                {
+                    continue;
+                }
+
+                int roll = Random.Range(0, chance);
+                if (roll > best)
+                {
+                    best = roll;
+                    bestIndex = i;
+                }
+            }
+
+            if (bestIndex < 0)
+            {
+                break;
+            }
+
+            var chosen = cosmeticWorldObjectSetups[bestIndex];
+            var go = SpawnAt(chosen.prefab, "Cosmetics/", FreeVolume(chosen.volume) ?? FreeVolume(ValuableVolume.Type.Medium));
+            var cosmetic = go != null ? go.GetComponent<CosmeticWorldObject>() : null;
+            if (cosmetic != null)
+            {
+                cosmetic.rarity = chosen.rarity;
+            }
+        }
+    }
+
+    /// <summary>Host: one valuable box in a free big (else medium) volume.</summary>
+    private void ValuableBoxSpawn()
+    {
+        SpawnAt(valuableBoxPrefab, "Items/", FreeVolume(ValuableVolume.Type.Big) ?? FreeVolume(ValuableVolume.Type.Medium));
     }
 
     /// <summary>
