@@ -160,10 +160,27 @@ public static class Program
         }
 
         var texts = terminal.GetComponentsInChildren<TMP_Text>(false)
-            .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
+            .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text) && !ClippedAway(t.rectTransform))
             .OrderByDescending(t => Mathf.Round(t.transform.position.y * 100f))
             .ThenBy(t => t.transform.position.x);
         foreach (var text in texts)
             Console.WriteLine($"[screen] {text.text.Replace('\n', ' ')}");
+    }
+
+    /// <summary>True when a RectMask2D above the text hides all of it (a card scrolled out of its viewport).</summary>
+    private static bool ClippedAway(RectTransform rect)
+    {
+        var corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        for (var parent = rect.parent; parent != null; parent = parent.parent)
+        {
+            if (parent.GetComponent<UnityEngine.UI.RectMask2D>() == null || parent is not RectTransform mask) continue;
+            var maskCorners = new Vector3[4];
+            mask.GetWorldCorners(maskCorners);
+            // Corners run bottom-left, top-left, top-right, bottom-right.
+            if (corners[1].y <= maskCorners[0].y || corners[0].y >= maskCorners[1].y) return true;
+        }
+
+        return false;
     }
 }
