@@ -212,6 +212,8 @@ public static partial class HostGame
         {
             var ui = go.AddComponent<CosmeticWorldObjectUI>();
             var element = EngineLoop.CreatePrefab("Cosmetic UI Element");
+            // A HUD row: its image shows what was extracted.
+            element.AddComponent<UnityEngine.UI.RawImage>();
             element.AddComponent<CosmeticWorldObjectUIElement>();
             ui.elementPrefab = element;
         }

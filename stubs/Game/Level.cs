@@ -98,6 +98,12 @@ public class LevelGenerator : MonoBehaviour
             ShopManager.instance.ShopInitialize(null);
         }
 
+        // Every level starts with the player in the truck, facing ahead.
+        if (PlayerAvatar.instance != null && TruckSafetySpawnPoint.instance != null)
+        {
+            PlayerAvatar.instance.transform.SetPositionAndRotation(TruckSafetySpawnPoint.instance.transform.position, Quaternion.identity);
+        }
+
         Generated = true;
         if (GameDirector.instance != null)
         {
@@ -322,6 +328,12 @@ public class LevelGenerator : MonoBehaviour
         box.center = new Vector3(0f, 3f, 0f);
         box.size = new Vector3(20f, 6f, 20f);
         Modules.Add(room);
+
+        // The shop room's solid floor (top face at y 0), which fixtures stand on.
+        var floor = new GameObject("Shop Floor");
+        var floorBox = floor.AddComponent<BoxCollider>();
+        floorBox.center = new Vector3(0f, -0.1f, 0f);
+        floorBox.size = new Vector3(20f, 0.2f, 20f);
 
         var keeper = new GameObject("Shop Keeper");
         keeper.transform.position = new Vector3(3f, 0f, -5f);

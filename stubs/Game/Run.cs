@@ -175,7 +175,7 @@ public class GameManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Single player runs in Photon's offline room; multiplayer leaves it (a client is not master
+    /// Single player runs in Photon's offline mode (master, no room); multiplayer leaves it (a client is not master
     /// until it joins a room). An online room that is already joined is kept.
     /// </summary>
     public void SetGameMode(int mode)

@@ -88,12 +88,13 @@ public class ShopManager : MonoBehaviour
             }
         }
 
+        int onShelves = stock.Count;
         foreach (var stand in FindObjectsOfType<UpgradeStand>())
         {
             stand.SpawnNewUpgrades();
         }
 
-        Debug.Log($"[shop] stock rolled against ${totalCurrency}K: {stock.Count} item(s)");
+        Debug.Log($"[shop] stocked {onShelves} item(s) on the shelves, {stock.Count - onShelves} upgrade(s) on the stand; shop budget now ${totalCurrency}K");
     }
 
     /// <summary>Takes up to amount random entries (each entry once) from a potential list.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for Photon.Pun.PhotonNetwork. There is no server: one process holds one room. By default the session is
-// offline (OfflineMode, one local master actor in an "offline room"), as Photon is when played alone.
+// offline (OfflineMode: the local actor is master, and no room is joined, as nothing here creates an offline room).
 // Tests and the start program make a multiplayer room with CreateRoomForTest, act as another actor with
 // DeliverEvent, and read what other actors would receive from SentEvents.
 using System;
@@ -49,25 +49,18 @@ namespace Photon.Pun
 
         public static LoadBalancingClient NetworkingClient => Client;
 
-        /// <summary>True enters an offline room with the local player as actor 1 and master; false leaves any room.</summary>
+        /// <summary>
+        /// True makes the local player master without a server; a room is only joined by creating one, so InRoom
+        /// stays false. Either way any room is left.
+        /// </summary>
         public static bool OfflineMode
         {
             get => _offlineMode;
             set
             {
                 _offlineMode = value;
-                if (value)
-                {
-                    _room = new Room("offline room");
-                    _localPlayer = new Player(1, true);
-                    _room.Players[1] = _localPlayer;
-                    _room.MasterClientId = 1;
-                }
-                else
-                {
-                    _room = null;
-                    _localPlayer = new Player(-1, true);
-                }
+                _room = null;
+                _localPlayer = new Player(-1, true);
             }
         }
 

@@ -259,6 +259,8 @@ namespace UnityEngine
             rt.m_LocalRotation = m_LocalRotation;
             rt.m_LocalScale = m_LocalScale;
             rt.m_Parent = m_Parent;
+            // Keeps the place it had: x/y become the anchored position against the parent's rect.
+            rt.localPosition = m_LocalPosition;
             if (m_Parent != null) m_Parent.m_Children[m_Parent.m_Children.IndexOf(this)] = rt;
             foreach (var c in m_Children)
             {

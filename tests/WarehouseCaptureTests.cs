@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace RepoMarketHub.Tests;
+
+public class WarehouseCaptureTests
+{
+    [Fact]
+    public void Extracting_StoresEveryValuableInTheWarehouse_InsteadOfPayingCash()
+    {
+        var session = new ExampleSession();
+        string output = session.Run("run\nextract\nshop\nscreen\nquit\n");
+
+        var valuables = Regex.Matches(output, @"\[Level\] valuable \d+: Valuable (.+?) \$\d+").Select(m => m.Groups[1].Value).ToList();
+        Assert.NotEmpty(valuables);
+
+        // The haul is not paid out: run currency stays at $0K through the extraction.
+        int extractAt = output.IndexOf("> extract\n", StringComparison.Ordinal);
+        int shopAt = output.IndexOf("> shop\n", StringComparison.Ordinal);
+        string extraction = output[extractAt..shopAt];
+        var currency = Regex.Matches(extraction, @"\[ui\] currency \$(\d+)K").Select(m => m.Groups[1].Value).ToList();
+        Assert.NotEmpty(currency);
+        Assert.All(currency, c => Assert.Equal("0", c));
+
+        // Each valuable went into the warehouse, which the terminal lists in the shop.
+        Assert.Equal(valuables.Count, Regex.Matches(extraction, @"\[Warehouse\+\] ").Count);
+        string screen = output[output.IndexOf("> screen\n", StringComparison.Ordinal)..];
+        Assert.Contains("[screen] CASH: $0K", screen);
+        Assert.Contains($"[screen] WAREHOUSE ({valuables.Count})", screen);
+        Assert.Contains($"[screen] {valuables[0]}\n", screen);
+    }
+}
