@@ -61,6 +61,9 @@ public static class Program
                 WaitLevel();
                 break;
             case "extract":
+                // In the shop the player carries what lies on the terminal's black-market spawn pad.
+                var pad = Services.BlackMarketService.TerminalSpawnAnchor;
+                HostGame.PadPosition = pad != null ? pad.position : null;
                 HostGame.Extract();
                 for (int i = 0; i < 60 * 60 && !HostGame.IsExtractionDone; i++) EngineLoop.Step(FrameTime);
                 Steps(30);

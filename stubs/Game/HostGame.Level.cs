@@ -70,6 +70,8 @@ public static partial class HostGame
         var run = _managers.AddComponent<RunManager>();
         LevelsFill(run);
 
+        // The game names the local player after the signed-in platform user.
+        PhotonNetwork.NickName = "Player";
         var net = new GameObject("Network Managers");
         UnityEngine.Object.DontDestroyOnLoad(net);
         net.AddComponent<PhotonView>().ViewID = 1;

@@ -38,6 +38,7 @@ namespace Photon.Pun
 
         private static readonly LoadBalancingClient Client = new LoadBalancingClient();
         private static Room _room;
+        private static string _nickName = "";
         private static Player _localPlayer = new Player(-1, true);
         private static bool _offlineMode;
         private static IPunPrefabPool _prefabPool;
@@ -60,7 +61,18 @@ namespace Photon.Pun
             {
                 _offlineMode = value;
                 _room = null;
-                _localPlayer = new Player(-1, true);
+                _localPlayer = new Player(-1, true) { NickName = _nickName };
+            }
+        }
+
+        /// <summary>The local player's name; it carries over to every room the player joins.</summary>
+        public static string NickName
+        {
+            get => _nickName;
+            set
+            {
+                _nickName = value ?? "";
+                _localPlayer.NickName = _nickName;
             }
         }
 
@@ -89,7 +101,7 @@ namespace Photon.Pun
             if (localActor <= 0) throw new ArgumentOutOfRangeException(nameof(localActor));
             _offlineMode = false;
             _room = new Room(name);
-            _localPlayer = new Player(localActor, true);
+            _localPlayer = new Player(localActor, true) { NickName = _nickName };
             _room.Players[localActor] = _localPlayer;
             _room.MasterClientId = localActor;
             foreach (int actor in otherActors ?? Array.Empty<int>())
