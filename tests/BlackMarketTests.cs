@@ -2,18 +2,13 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static RepoMarketHub.Tests.ExampleSession;
 
 namespace RepoMarketHub.Tests;
 
 public class BlackMarketTests
 {
     /// <summary>The output printed after the n-th (1-based) typed command `command`, up to the next command.</summary>
-    private static string After(string output, string command, int n = 1)
-    {
-        var parts = output.Split("\n> ");
-        return parts.Where(p => p.TrimEnd() == command || p.StartsWith(command + "\n")).ElementAt(n - 1);
-    }
-
     /// <summary>The last run currency the HUD showed in a piece of output.</summary>
     private static int Cash(string text) => int.Parse(Regex.Matches(text, @"\[ui\] currency \$(-?\d+)K").Last().Groups[1].Value);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace RepoMarketHub.Tests;
 
@@ -38,5 +39,12 @@ public sealed class ExampleSession
         Output = process.StandardOutput.ReadToEnd() + stderr.Result;
         if (!process.WaitForExit(TimeSpan.FromMinutes(5))) process.Kill(true);
         return Output;
+    }
+
+    /// <summary>What the program printed after the n-th time the given command was typed, up to the next command.</summary>
+    public static string After(string output, string command, int n = 1)
+    {
+        var parts = output.Split("\n> ");
+        return parts.Where(p => p.TrimEnd() == command || p.StartsWith(command + "\n")).ElementAt(n - 1);
     }
 }

@@ -1,21 +1,12 @@
 using System;
 using Xunit;
+using static RepoMarketHub.Tests.ExampleSession;
 
 namespace RepoMarketHub.Tests;
 
 public class LanguageTests
 {
     /// <summary>The output printed between the marker line of one command and the next command's marker.</summary>
-    private static string After(string output, string command, int occurrence = 1)
-    {
-        int start = -1;
-        for (int i = 0; i < occurrence; i++)
-            start = output.IndexOf("> " + command + "\n", start + 1, StringComparison.Ordinal);
-        Assert.True(start >= 0, $"no \"{command}\" #{occurrence} in output:\n{output}");
-        int end = output.IndexOf("\n> ", start + 2, StringComparison.Ordinal);
-        return end < 0 ? output[start..] : output[start..end];
-    }
-
     [Fact]
     public void TerminalText_FollowsTheGamesSelectedLocale()
     {

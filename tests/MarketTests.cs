@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static RepoMarketHub.Tests.ExampleSession;
 
 namespace RepoMarketHub.Tests;
 
@@ -10,12 +11,6 @@ public class MarketTests
     private static readonly Regex Regime = new(@"\[(BULL|MIXED|BEAR)\] Top: (.+?) \((\+\d+)%\) \| Low: (.+?) \((-\d+)%\)");
 
     /// <summary>The output printed after the n-th (1-based) typed command `command`, up to the next command.</summary>
-    private static string After(string output, string command, int n = 1)
-    {
-        var parts = output.Split("\n> ");
-        return parts.Where(p => p.TrimEnd() == command || p.StartsWith(command + "\n")).ElementAt(n - 1);
-    }
-
     /// <summary>The Live Market tab's feed line (newest first, one entry per marker).</summary>
     private static string Feed(string screen) =>
         screen.Split('\n').Single(l => l.StartsWith("[screen] <color=") && l.Contains("Exchange terminal initialized"));

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static RepoMarketHub.Tests.ExampleSession;
 
 namespace RepoMarketHub.Tests;
 
@@ -21,12 +22,6 @@ public class SellingAndHackingTests
         { "RESULT: WORTHLESS ($0K)", "RESULT: VALUABLE FIND!", "RESULT: JACKPOT!!", "RESULT: BLACK MARKET KEY!" };
 
     /// <summary>The output printed after the n-th (1-based) typed command `command`, up to the next command.</summary>
-    private static string After(string output, string command, int n = 1)
-    {
-        var parts = output.Split("\n> ");
-        return parts.Where(p => p.TrimEnd() == command || p.StartsWith(command + "\n")).ElementAt(n - 1);
-    }
-
     private static List<string> Lines(string screen) =>
         screen.Split('\n').Select(l => l.TrimEnd()).Where(l => l.StartsWith("[screen] ")).Select(l => l.Substring(9)).ToList();
 

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static RepoMarketHub.Tests.ExampleSession;
 
 namespace RepoMarketHub.Tests;
 
@@ -12,12 +13,6 @@ public class TerminalTests
     private const string Tabs = "aim 1\npress\nscreen\naim 2\npress\nscreen\naim 3\npress\nscreen\naim 0\npress\nscreen\n";
 
     /// <summary>The output printed after the n-th (1-based) typed command `command`, up to the next command.</summary>
-    private static string After(string output, string command, int n = 1)
-    {
-        var parts = output.Split("\n> ");
-        return parts.Where(p => p.TrimEnd() == command || p.StartsWith(command + "\n")).ElementAt(n - 1);
-    }
-
     private static int WarehouseCount(string screen) =>
         int.Parse(Regex.Match(screen, @"\[screen\] WAREHOUSE \((\d+)\)").Groups[1].Value, CultureInfo.InvariantCulture);
 
