@@ -59,4 +59,16 @@ public class MarketTests
         Assert.Single(Regime.Matches(Feed(After(output, "screen", 1))));
         Assert.Equal(2, Regime.Matches(Feed(After(output, "screen", 2))).Count);
     }
+
+    [Fact]
+    public void MarketRollTicker_RussianLine_NamesCategoriesInRussian_WhenRolledUnderEnglish()
+    {
+        // The market is rolled on entering the shop while the game is in English; the ticker's
+        // Russian line must still name the top and low categories in Russian.
+        string output = new ExampleSession().Run("run\nextract\nshop\nlang ru\nscreen\nquit\n");
+
+        string screen = After(output, "screen");
+        const string ru = "(Электроника|Антиквариат|Техника и Быт|Артефакты|Драгоценности|Разное)";
+        Assert.Matches(new Regex($@"Пик: {ru} \(.*\| Спад: {ru} \("), screen);
+    }
 }

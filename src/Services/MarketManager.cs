@@ -1421,12 +1421,12 @@ namespace RepoMarketHub.Services
         {
             return category switch
             {
-                ItemCategory.Electronics => lang == ModLanguage.Russian ? ModLocalization.Get("cat.electronics") : "Electronics",
-                ItemCategory.Antiques => lang == ModLanguage.Russian ? ModLocalization.Get("cat.antiques") : "Antiques & Art",
-                ItemCategory.Appliances => lang == ModLanguage.Russian ? ModLocalization.Get("cat.appliances") : "Hardware & Tech",
-                ItemCategory.Mystic => lang == ModLanguage.Russian ? ModLocalization.Get("cat.mystic") : "Mystic & Relics",
-                ItemCategory.Jewelry => lang == ModLanguage.Russian ? ModLocalization.Get("cat.jewelry") : "Valuables & Gems",
-                ItemCategory.Misc => lang == ModLanguage.Russian ? ModLocalization.Get("cat.misc") : "Misc Goods",
+                ItemCategory.Electronics => lang == ModLanguage.Russian ? "Электроника" : "Electronics",
+                ItemCategory.Antiques => lang == ModLanguage.Russian ? "Антиквариат" : "Antiques & Art",
+                ItemCategory.Appliances => lang == ModLanguage.Russian ? "Техника и Быт" : "Hardware & Tech",
+                ItemCategory.Mystic => lang == ModLanguage.Russian ? "Артефакты" : "Mystic & Relics",
+                ItemCategory.Jewelry => lang == ModLanguage.Russian ? "Драгоценности" : "Valuables & Gems",
+                ItemCategory.Misc => lang == ModLanguage.Russian ? "Разное" : "Misc Goods",
                 _ => "Misc Goods"
             };
         }
