@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using RepoMarketHub.Networking;
+using UnityEngine;
 using Xunit;
 
 namespace RepoMarketHub.Tests;
@@ -30,5 +32,31 @@ public class WarehouseCaptureTests
         Assert.Contains("[screen] CASH: $0K", screen);
         Assert.Contains($"[screen] WAREHOUSE ({valuables.Count})", screen);
         Assert.Contains($"[screen] {valuables[0]}\n", screen);
+    }
+}
+
+[Collection("InProcess")]
+public class ValuableBoxCaptureTests
+{
+    [Fact]
+    public void ExtractedValuableBox_StoresWhatItAbsorbed_ItemByItem_NotAsOneBundle()
+    {
+        InProcessGame.BackToSinglePlayer();
+        HostGame.NewRun();
+        InProcessGame.WaitLevel();
+        var box = UnityEngine.Object.FindFirstObjectByType<ItemValuableBox>();
+        Assert.NotNull(box);
+
+        // The player drops valuable 0 into the box, which absorbs it; then the box is extracted with the rest.
+        var absorbed = HostGame.Valuables[0];
+        float absorbedValue = absorbed.dollarValueOriginal;
+        absorbed.transform.position = box.transform.position;
+        InProcessGame.Steps(3);
+        Assert.True(absorbed == null);
+        InProcessGame.Extract();
+
+        var warehouse = MarketSync.Instance.CurrentState.Warehouse;
+        Assert.DoesNotContain(warehouse, i => i.PrefabKey == "ValuableBoxBundle");
+        Assert.Contains(warehouse, i => i.OriginalValue == absorbedValue);
     }
 }
