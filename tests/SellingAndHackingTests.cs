@@ -75,37 +75,39 @@ public class SellingAndHackingTests
     [Fact]
     public void SellOne_ThenSellAll_PayMarketPrices_BankTheChange_AndUpdateRunCurrency()
     {
-        string output = new ExampleSession().Run("run\nextract\nshop\nscreen\naim 1000\npress\nscreen\naim 4\npress\nscreen\nquit\n");
+        // Sorted by price, card 0 is the priciest sellable item (a sealed crypto case, worth $0 until cracked, sorts last).
+        string output = new ExampleSession().Run("run\nextract\nshop\naim 16\npress\nscreen\naim 1000\npress\nscreen\naim 4\npress\nscreen\nquit\n");
 
-        // Card 0 is the first stored valuable; its price is the extracted value times the card's market multiplier.
-        var first = Regex.Match(output, @"\[Warehouse\+\] (.+?) \[\w+\] Cond=100 % Extracted=\$(\d+)");
+        // Card 0's price is its extracted value times the card's market multiplier.
         string shop = After(output, "screen", 1);
         int count = Warehouse(shop);
+        int sealedCases = Lines(shop).Count(l => l == "SEALED");
         int price = SellPrices(shop)[0];
         float multiplier = Multipliers(shop)[0];
-        float extracted = Money(first.Groups[2].Value);
+        var first = Regex.Matches(output, @"\[Warehouse\+\] (.+?) \[\w+\] Cond=100 % Extracted=\$(\d+)")
+            .FirstOrDefault(m => Math.Abs(Money(m.Groups[2].Value) * multiplier - price) <= Money(m.Groups[2].Value) * 0.005f + 1);
         Assert.Equal(0, Cash(shop));
-        Assert.InRange(price, extracted * multiplier - extracted * 0.005f - 1, extracted * multiplier + extracted * 0.005f + 1);
+        Assert.True(first != null, output);
 
         // Sell one: whole thousands go to run cash, the change under $1K stays banked on the terminal.
         string afterOne = After(output, "screen", 2);
-        Assert.Contains($" sold {first.Groups[1].Value} for {Dollars(price)}", afterOne);
+        Assert.Contains($" sold {first!.Groups[1].Value} for {Dollars(price)}", afterOne);
         Assert.Equal(count - 1, Warehouse(afterOne));
         Assert.Equal(price / 1000, Cash(afterOne));
         Assert.Equal(price % 1000, Pending(afterOne));
-        if (price >= 1000) Assert.Contains($"[ui] currency ${price / 1000}K", After(output, "press", 1));
+        if (price >= 1000) Assert.Contains($"[ui] currency ${price / 1000}K", After(output, "press", 2));
 
-        // Sell All pays the stock's market value x0.9 at once, on top of the banked change.
+        // Sell All pays the stock's market value x0.9 at once, on top of the banked change; a sealed case stays.
         int stock = Number(afterOne, @"\[screen\] STOCK: \$([\d,]+) \(");
         int bulk = Number(afterOne, @"\[screen\] SELL ALL -10% \(\+\$([\d,]+)\)");
         Assert.InRange(bulk, (int)Math.Round(stock * 0.9) - 1, (int)Math.Round(stock * 0.9) + 1);
         int total = price % 1000 + bulk;
         string afterAll = After(output, "screen", 3);
-        Assert.Contains($" liquidated {count - 1} items ({Dollars(bulk)} -> ", afterAll);
-        Assert.Equal(0, Warehouse(afterAll));
+        Assert.Contains($" liquidated {count - 1 - sealedCases} items ({Dollars(bulk)} -> ", afterAll);
+        Assert.Equal(sealedCases, Warehouse(afterAll));
         Assert.Equal(price / 1000 + total / 1000, Cash(afterAll));
         Assert.Equal(total % 1000, Pending(afterAll));
-        Assert.Contains($"[ui] currency ${price / 1000 + total / 1000}K", After(output, "press", 2));
+        Assert.Contains($"[ui] currency ${price / 1000 + total / 1000}K", After(output, "press", 3));
         Assert.Contains("[screen] SELL ALL -10% (+$0)", afterAll);
     }
 

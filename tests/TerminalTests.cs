@@ -77,9 +77,10 @@ public class TerminalTests
     public void CardsBelowOrAboveTheViewport_TakePressesOnlyAfterWheelOrArrowsScrollThemIn()
     {
         // Card 6's Sell sits in row 4 (below the 410 px viewport); four wheel notches scroll 384 px down.
-        // Then card 12 (row 7) needs three Down arrows (178 px each); card 0 then needs the Up arrow.
+        // Then card 12 (row 7) needs three Down arrows (178 px each); card 0 then needs the Up arrow. Sorted by price
+        // (sort button 16), a sealed crypto case, which has no Sell, sorts last.
         string output = new ExampleSession().Run(
-            "run\nextract\nshop\nscreen\n" +
+            "run\nextract\nshop\naim 16\npress\nscreen\n" +
             "aim 1012\npress\nscreen\n" +
             "aim 1000\nwheel -4\nwait 1\naim 1012\npress\nscreen\n" +
             "aim 1024\npress\nscreen\n" +
