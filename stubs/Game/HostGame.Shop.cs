@@ -205,7 +205,13 @@ public static partial class HostGame
         UnityEngine.Object.DontDestroyOnLoad(go);
         if (ShopManager.instance == null) go.AddComponent<ShopManager>();
         if (ItemManager.instance == null) go.AddComponent<ItemManager>();
-        if (CurrencyUI.instance == null) go.AddComponent<CurrencyUI>();
+        if (CurrencyUI.instance == null)
+        {
+            var hud = new GameObject("Currency UI");
+            hud.transform.SetParent(go.transform, false);
+            hud.AddComponent<TMPro.TextMeshProUGUI>().font = HudFont();
+            hud.AddComponent<CurrencyUI>();
+        }
         if (RoundDirector.instance == null) go.AddComponent<RoundDirector>();
         if (PhysGrabber.instance == null) go.AddComponent<PhysGrabber>();
         if (CosmeticWorldObjectUI.instance == null)
@@ -217,6 +223,18 @@ public static partial class HostGame
             element.AddComponent<CosmeticWorldObjectUIElement>();
             ui.elementPrefab = element;
         }
+    }
+
+    /// <summary>The HUD's display font: a static asset baked with the printable ASCII characters only (no Cyrillic).</summary>
+    private static TMPro.TMP_FontAsset HudFont()
+    {
+        var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+        font.name = "Teko";
+        font.atlasPopulationMode = TMPro.AtlasPopulationMode.Static;
+        for (uint c = 0x20; c < 0x7F; c++)
+            font.characterTable.Add(new TMPro.TMP_Character(c));
+        font.ReadFontAssetDefinition();
+        return font;
     }
 
     // ---------- player actions ----------

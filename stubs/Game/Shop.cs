@@ -403,17 +403,19 @@ public class ShopCostUI : MonoBehaviour
     }
 }
 
-/// <summary>The run-currency HUD counter.</summary>
+/// <summary>The run-currency HUD counter; its text shows the currency.</summary>
 public class CurrencyUI : MonoBehaviour
 {
     public static CurrencyUI instance;
 
+    private TMPro.TextMeshProUGUI _text;
     private int _currency;
     private float _showTimer;
 
     private void Awake()
     {
         instance = this;
+        _text = GetComponent<TMPro.TextMeshProUGUI>();
     }
 
     public void FetchCurrency()
@@ -425,7 +427,8 @@ public class CurrencyUI : MonoBehaviour
     public void Show()
     {
         _showTimer = 2f;
-        Debug.Log($"[ui] currency ${_currency}K");
+        _text.text = $"${_currency}K";
+        Debug.Log("[ui] currency " + _text.text);
     }
 
     private void Update()

@@ -60,6 +60,14 @@ namespace TMPro
             return asset;
         }
 
+        // Rebuilds the lookup from the character table (how a static asset's baked characters become findable).
+        public void ReadFontAssetDefinition()
+        {
+            characterLookupTable.Clear();
+            foreach (TMP_Character character in characterTable)
+                characterLookupTable[character.unicode] = character;
+        }
+
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
         {
             return HasCharacter(character, searchFallbacks, tryAddCharacter, new HashSet<TMP_FontAsset>());
