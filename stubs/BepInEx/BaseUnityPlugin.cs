@@ -35,9 +35,7 @@ namespace BepInEx
     /// <summary>BepInEx's folders. The start program may point them elsewhere before loading plug-ins.</summary>
     public static class Paths
     {
-        public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
-        public static string PluginPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
     }
 
     /// <summary>

@@ -83,7 +83,6 @@ namespace Photon.Pun
         public static Player MasterClient => _room?.GetPlayer(_room.MasterClientId);
         public static bool IsMasterClient => _offlineMode || (_room != null && _room.MasterClientId == _localPlayer.ActorNumber);
 
-        public static Player[] PlayerList => SortedPlayers(false);
         public static Player[] PlayerListOthers => SortedPlayers(true);
 
         public static IPunPrefabPool PrefabPool
@@ -120,14 +119,6 @@ namespace Photon.Pun
             var player = new Player(actor, false) { NickName = nickName ?? "" };
             _room.Players[actor] = player;
             return player;
-        }
-
-        /// <summary>Another actor leaves the current room; if it was the master, the lowest remaining actor takes over.</summary>
-        public static void RemovePlayerForTest(int actor)
-        {
-            if (_room == null || actor == _localPlayer.ActorNumber) throw new InvalidOperationException("Only another actor of the current room can leave.");
-            _room.Players.Remove(actor);
-            _room.PickMasterIfGone();
         }
 
         /// <summary>Hands an event to the local EventReceived handlers as if <paramref name="senderActor"/> had raised it.</summary>

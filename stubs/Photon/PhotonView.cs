@@ -57,8 +57,6 @@ namespace Photon.Pun
             }
         }
 
-        public bool IsMine => PhotonNetwork.IsMasterClient;
-
         /// <summary>Registered views first, then (as Photon does) any live view in the scenes with that ID.</summary>
         public static PhotonView Find(int viewID)
         {

@@ -33,20 +33,9 @@ namespace Photon.Realtime
 
         public string Name { get; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
         public int MasterClientId { get; internal set; }
 
         public Player GetPlayer(int id) => Players.TryGetValue(id, out Player player) ? player : null;
-
-        /// <summary>As Photon does when the master leaves: the lowest remaining actor number becomes master.</summary>
-        internal void PickMasterIfGone()
-        {
-            if (Players.ContainsKey(MasterClientId)) return;
-            int lowest = 0;
-            foreach (int actor in Players.Keys)
-                if (lowest == 0 || actor < lowest) lowest = actor;
-            MasterClientId = lowest;
-        }
     }
 
     /// <summary>The client object; events addressed to the local actor are raised through EventReceived.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine coroutines: Coroutine, YieldInstruction, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, CustomYieldInstruction, WaitUntil/WaitWhile, and the
+// WaitForSecondsRealtime, WaitForEndOfFrame, CustomYieldInstruction and the
 // scheduler the frame loop drives (resumes after Update; WaitForEndOfFrame after LateUpdate).
 using System;
 using System.Collections;
@@ -65,20 +65,6 @@ namespace UnityEngine
         }
 
         public override void Reset() { m_WaitUntilTime = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     internal static class Coroutines

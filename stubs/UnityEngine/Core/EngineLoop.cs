@@ -68,9 +68,6 @@ namespace UnityEngine
         /// <summary>Makes an asset loadable with Resources.Load(path) / LoadAll(folder).</summary>
         public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
 
-        /// <summary>Names a layer for LayerMask.NameToLayer/LayerToName.</summary>
-        public static void SetLayerName(int layer, string name) => LayerMask.s_LayerNames[layer] = name ?? "";
-
         /// <summary>Holds or releases a key for the legacy Input API (down in the next frame).</summary>
         public static void SetKey(KeyCode key, bool held) => Input.SetKey(key, held);
 
@@ -327,7 +324,6 @@ namespace UnityEngine
 
         // Simulated wall clock: advances with each frame's unscaled delta, so runs are deterministic.
         public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
 
         internal static void Advance(float dt)
         {

@@ -44,7 +44,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_ActiveSelf;
-        public bool isStatic { get; set; }
 
         public bool activeInHierarchy
         {
@@ -337,8 +336,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.IsLive;
-
         internal override bool LifecycleEnabled => m_Enabled;
     }
 
@@ -367,12 +364,5 @@ namespace UnityEngine
             foreach (var c in m_Coroutines.ToArray())
                 if (c.m_Root == routine) Coroutines.Stop(c);
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in m_Coroutines.ToArray()) Coroutines.Stop(c);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

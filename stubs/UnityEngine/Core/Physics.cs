@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Physics queries, colliders, Rigidbody (a plain data holder), RaycastHit,
-// Ray, LayerMask and the physics enums. No simulation: queries test active Box/Sphere colliders
+// Ray, LayerMask and the physics enums. No simulation: queries test active box colliders
 // as oriented shapes taken from their transforms.
 using System;
 using System.Collections.Generic;
@@ -11,44 +11,6 @@ namespace UnityEngine
         UseGlobal = 0,
         Ignore = 1,
         Collide = 2,
-    }
-
-    public enum ForceMode
-    {
-        Force = 0,
-        Acceleration = 5,
-        Impulse = 1,
-        VelocityChange = 2,
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
-    public enum CollisionDetectionMode
-    {
-        Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
-        ContinuousSpeculative = 3,
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2,
     }
 
     public struct Ray
@@ -75,12 +37,11 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct LayerMask
     {
-        internal static readonly string[] s_LayerNames = CreateNames();
+        static readonly string[] s_LayerNames = CreateNames();
 
         static string[] CreateNames()
         {
@@ -98,31 +59,12 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_LayerNames[layer] : "";
-
-        public static int NameToLayer(string layerName)
-        {
-            if (string.IsNullOrEmpty(layerName)) return -1;
-            return Array.IndexOf(s_LayerNames, layerName);
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
-            }
-            return mask;
-        }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-
-        public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -147,7 +89,6 @@ namespace UnityEngine
         }
 
         internal virtual bool OverlapsBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => false;
-        internal virtual bool OverlapsSphere(Vector3 center, float radius) => false;
     }
 
     public class BoxCollider : Collider
@@ -219,128 +160,18 @@ namespace UnityEngine
             var f = new[] { Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z) };
             return PhysicsMath.BoxesOverlap(c, a, e, center, b, f);
         }
-
-        internal override bool OverlapsSphere(Vector3 position, float radius)
-        {
-            WorldBox(out var c, out var a, out var e);
-            return (PhysicsMath.ClosestOnBox(position, c, a, e) - position).sqrMagnitude <= radius * radius;
-        }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        void WorldSphere(out Vector3 c, out float r)
-        {
-            Vector3 s = transform.lossyScale;
-            c = transform.TransformPoint(center);
-            r = Math.Abs(radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                WorldSphere(out var c, out float r);
-                return new Bounds(c, Vector3.one * (2f * r));
-            }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            WorldSphere(out var c, out float r);
-            Vector3 d = position - c;
-            return d.magnitude <= r ? position : c + d.normalized * r;
-        }
-
-        internal override bool IntersectRay(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
-        {
-            WorldSphere(out var c, out float r);
-            distance = 0f;
-            normal = Vector3.zero;
-            Vector3 oc = origin - c;
-            float b = Vector3.Dot(oc, dir), cc = oc.sqrMagnitude - r * r;
-            if (cc < 0f) return false;
-            float disc = b * b - cc;
-            if (disc < 0f) return false;
-            float t = -b - (float)Math.Sqrt(disc);
-            if (t < 0f) return false;
-            distance = t;
-            normal = (origin + dir * t - c).normalized;
-            return true;
-        }
-
-        internal override bool OverlapsBox(Vector3 boxCenter, Vector3 halfExtents, Quaternion orientation)
-        {
-            WorldSphere(out var c, out float r);
-            var a = new[] { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward };
-            var e = new[] { Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z) };
-            return (PhysicsMath.ClosestOnBox(c, boxCenter, a, e) - c).sqrMagnitude <= r * r;
-        }
-
-        internal override bool OverlapsSphere(Vector3 position, float radius)
-        {
-            WorldSphere(out var c, out float r);
-            return (position - c).magnitude <= r + radius;
-        }
-    }
-
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
     }
 
     public class Rigidbody : Component
     {
-        Vector3 m_Velocity;
-
-        public float mass { get; set; } = 1f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get; set; }
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 linearVelocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
+        public Vector3 linearVelocity { get; set; }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: m_Velocity += force * (Time.fixedDeltaTime / mass); break;
-                case ForceMode.Acceleration: m_Velocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: m_Velocity += force / mass; break;
-                case ForceMode.VelocityChange: m_Velocity += force; break;
-            }
-        }
-
-        bool m_Sleeping;
-        public void Sleep() => m_Sleeping = true;
-        public void WakeUp() => m_Sleeping = false;
-        public bool IsSleeping() => m_Sleeping;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -422,19 +253,6 @@ namespace UnityEngine
                 if (col.OverlapsBox(center, halfExtents, orientation)) result.Add(col);
             return result.ToArray();
         }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var result = new List<Collider>();
-            foreach (var col in Candidates(layerMask, queryTriggerInteraction))
-                if (col.OverlapsSphere(position, radius)) result.Add(col);
-            return result.ToArray();
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
     }
 
     internal static class PhysicsMath

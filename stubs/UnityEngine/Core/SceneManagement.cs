@@ -21,9 +21,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.Data(m_Handle)?.Name;
         public string path => SceneManager.Data(m_Handle) is SceneManager.SceneData d ? "Assets/Scenes/" + d.Name + ".unity" : null;
-        public int buildIndex => SceneManager.Data(m_Handle)?.BuildIndex ?? -1;
         public bool isLoaded => SceneManager.Data(m_Handle)?.Loaded ?? false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => SceneManager.Data(m_Handle) != null;
 
         public GameObject[] GetRootGameObjects()
@@ -48,12 +46,10 @@ namespace UnityEngine.SceneManagement
         {
             public int Handle;
             public string Name;
-            public int BuildIndex;
             public bool Loaded;
         }
 
         static readonly List<SceneData> s_Scenes = new List<SceneData>();
-        static readonly List<string> s_BuildOrder = new List<string>();
         static int s_NextHandle;
         static readonly Queue<KeyValuePair<string, LoadSceneMode>> s_PendingLoads = new Queue<KeyValuePair<string, LoadSceneMode>>();
 
@@ -64,53 +60,13 @@ namespace UnityEngine.SceneManagement
         {
             ActiveHandle = NewScene("Init").Handle;
             DontDestroyOnLoadHandle = NewScene("DontDestroyOnLoad").Handle;
-            Data(DontDestroyOnLoadHandle).BuildIndex = -1;
         }
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount
-        {
-            get
-            {
-                int n = 0;
-                foreach (var s in s_Scenes)
-                    if (s.Loaded && s.Handle != DontDestroyOnLoadHandle) n++;
-                return n;
-            }
-        }
-
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.handle == DontDestroyOnLoadHandle) return false;
-            var old = GetActiveScene();
-            ActiveHandle = scene.handle;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            int i = 0;
-            foreach (var s in s_Scenes)
-            {
-                if (!s.Loaded || s.Handle == DontDestroyOnLoadHandle) continue;
-                if (i++ == index) return new Scene(s.Handle);
-            }
-            throw new ArgumentException("Index is out of range");
-        }
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var s in s_Scenes)
-                if (s.Loaded && s.Handle != DontDestroyOnLoadHandle && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
-                    return new Scene(s.Handle);
-            return default;
-        }
 
         // Like the engine, the load completes at the start of the next frame (EngineLoop.Step).
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -140,9 +96,7 @@ namespace UnityEngine.SceneManagement
 
         static SceneData NewScene(string name)
         {
-            int index = s_BuildOrder.IndexOf(name);
-            if (index < 0) { s_BuildOrder.Add(name); index = s_BuildOrder.Count - 1; }
-            var d = new SceneData { Handle = ++s_NextHandle, Name = name, BuildIndex = index, Loaded = true };
+            var d = new SceneData { Handle = ++s_NextHandle, Name = name, Loaded = true };
             s_Scenes.Add(d);
             return d;
         }

@@ -33,8 +33,6 @@ namespace UnityEngine
             set => m_Aspect = value;
         }
 
-        public void ResetAspect() => m_Aspect = -1f;
-
         /// <summary>The first enabled, active camera tagged "MainCamera".</summary>
         public static Camera main
         {
@@ -70,10 +68,6 @@ namespace UnityEngine
             Vector3 dir = rot * new Vector3(nx * tanHalf * aspect, ny * tanHalf, 1f);
             return new Ray(camPos + dir * nearClipPlane, dir);
         }
-
-        /// <summary>Ray through a screen pixel position ((0,0) bottom-left).</summary>
-        public Ray ScreenPointToRay(Vector3 pos) =>
-            ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
     }
 
     public sealed class Light : Behaviour

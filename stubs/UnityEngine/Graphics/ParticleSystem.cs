@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.ParticleSystem and ParticleSystemRenderer (the engine is not rebuilt;
-// no particles are simulated: the system keeps its module settings and its playing state).
+// no particles are simulated: the system keeps its module settings; Play and Stop change nothing).
 // Modules are structs that write through to their system, like the engine's.
 using System;
 
@@ -74,13 +74,10 @@ namespace UnityEngine
         private MinMaxCurve m_RotationZ = 0f;
         private bool m_SizeEnabled;
         private MinMaxCurve m_Size = 1f;
-        private bool m_Playing = true;
 
-        public bool isPlaying => m_Playing;
+        public void Play(bool withChildren = true) { }
 
-        public void Play(bool withChildren = true) => m_Playing = true;
-
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => m_Playing = false;
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -113,7 +110,6 @@ namespace UnityEngine
 
             public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value; }
-            public int burstCount => m_System.m_Bursts.Length;
             public void SetBursts(Burst[] bursts) => m_System.m_Bursts = bursts != null ? (Burst[])bursts.Clone() : Array.Empty<Burst>();
         }
 
@@ -228,9 +224,6 @@ namespace UnityEngine
                 time = _time;
                 count = new MinMaxCurve(_count);
             }
-
-            public short minCount => (short)(count.mode == ParticleSystemCurveMode.TwoConstants ? count.constantMin : count.constantMax);
-            public short maxCount => (short)count.constantMax;
         }
     }
 

@@ -140,16 +140,11 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => m_Values[name] = value;
 
-        public float GetFloat(string name) =>
-            m_Values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
 
         public Texture GetTexture(string name) =>
             m_Values.TryGetValue(name, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 }

@@ -89,14 +89,6 @@ namespace UnityEngine
             m_Pixels[Index(x, y)] = Store(color);
         }
 
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var result = new Color[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
@@ -188,23 +180,7 @@ namespace UnityEngine
             return true;
         }
 
-        public bool IsCreated() => m_Buffer != null;
-
         public void Release() => m_Buffer = null;
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            var rt = new RenderTexture(width, height, depthBuffer, format);
-            rt.Create();
-            return rt;
-        }
-
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp == null) return;
-            if (s_Active == temp) s_Active = null;
-            temp.Release();
-        }
 
         internal Color GetPixel(int x, int y)
         {
