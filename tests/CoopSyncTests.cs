@@ -72,6 +72,21 @@ public sealed class InProcessGame
         Steps(30);
     }
 
+    /// <summary>Aims at a terminal button from one metre in front of it and presses the interact key (the program's aim + press).</summary>
+    public static void Press(int syncId, int framesAfter = 2)
+    {
+        var button = UnityEngine.Object.FindObjectsByType<RepoMarketHub.UI.HubScreenButton>(FindObjectsSortMode.None)
+            .First(b => b.SyncId == syncId && b.gameObject.activeInHierarchy);
+        Vector3 target = button.GetComponent<Collider>().bounds.center;
+        Camera.main.transform.position = target - button.transform.forward * 1f;
+        Camera.main.transform.LookAt(target);
+        Steps(2);
+        EngineLoop.SetKey(KeyCode.E, true);
+        Steps(1);
+        EngineLoop.SetKey(KeyCode.E, false);
+        Steps(framesAfter);
+    }
+
     public static void BackToSinglePlayer()
     {
         PhotonNetwork.OfflineMode = true;

@@ -19,21 +19,6 @@ namespace RepoMarketHub.Tests;
 [Collection("InProcess")]
 public class EffectRuleTests
 {
-    /// <summary>Aims at a terminal button from one metre in front of it and presses the interact key (the program's aim + press).</summary>
-    private static void Press(int syncId)
-    {
-        var button = UnityEngine.Object.FindObjectsByType<HubScreenButton>(FindObjectsSortMode.None)
-            .First(b => b.SyncId == syncId && b.gameObject.activeInHierarchy);
-        Vector3 target = button.GetComponent<Collider>().bounds.center;
-        Camera.main.transform.position = target - button.transform.forward * 1f;
-        Camera.main.transform.LookAt(target);
-        InProcessGame.Steps(2);
-        EngineLoop.SetKey(KeyCode.E, true);
-        InProcessGame.Steps(1);
-        EngineLoop.SetKey(KeyCode.E, false);
-        InProcessGame.Steps(2);
-    }
-
     /// <summary>From a run's first level: two hauls extracted, then the shop with both sold (Sell All, button 4).</summary>
     private static void ShopWithTwoHaulsSold()
     {
@@ -43,7 +28,7 @@ public class EffectRuleTests
         InProcessGame.Extract();
         HostGame.FinishLevelTo(true);
         InProcessGame.WaitLevel();
-        Press(4);
+        InProcessGame.Press(4);
     }
 
     private static ShieldBarrierDrone? Drone => UnityEngine.Object.FindObjectsOfType<ShieldBarrierDrone>().FirstOrDefault();
@@ -116,14 +101,14 @@ public class EffectRuleTests
         Assert.All(before, e => Assert.True(e.Health == e.Base && e.Current == e.Base && Mathf.Abs(e.Speed - e.BaseSpeed) < 0.001f));
 
         ShopWithTwoHaulsSold();
-        Press(3); // Expeditions tab
+        InProcessGame.Press(3); // Expeditions tab
         var art = UnityEngine.Object.FindFirstObjectByType<HubTerminalController>()
             .GetComponentsInChildren<Image>(true).First(i => i.name == "IsometricRoomArt");
         Color32[] plain = art.sprite.texture.GetPixels32();
-        Press(12); // Extractions node: next-run tier 1
+        InProcessGame.Press(12); // Extractions node: next-run tier 1
         Assert.Equal(1, MarketSync.Instance.CurrentState.Expeditions.NextRunExtractionTier);
         Assert.False(plain.SequenceEqual(art.sprite.texture.GetPixels32()));
-        Press(21); // escalation step 1: health x1.04, speed x1.12
+        InProcessGame.Press(21); // escalation step 1: health x1.04, speed x1.12
         Assert.Equal(1, MarketSync.Instance.CurrentState.Expeditions.EscalationLevel);
 
         HostGame.FinishLevelTo(false);

@@ -17,21 +17,6 @@ namespace RepoMarketHub.Tests;
 [Collection("InProcess")]
 public class ItemIconTests
 {
-    private static void Press(int syncId)
-    {
-        var button = Object.FindObjectsByType<HubScreenButton>(FindObjectsSortMode.None)
-            .First(b => b.SyncId == syncId && b.gameObject.activeInHierarchy);
-        var cam = Camera.main;
-        Vector3 target = button.GetComponent<Collider>().bounds.center;
-        cam.transform.position = target - button.transform.forward * 1f;
-        cam.transform.LookAt(target);
-        InProcessGame.Steps(2);
-        EngineLoop.SetKey(KeyCode.E, true);
-        InProcessGame.Steps(1);
-        EngineLoop.SetKey(KeyCode.E, false);
-        InProcessGame.Steps(30);
-    }
-
     private static Sprite Marker(int size)
     {
         var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
@@ -76,8 +61,8 @@ public class ItemIconTests
         Assert.Contains(warehouse, c => c.Size == 24);
         Assert.All(warehouse, c => Assert.Equal(c.Title == missing.DisplayNameEn ? 32 : 24, c.Size));
 
-        Press(2); // Black Market tab
-        Press(8); // paid unlock (free in the in-process config)
+        InProcessGame.Press(2, 30); // Black Market tab
+        InProcessGame.Press(8, 30); // paid unlock (free in the in-process config)
         InProcessGame.Steps(60);
         var blackMarket = Cards("BmCard_");
         Assert.NotEmpty(blackMarket);
