@@ -20,15 +20,8 @@ public static class Program
 
     public static int Main(string[] args)
     {
-        string dataDir = Environment.GetEnvironmentVariable("REPO_MARKETHUB_DATA")
-                         ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData");
-        Directory.CreateDirectory(dataDir);
-        EngineLoop.PersistentDataPath = dataDir;
-
-        var modAssembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RepoMarketHub.dll"));
-        Chainloader.LoadPlugin(modAssembly, Path.Combine(dataDir, "BepInEx", "config"));
-        HostGame.Boot(dataDir);
-        Steps(5);
+        Boot(Environment.GetEnvironmentVariable("REPO_MARKETHUB_DATA")
+             ?? Path.Combine(Directory.GetCurrentDirectory(), "GameData"));
 
         string? line;
         while (!EngineLoop.QuitRequested && (line = Console.In.ReadLine()) != null)
@@ -43,6 +36,18 @@ public static class Program
         for (int i = 0; i < 60 * 600 && SelfTestRunning() && !EngineLoop.QuitRequested; i++)
             EngineLoop.Step(FrameTime);
         return EngineLoop.QuitExitCode;
+    }
+
+    /// <summary>BepInEx's part (the Chainloader loads the built mod), then the stand-in game boots to its main menu.</summary>
+    public static void Boot(string dataDir)
+    {
+        Directory.CreateDirectory(dataDir);
+        EngineLoop.PersistentDataPath = dataDir;
+
+        var modAssembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RepoMarketHub.dll"));
+        Chainloader.LoadPlugin(modAssembly, Path.Combine(dataDir, "BepInEx", "config"));
+        HostGame.Boot(dataDir);
+        Steps(5);
     }
 
     private static bool SelfTestRunning() => Testing.SelfTestRunner.IsEnabled;
@@ -61,12 +66,7 @@ public static class Program
                 WaitLevel();
                 break;
             case "extract":
-                // In the shop the player carries what lies on the terminal's black-market spawn pad.
-                var pad = Services.BlackMarketService.TerminalSpawnAnchor;
-                HostGame.PadPosition = pad != null ? pad.position : null;
-                HostGame.Extract();
-                for (int i = 0; i < 60 * 60 && !HostGame.IsExtractionDone; i++) EngineLoop.Step(FrameTime);
-                Steps(30);
+                Extract();
                 break;
             case "buy":
                 HostGame.Buy(string.Join(' ', w.Skip(1)));
@@ -122,12 +122,23 @@ public static class Program
         return true;
     }
 
-    private static void Steps(int frames)
+    /// <summary>Carries the level's loot into the extraction point and lets it run; in the shop, what lies on the
+    /// terminal's black-market spawn pad.</summary>
+    public static void Extract()
+    {
+        var pad = Services.BlackMarketService.TerminalSpawnAnchor;
+        HostGame.PadPosition = pad != null ? pad.position : null;
+        HostGame.Extract();
+        for (int i = 0; i < 60 * 60 && !HostGame.IsExtractionDone; i++) EngineLoop.Step(FrameTime);
+        Steps(30);
+    }
+
+    public static void Steps(int frames)
     {
         for (int i = 0; i < frames && !EngineLoop.QuitRequested; i++) EngineLoop.Step(FrameTime);
     }
 
-    private static void WaitLevel()
+    public static void WaitLevel()
     {
         Steps(2);
         for (int i = 0; i < 60 * 120 && !HostGame.IsLevelReady && !EngineLoop.QuitRequested; i++) EngineLoop.Step(FrameTime);

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using BepInEx.Bootstrap;
 using Newtonsoft.Json;
 using Photon.Pun;
 using RepoMarketHub.Data;
@@ -20,13 +19,11 @@ public sealed class InProcessCollection : ICollectionFixture<InProcessGame>
 }
 
 /// <summary>
-/// The start program's boot, in this process (the engine's state is process-wide, so it boots once): the data folder,
-/// the Chainloader loading the mod, the stand-in game at its main menu.
+/// The start program's boot (Program.Boot), in this process (the engine's state is process-wide, so it boots once):
+/// the data folder, the Chainloader loading the mod, the stand-in game at its main menu.
 /// </summary>
 public sealed class InProcessGame
 {
-    public const float FrameTime = 1f / 60f;
-
     public InProcessGame()
     {
         string dataDir = Path.Combine(Path.GetTempPath(), "repomarkethub-tests", "inprocess-" + Guid.NewGuid().ToString("N"));
@@ -36,16 +33,10 @@ public sealed class InProcessGame
         // cosmetic never unlocks it by chance (that would add a broadcast to a haul).
         File.WriteAllText(Path.Combine(configDir, "com.modauthor.repomarkethub.cfg"),
             "[BlackMarket]\nUnlockCostK = 0\nRareBoxUnlockChance = 0\n");
-        EngineLoop.PersistentDataPath = dataDir;
-        Chainloader.LoadPlugin(typeof(RepoMarketHub.Plugin).Assembly, configDir);
-        HostGame.Boot(dataDir);
-        Steps(5);
+        RepoMarketHub.Example.Program.Boot(dataDir);
     }
 
-    public static void Steps(int frames)
-    {
-        for (int i = 0; i < frames; i++) EngineLoop.Step(FrameTime);
-    }
+    public static void Steps(int frames) => RepoMarketHub.Example.Program.Steps(frames);
 
     /// <summary>A single-player run on its first level, then a two-player room with the local host as actor 1.</summary>
     public static void NewCoopRun(string room)
@@ -58,19 +49,9 @@ public sealed class InProcessGame
         Steps(2);
     }
 
-    public static void WaitLevel()
-    {
-        Steps(2);
-        for (int i = 0; i < 60 * 120 && !HostGame.IsLevelReady; i++) EngineLoop.Step(FrameTime);
-        Steps(60);
-    }
+    public static void WaitLevel() => RepoMarketHub.Example.Program.WaitLevel();
 
-    public static void Extract()
-    {
-        HostGame.Extract();
-        for (int i = 0; i < 60 * 60 && !HostGame.IsExtractionDone; i++) EngineLoop.Step(FrameTime);
-        Steps(30);
-    }
+    public static void Extract() => RepoMarketHub.Example.Program.Extract();
 
     /// <summary>Aims at a terminal button from one metre in front of it and presses the interact key (the program's aim + press).</summary>
     public static void Press(int syncId, int framesAfter = 2)
