@@ -26,11 +26,12 @@ public class WarehouseCaptureTests
         Assert.NotEmpty(currency);
         Assert.All(currency, c => Assert.Equal("0", c));
 
-        // Each valuable went into the warehouse, which the terminal lists in the shop.
-        Assert.Equal(valuables.Count, Regex.Matches(extraction, @"\[Warehouse\+\] ").Count);
+        // Each valuable (and a crypto case, when the level rolled one) went into the warehouse, which the terminal lists in the shop.
+        int stored = Regex.Matches(extraction, @"\[Warehouse\+\] ").Count;
+        Assert.Equal(valuables.Count, stored - Regex.Matches(extraction, @"\[Warehouse\+\] Sealed Crypto Case").Count);
         string screen = output[output.IndexOf("> screen\n", StringComparison.Ordinal)..];
         Assert.Contains("[screen] CASH: $0K", screen);
-        Assert.Contains($"[screen] WAREHOUSE ({valuables.Count})", screen);
+        Assert.Contains($"[screen] WAREHOUSE ({stored})", screen);
         Assert.Contains($"[screen] {valuables[0]}\n", screen);
     }
 }
