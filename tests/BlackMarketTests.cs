@@ -8,7 +8,6 @@ namespace RepoMarketHub.Tests;
 
 public class BlackMarketTests
 {
-    /// <summary>The output printed after the n-th (1-based) typed command `command`, up to the next command.</summary>
     /// <summary>The last run currency the HUD showed in a piece of output.</summary>
     private static int Cash(string text) => int.Parse(Regex.Matches(text, @"\[ui\] currency \$(-?\d+)K").Last().Groups[1].Value);
 
@@ -20,14 +19,21 @@ public class BlackMarketTests
         return session;
     }
 
+    /// <summary>Plays the commands again (up to 4 times) while an epic crate in the loot unlocked the market before the shop.</summary>
+    private static string RunWithoutCrateUnlock(string blackMarketConfig, string commands)
+    {
+        string output = "";
+        for (int attempt = 0; attempt < 4 && (attempt == 0 || output[..output.IndexOf("> shop\n")].Contains("ACCESS UNLOCKED")); attempt++)
+            output = SessionWithConfig("[BlackMarket]\nRareBoxUnlockChance = 0\n" + blackMarketConfig).Run(commands);
+        return output;
+    }
+
     [Fact]
     public void UnlockByPayment_BuyDrone_FreeAtShopExtraction_OwnedNextLevel()
     {
-        var session = SessionWithConfig("[BlackMarket]\nUnlockCostK = 5\n");
         // Four levels of loot, Sell All (4), Buyback tab (2), unlock (8), buy the second offer (2001).
-        string output = session.Run("run\nextract\nlevel\nextract\nlevel\nextract\nlevel\nextract\nshop\n"
-                                    + "aim 4\npress\naim 2\npress\nscreen\naim 8\npress\nscreen\naim 2001\npress\nscreen\n"
-                                    + "extract\nlevel\ndrone 0\nquit\n");
+        string output = RunWithoutCrateUnlock("UnlockCostK = 5\n", "run\nextract\nlevel\nextract\nlevel\nextract\nlevel\nextract\nshop\n"
+            + "aim 4\npress\naim 2\npress\nscreen\naim 8\npress\nscreen\naim 2001\npress\nscreen\nextract\nlevel\ndrone 0\nquit\n");
 
         int cash = Cash(After(output, "press", 1));
         Assert.Contains("UNLOCK ACCESS (-$5K)", After(output, "screen", 1));
@@ -63,8 +69,7 @@ public class BlackMarketTests
     [Fact]
     public void DefaultUnlockCost_200K_NotAffordable_StaysLocked()
     {
-        var session = new ExampleSession();
-        string output = session.Run("run\nextract\nshop\naim 4\npress\naim 2\npress\naim 8\npress\nscreen\nquit\n");
+        string output = RunWithoutCrateUnlock("", "run\nextract\nshop\naim 4\npress\naim 2\npress\naim 8\npress\nscreen\nquit\n");
 
         int cash = Cash(After(output, "press", 1));
         Assert.InRange(cash, 1, 199);

@@ -114,7 +114,7 @@ public class CoopSyncTests
             int mark = PhotonNetwork.SentEvents.Count;
 
             // A client asks to sell an item: the host sells it and sends the new snapshot.
-            var sold = state.Warehouse[0];
+            var sold = state.Warehouse.First(i => !i.IsSealedCryptoCase);
             PhotonNetwork.DeliverEvent(MarketSync.PhotonEventCode, new object[] { (byte)MarketNetOp.RequestSellItem, sold.Id }, 2);
             InProcessGame.Steps(2);
             var synced = Snapshot(SentTo(2, mark, MarketNetOp.SyncSnapshot).Last());
@@ -189,7 +189,9 @@ public class CoopSyncTests
             int stored = MarketSync.Instance.CurrentState.Warehouse.Count;
             Assert.True(stored > 1);
             var counts = SentTo(2, mark, MarketNetOp.SyncSnapshot).Select(p => Snapshot(p).Warehouse.Count).ToList();
-            Assert.Single(counts, c => c > 0);
+            // A sealed crypto case is sent as soon as it is stored; the valuables go in one snapshot after the haul.
+            int cases = MarketSync.Instance.CurrentState.Warehouse.Count(i => i.IsSealedCryptoCase);
+            Assert.Equal(1 + cases, counts.Count(c => c > 0));
             Assert.Equal(stored, counts.Last());
         }
         finally

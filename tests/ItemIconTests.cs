@@ -59,7 +59,8 @@ public class ItemIconTests
         var warehouse = Cards("WhCard_");
         Assert.Contains(warehouse, c => c.Title == missing.DisplayNameEn && c.Size == 32);
         Assert.Contains(warehouse, c => c.Size == 24);
-        Assert.All(warehouse, c => Assert.Equal(c.Title == missing.DisplayNameEn ? 32 : 24, c.Size));
+        // A level's sealed crypto case has no cached icon either.
+        Assert.All(warehouse, c => Assert.Equal(c.Title == missing.DisplayNameEn || c.Title == "Sealed Crypto Case" ? 32 : 24, c.Size));
 
         InProcessGame.Press(2, 30); // Black Market tab
         InProcessGame.Press(8, 30); // paid unlock (free in the in-process config)

@@ -81,17 +81,16 @@ public class SellingAndHackingTests
         // Card 0's price is its extracted value times the card's market multiplier.
         string shop = After(output, "screen", 1);
         int count = Warehouse(shop);
-        int sealedCases = Lines(shop).Count(l => l == "SEALED");
+        int sealedCases = Regex.Matches(output, @"\[Warehouse\+\] Sealed Crypto Case").Count;
         int price = SellPrices(shop)[0];
         float multiplier = Multipliers(shop)[0];
-        var first = Regex.Matches(output, @"\[Warehouse\+\] (.+?) \[\w+\] Cond=100 % Extracted=\$(\d+)")
-            .FirstOrDefault(m => Math.Abs(Money(m.Groups[2].Value) * multiplier - price) <= Money(m.Groups[2].Value) * 0.005f + 1);
         Assert.Equal(0, Cash(shop));
-        Assert.True(first != null, output);
 
         // Sell one: whole thousands go to run cash, the change under $1K stays banked on the terminal.
         string afterOne = After(output, "screen", 2);
-        Assert.Contains($" sold {first!.Groups[1].Value} for {Dollars(price)}", afterOne);
+        string sold = Regex.Match(afterOne, @" sold (.+?) for " + Regex.Escape(Dollars(price)) + " ").Groups[1].Value;
+        Assert.Contains(Regex.Matches(output, @"\[Warehouse\+\] (.+?) \[\w+\] Cond=100 % Extracted=\$(\d+)"), m => m.Groups[1].Value == sold
+            && Math.Abs(Money(m.Groups[2].Value) * multiplier - price) <= Money(m.Groups[2].Value) * 0.005f + 1);
         Assert.Equal(count - 1, Warehouse(afterOne));
         Assert.Equal(price / 1000, Cash(afterOne));
         Assert.Equal(price % 1000, Pending(afterOne));
