@@ -151,8 +151,8 @@ public class CoopSyncTests
             var hostSnapshot = SentTo(2, 0, MarketNetOp.SyncSnapshot).Last();
             PhotonNetwork.CreateRoomForTest("coop-client", 2, 1);
             InProcessGame.Steps(30);
-            Assert.NotEmpty(PhotonNetwork.SentEvents.Skip(lateMark).Where(e => e.TargetActors.SequenceEqual(new[] { 1 })
-                && e.Content is object[] d && Convert.ToByte(d[0]) == (byte)MarketNetOp.RequestSnapshot));
+            Assert.Contains(PhotonNetwork.SentEvents.Skip(lateMark), e => e.TargetActors.SequenceEqual(new[] { 1 })
+                && e.Content is object[] d && Convert.ToByte(d[0]) == (byte)MarketNetOp.RequestSnapshot);
             MarketSync.Instance.ReplaceState(new HubSnapshot());
             var messages = new List<string>();
             Application.LogCallback log = (text, _, _) => messages.Add(text);
