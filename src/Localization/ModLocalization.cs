@@ -77,7 +77,9 @@ namespace RepoMarketHub.Localization
             }
         }
 
-        public static string Get(string key)
+        public static string Get(string key) => Get(key, CurrentLanguage);
+
+        public static string Get(string key, ModLanguage language)
         {
             // An unknown key returns the key text itself, so a missing entry shows up on screen
             // rather than throwing. A null key still throws from the dictionary lookup.
@@ -86,7 +88,7 @@ namespace RepoMarketHub.Localization
                 return key;
             }
 
-            return CurrentLanguage == ModLanguage.Russian ? pair.Ru : pair.En;
+            return language == ModLanguage.Russian ? pair.Ru : pair.En;
         }
 
         public static string GetActionLabel(HackKind kind)

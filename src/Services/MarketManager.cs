@@ -1421,12 +1421,12 @@ namespace RepoMarketHub.Services
         {
             return category switch
             {
-                ItemCategory.Electronics => lang == ModLanguage.Russian ? "Электроника" : "Electronics",
-                ItemCategory.Antiques => lang == ModLanguage.Russian ? "Антиквариат" : "Antiques & Art",
-                ItemCategory.Appliances => lang == ModLanguage.Russian ? "Техника и Быт" : "Hardware & Tech",
-                ItemCategory.Mystic => lang == ModLanguage.Russian ? "Артефакты" : "Mystic & Relics",
-                ItemCategory.Jewelry => lang == ModLanguage.Russian ? "Драгоценности" : "Valuables & Gems",
-                ItemCategory.Misc => lang == ModLanguage.Russian ? "Разное" : "Misc Goods",
+                ItemCategory.Electronics => lang == ModLanguage.Russian ? ModLocalization.Get("cat.electronics", lang) : "Electronics",
+                ItemCategory.Antiques => lang == ModLanguage.Russian ? ModLocalization.Get("cat.antiques", lang) : "Antiques & Art",
+                ItemCategory.Appliances => lang == ModLanguage.Russian ? ModLocalization.Get("cat.appliances", lang) : "Hardware & Tech",
+                ItemCategory.Mystic => lang == ModLanguage.Russian ? ModLocalization.Get("cat.mystic", lang) : "Mystic & Relics",
+                ItemCategory.Jewelry => lang == ModLanguage.Russian ? ModLocalization.Get("cat.jewelry", lang) : "Valuables & Gems",
+                ItemCategory.Misc => lang == ModLanguage.Russian ? ModLocalization.Get("cat.misc", lang) : "Misc Goods",
                 _ => "Misc Goods"
             };
         }
