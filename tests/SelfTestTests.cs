@@ -14,15 +14,13 @@ public class SelfTestTests
     /// - measured glyphs (text is laid out with plain arithmetic, not the font's metrics): TerminalTypographyMeasuredFit;
     /// - the host game's full item catalog (16 upgrades and 35 items at a $0K cash budget; the stand-in shop has
     ///   3 upgrades and 10 other items, all of which the warehouse budget already unlocks): WarehouseShopBudgetApplied;
-    /// - a joined Photon room as a non-master client after only GameManager.SetGameMode(1) (the baseline-priming path
-    ///   runs only inside a room; nothing joins one): ClientEpochTransitionResetsPendingScrolls;
     /// - a ticker line holding both "BLACK MARKET" and "CRYPTO", which no line the mod writes contains:
     ///   CoopClientToMasterRequestsAndDoubleSpend.
     /// </summary>
     private static readonly string[] ExpectedFailures =
     {
         "ShieldDroneRegistry", "ColdShopCryptoCaseIcon", "WarehouseShopBudgetApplied", "CryptoCaseSellLockedAnd30KCost",
-        "CoopClientToMasterRequestsAndDoubleSpend", "ClientEpochTransitionResetsPendingScrolls", "ExhaustiveAllIconsResolved",
+        "CoopClientToMasterRequestsAndDoubleSpend", "ExhaustiveAllIconsResolved",
         "IconRenderIsolationAndTransparency", "IconResolutionAndNonBlockingHydration", "TerminalTypographyMeasuredFit",
     };
 

@@ -929,7 +929,7 @@ namespace RepoMarketHub.Networking
                 if (PhotonNetwork.InRoom && actorNumber == localActor && !isFullBaseline)
                     return; // Local styling uses local snapshot; full replay may restore state after deselect.
 
-                bool primeFromBaseline = isFullBaseline && PhotonNetwork.InRoom;
+                bool primeFromBaseline = isFullBaseline;
                 UiSyncMask overlayRestore = UiSyncMask.None;
 
                 if (shared != UiSyncMask.None)
