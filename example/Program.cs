@@ -70,7 +70,11 @@ public static class Program
                 break;
             case "buy":
                 HostGame.Buy(string.Join(' ', w.Skip(1)));
-                Steps(30);
+                WaitExtraction();
+                break;
+            case "box":
+                HostGame.Box(int.Parse(w[1], CultureInfo.InvariantCulture));
+                Steps(3);
                 break;
             case "break":
                 HostGame.Break(int.Parse(w[1], CultureInfo.InvariantCulture), w.Length > 2 ? w[2] : "medium");
@@ -129,6 +133,12 @@ public static class Program
         var pad = Services.BlackMarketService.TerminalSpawnAnchor;
         HostGame.PadPosition = pad != null ? pad.position : null;
         HostGame.Extract();
+        WaitExtraction();
+    }
+
+    /// <summary>Steps until the extraction that extract or buy started has finished, then half a second more.</summary>
+    private static void WaitExtraction()
+    {
         for (int i = 0; i < 60 * 60 && !HostGame.IsExtractionDone; i++) EngineLoop.Step(FrameTime);
         Steps(30);
     }
@@ -149,7 +159,7 @@ public static class Program
     private static void Aim(int syncId)
     {
         var button = UnityEngine.Object.FindObjectsByType<HubScreenButton>(FindObjectsSortMode.None)
-            .FirstOrDefault(b => b.SyncId == syncId && b.gameObject.activeInHierarchy);
+            .FirstOrDefault(b => b.SyncId == syncId && b.gameObject.activeInHierarchy && !ClippedAway((RectTransform)b.transform));
         var cam = Camera.main;
         if (button == null || cam == null)
         {

@@ -12,7 +12,7 @@ public class ShieldDroneTests
     // shop visits try again when one did not stock it (a second drone bought on the way stays idle).
     private static string BuyDrone(string name) =>
         "run\nextract\nlevel\nextract\nshop\naim 4\npress\n"
-        + string.Concat(Enumerable.Repeat($"buy {name}\nwait 4\nlevel\nshop\n", 3)) + $"buy {name}\nwait 4\nlevel\ndrone 0\n";
+        + string.Concat(Enumerable.Repeat($"buy {name}\nlevel\nshop\n", 3)) + $"buy {name}\nlevel\ndrone 0\n";
 
     [Fact]
     public void ActiveDrone_AbsorbsABreakOfItsTarget_OthersStillBreak()

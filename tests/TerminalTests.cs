@@ -76,22 +76,21 @@ public class TerminalTests
     [Fact]
     public void CardsBelowOrAboveTheViewport_TakePressesOnlyAfterWheelOrArrowsScrollThemIn()
     {
-        // Card 6's Sell sits in row 4 (below the 410 px viewport); four wheel notches scroll 384 px down.
-        // Then card 12 (row 7) needs three Down arrows (178 px each); card 0 then needs the Up arrow. Sorted by price
-        // (sort button 16), a sealed crypto case, which has no Sell, sorts last.
+        // Card 6's Sell (1012) sits in row 4 (below the 410 px viewport); four wheel notches scroll 384 px down.
+        // Then card 12 (1024, row 7) needs three Down arrows (178 px each); card 0 then needs the Up arrow. Sorted by
+        // price (sort button 16), a sealed crypto case, which has no Sell, sorts last. A clipped button can't be aimed at.
         string output = new ExampleSession().Run(
             "run\nextract\nshop\naim 16\npress\nscreen\n" +
-            "aim 1012\npress\nscreen\n" +
-            "aim 1000\nwheel -4\nwait 1\naim 1012\npress\nscreen\n" +
-            "aim 1024\npress\nscreen\n" +
-            "aim 6\npress\npress\npress\nwait 1\naim 1024\npress\nscreen\n" +
-            "aim 1000\npress\nscreen\n" +
-            "aim 5\npress\npress\npress\npress\npress\npress\nwait 1\naim 1000\npress\nscreen\nquit\n");
+            "aim 1012\naim 1000\nwheel -4\nwait 1\naim 1012\npress\nscreen\n" +
+            "aim 1024\naim 6\npress\npress\npress\nwait 1\naim 1024\npress\nscreen\n" +
+            "aim 1000\naim 5\npress\npress\npress\npress\npress\npress\nwait 1\naim 1000\npress\nscreen\nquit\n");
 
+        Assert.Contains("no button 1012", After(output, "aim 1012"));
+        Assert.Contains("no button 1024", After(output, "aim 1024"));
+        Assert.Contains("no button 1000", After(output, "aim 1000", 2));
         int count = WarehouseCount(After(output, "screen", 1));
         Assert.True(count >= 16, output);
-        int[] expected = { count, count - 1, count - 1, count - 2, count - 2, count - 3 };
-        for (int i = 0; i < expected.Length; i++)
-            Assert.True(expected[i] == WarehouseCount(After(output, "screen", i + 2)), $"screen {i + 2}:\n{output}");
+        for (int i = 1; i <= 3; i++)
+            Assert.True(count - i == WarehouseCount(After(output, "screen", i + 1)), $"screen {i + 1}:\n{output}");
     }
 }

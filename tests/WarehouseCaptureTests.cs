@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using RepoMarketHub.Networking;
-using UnityEngine;
 using Xunit;
 
 namespace RepoMarketHub.Tests;
@@ -36,28 +34,18 @@ public class WarehouseCaptureTests
     }
 }
 
-[Collection("InProcess")]
 public class ValuableBoxCaptureTests
 {
     [Fact]
     public void ExtractedValuableBox_StoresWhatItAbsorbed_ItemByItem_NotAsOneBundle()
     {
-        InProcessGame.BackToSinglePlayer();
-        HostGame.NewRun();
-        InProcessGame.WaitLevel();
-        var box = UnityEngine.Object.FindFirstObjectByType<ItemValuableBox>();
-        Assert.NotNull(box);
+        // The player drops valuables 0 and 1 into the level's box, which absorbs them; then the box is extracted with the rest.
+        string output = new ExampleSession().Run("run\nbox 0\nbox 1\nextract\nquit\n");
 
-        // The player drops valuable 0 into the box, which absorbs it; then the box is extracted with the rest.
-        var absorbed = HostGame.Valuables[0];
-        float absorbedValue = absorbed.dollarValueOriginal;
-        absorbed.transform.position = box.transform.position;
-        InProcessGame.Steps(3);
-        Assert.True(absorbed == null);
-        InProcessGame.Extract();
-
-        var warehouse = MarketSync.Instance.CurrentState.Warehouse;
-        Assert.DoesNotContain(warehouse, i => i.PrefabKey == "ValuableBoxBundle");
-        Assert.Contains(warehouse, i => i.OriginalValue == absorbedValue);
+        var absorbed = Regex.Matches(output, @"\[game\] valuable box absorbed Valuable (.+?) \(\$(\d+)\)").ToList();
+        Assert.Equal(2, absorbed.Count);
+        foreach (var valuable in absorbed)
+            Assert.Matches($@"\[Warehouse\+\] {Regex.Escape(valuable.Groups[1].Value)} \[\w+\] .* Extracted=\${valuable.Groups[2].Value} ", output);
+        Assert.DoesNotContain("Valuable Box Bundle", output);
     }
 }

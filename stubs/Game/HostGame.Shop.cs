@@ -1,7 +1,8 @@
 // Stand-in for the host game's shop-side content and play: the item assets the install ships
 // (Resources/Items), the shop room's fixtures (extraction point, shelves, upgrade stand), a level's
 // extraction point, and the player's actions the start program drives (carrying objects into an
-// extraction point, buying, breaking valuables, switching a drone on, saving and loading).
+// extraction point, buying, dropping a valuable into a valuable box, breaking valuables, switching
+// a drone on, saving and loading).
 // Not game API: HostGame is the stand-in's own entry point; nothing is rendered.
 using System;
 using System.Collections.Generic;
@@ -373,6 +374,20 @@ public static partial class HostGame
 
         float after = valuable != null ? valuable.dollarValueCurrent : 0f;
         Console.WriteLine($"[game] break {level} {n} ({valuable?.name ?? "destroyed"}): ${before:0} -> ${after:0}");
+    }
+
+    /// <summary>Drops valuable n into the level's valuable box, which absorbs it in its next Update.</summary>
+    public static void Box(int n)
+    {
+        var valuable = n >= 0 && n < Valuables.Count ? Valuables[n] : null;
+        var box = UnityEngine.Object.FindFirstObjectByType<ItemValuableBox>();
+        if (valuable == null || box == null)
+        {
+            Console.WriteLine(box == null ? "[game] box: no valuable box" : $"[game] box: no valuable {n}");
+            return;
+        }
+
+        valuable.transform.position = box.transform.position;
     }
 
     /// <summary>Switches on the first owned drone lying in the level, placed beside valuable n.</summary>

@@ -99,6 +99,13 @@ public class RunManager : MonoBehaviour
         }
 
         levelCurrent = next;
+        // Arriving in the shop saves the open save slot; a run with no slot open stays unsaved.
+        var stats = StatsManager.instance;
+        if (next == levelShop && stats != null && stats.saveFileReady && !string.IsNullOrEmpty(stats.saveFileCurrent))
+        {
+            stats.SaveGame(stats.saveFileCurrent);
+        }
+
         RestartScene();
     }
 
