@@ -121,6 +121,10 @@ public class EffectRuleTests
             Assert.Equal(e.Health, e.Current);
             Assert.Equal(e.BaseSpeed * 1.12f, e.Speed, 3);
         });
+
+        // The damped haul goal never rises above vanilla: a goal under the floor (1000 per extraction point) stays.
+        RoundDirector.instance.StartRoundLogic(500);
+        Assert.Equal(500, RoundDirector.instance.haulGoal);
     }
 
     [Fact]

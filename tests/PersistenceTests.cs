@@ -22,6 +22,21 @@ public class PersistenceTests
     }
 
     [Fact]
+    public void LoadingASave_DropsAHackStillInProgress()
+    {
+        var session = new ExampleSession();
+        string first = session.Run("run\nextract\nshop\naim 16\npress\naim 1000\npress\naim 1000\npress\nlevel\nextract\nsave\nquit\n");
+        string save = Regex.Match(first, @"\[game\] saved (\S+):").Groups[1].Value;
+
+        // Hackable cards sorted first (17), card 0's hack (1001) started, then the save loaded within its 2 s.
+        string second = session.Run($"load {save}\nshop\naim 17\npress\nscreen\naim 1001\npress\n"
+            + $"load {save}\nwait 3\nshop\nscreen\nquit\n");
+        Assert.Contains("[ui] currency", ExampleSession.After(second, "press", 2));
+        string Hackable(int n) => Regex.Match(ExampleSession.After(second, "screen", n), @"\[screen\] HACK ↑ \(\d+\)").Value;
+        Assert.Equal(Hackable(1), Hackable(2));
+    }
+
+    [Fact]
     public void NewRun_ResetsTheMarketState()
     {
         var session = new ExampleSession();

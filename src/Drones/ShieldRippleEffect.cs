@@ -37,6 +37,7 @@ public sealed class ShieldRippleEffect : MonoBehaviour
     private readonly List<Material> _extraMaterials = [];
 
     private Transform _followTarget;
+    private Vector3 _followLocalContact;
     private Light _flashLight;
     private Color _startColor;
     private Color _baseColor;
@@ -89,8 +90,8 @@ public sealed class ShieldRippleEffect : MonoBehaviour
             }
         }
 
-        // This object is not parented to the target. Update moves it onto the target each frame,
-        // and it destroys itself.
+        // This object is not parented to the target. Update keeps it on the target's contact point
+        // each frame, and it destroys itself.
         var go = new GameObject(shattered ? "ShieldShatterEffect" : "ShieldWaveEffect")
         {
             transform = { position = origin }
@@ -113,6 +114,7 @@ public sealed class ShieldRippleEffect : MonoBehaviour
         bool shattered)
     {
         _followTarget = targetRoot;
+        _followLocalContact = targetRoot.InverseTransformPoint(worldContact);
         _startColor = startColor;
         _baseColor = endColor;
         _shattered = shattered;
@@ -451,7 +453,7 @@ public sealed class ShieldRippleEffect : MonoBehaviour
 
         if (_followTarget != null)
         {
-            transform.position = _followTarget.position;
+            transform.position = _followTarget.TransformPoint(_followLocalContact);
         }
 
         if (_flashLight != null)

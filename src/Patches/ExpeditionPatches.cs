@@ -396,10 +396,11 @@ internal static class ExpeditionPatches
         // The goal keeps only 35 percent of the multiplier's growth. mult 2 gives counter 0.675,
         // so 8000 becomes 5400.
         float counter = (1f + 0.35f * (mult - 1f)) / mult;
-        // The floor is 1000 per extraction point and never below 1000; 3 points give 3000.
+        // The floor is 1000 per extraction point and never below 1000; 3 points give 3000. It never
+        // lifts the goal above vanilla: a vanilla goal under the floor is kept as it is.
         int minGoal = Mathf.Max(1000, 1000 * Mathf.Max(1, __instance.extractionPoints));
         int rounded = Mathf.RoundToInt(value * counter / 100f) * 100;
-        value = Mathf.Clamp(rounded, minGoal, value);
+        value = Mathf.Clamp(rounded, Mathf.Min(minGoal, value), value);
     }
 
     /// <summary>

@@ -184,6 +184,12 @@ namespace RepoMarketHub.Services
             {
                 // No hack coroutine survives a load. A stale active id would otherwise block all
                 // hacking and hold its item out of sales.
+                if (_activeHackCoroutine != null)
+                {
+                    StopCoroutine(_activeHackCoroutine);
+                    _activeHackCoroutine = null;
+                }
+
                 loaded.ActiveHackItemId = null;
                 loaded.LastHackResult = null;
                 loaded.PendingDollars = Mathf.Max(0, loaded.PendingDollars);

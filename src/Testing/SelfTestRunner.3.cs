@@ -182,17 +182,20 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         string remoteDiag = string.Empty;
         bool isolationOk = false;
         string isoDiag = string.Empty;
+        PhotonView? valPv = null;
+        int valViewId = 0;
         try
         {
             // Remote messages route by ViewId pairs.
             var shield = clientShieldGo != null ? clientShieldGo.GetComponent<ShieldBarrierDrone>() : null;
             var drone = clientShieldGo != null ? clientShieldGo.GetComponent<PhotonView>() : null;
             var anyValuable = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).FirstOrDefault();
-            var valPv = anyValuable != null ? anyValuable.GetComponent<PhotonView>() : null;
+            valPv = anyValuable != null ? anyValuable.GetComponent<PhotonView>() : null;
+            valViewId = valPv != null ? valPv.ViewID : 0;
             const int SHIELD_VIEW = 9901;
             const int CRYPTO_VIEW = 9902;
             // Fixed ViewIDs let the event payloads below name these views by number. The first
-            // ValuableObject found serves as the hit target.
+            // ValuableObject found serves as the hit target; its own ViewID is put back below.
             if (drone != null) drone.ViewID = SHIELD_VIEW;
             if (valPv != null) valPv.ViewID = CRYPTO_VIEW;
             // DontRequireReceiver keeps SendMessage from logging an error when no RegisterViewId
@@ -239,6 +242,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         finally
         {
             GameManager.instance?.SetGameMode(origGameMode);
+            if (valPv != null) valPv.ViewID = valViewId;
             // Objects spawned here are destroyed even if a step above throws.
             foreach (var go in tempSpawned)
                 if (go != null) UnityEngine.Object.Destroy(go);

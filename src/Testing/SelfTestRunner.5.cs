@@ -283,6 +283,7 @@ namespace RepoMarketHub.Testing
                     0, 15, 0, 0, 0, 0, false);
                 MarketSync.Instance.HandleMarketEventData(longName, 2);
                 terminal.InvokeUpdateRemotePointersForTest();
+                slot.NameText.ForceMeshUpdate(true);
                 var longNameVisibleGlyphs = 0;
                 var longNameIntact = slot.NameText.text == "Александр";
                 for (var ei = 0; ei < Math.Min(slot.NameText.textInfo.characterCount,

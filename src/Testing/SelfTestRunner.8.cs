@@ -153,13 +153,16 @@ namespace RepoMarketHub.Testing
           .Any(i => i.IsSealedCryptoCase);
 
         SemiFunc.StatSetRunCurrency(100);
+        // With no case left (event 4 dropped it or none was seeded) the crack checks fail instead
+        // of throwing, so the last block still restores hub state and currency.
         WarehouseItem cryptoCase = MarketSync.Instance.CurrentState.Warehouse
-          .First(i => i.IsSealedCryptoCase);
-        MarketSync.Instance.HandleMarketEventData(
-          new object?[] { (byte)5, cryptoCase.Id },
-          2);
+          .FirstOrDefault(i => i.IsSealedCryptoCase);
+        if (cryptoCase != null)
+          MarketSync.Instance.HandleMarketEventData(
+            new object?[] { (byte)5, cryptoCase.Id },
+            2);
         // Starting the crack must cost 30 (100 to 70) and mark the case as the active hack.
-        bool hackStarted = SemiFunc.StatGetRunCurrency() == 70
+        bool hackStarted = cryptoCase != null && SemiFunc.StatGetRunCurrency() == 70
           && MarketSync.Instance.CurrentState.ActiveHackItemId == cryptoCase.Id;
 
         // Waits up to 4 seconds of unscaled time, so a zero time scale does not stall it, for the
@@ -174,7 +177,7 @@ namespace RepoMarketHub.Testing
         yield return null;
 
         // Cracked means the sell lock is gone while the crypto label is kept.
-        bool cryptoCaseCracked = !cryptoCase.IsSellLocked && !string.IsNullOrEmpty(cryptoCase.CryptoAmountLabel);
+        bool cryptoCaseCracked = cryptoCase != null && !cryptoCase.IsSellLocked && !string.IsNullOrEmpty(cryptoCase.CryptoAmountLabel);
         // Ordinal matching makes both words case-sensitive.
         bool mintedCrypto = MarketSync.Instance.CurrentState.Ticker
           .Any(t => t.MessageEn.Contains("BLACK MARKET", StringComparison.Ordinal)

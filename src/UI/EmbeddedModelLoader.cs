@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using RepoMarketHub;
 using UnityEngine;
@@ -272,12 +273,15 @@ public static class EmbeddedModelLoader
 
         mesh.SetVertices(outV);
         if (outVt.Count == outV.Count) mesh.SetUVs(0, outVt);
-        if (outVn.Count == outV.Count)
+        // A corner without a usable normal index makes the whole mesh take computed normals, which
+        // need the triangles.
+        bool allNormals = cache.Keys.All(k => k.vn >= 0 && k.vn < rawVn.Count);
+        if (allNormals)
             mesh.SetNormals(outVn);
-        else
-            mesh.RecalculateNormals();
 
         mesh.SetTriangles(tris, 0);
+        if (!allNormals)
+            mesh.RecalculateNormals();
         // Tangents depend on triangles, normals and UVs, so they must come after all three are
         // set. The normal map needs them.
         mesh.RecalculateTangents();
@@ -312,7 +316,7 @@ public static class EmbeddedModelLoader
         outV.Add(iv >= 0 && iv < rawV.Count ? rawV[iv] : Vector3.zero);
         outVt.Add(ivt >= 0 && ivt < rawVt.Count ? rawVt[ivt] : Vector2.zero);
         // Out-of-range or absent indices fall back to zero position, zero UV and an up normal
-        // instead of throwing.
+        // (replaced by computed normals once the mesh is built) instead of throwing.
         outVn.Add(ivn >= 0 && ivn < rawVn.Count ? rawVn[ivn] : Vector3.up);
         cache[key] = idx;
         return idx;

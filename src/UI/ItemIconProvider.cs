@@ -664,6 +664,8 @@ public static class ItemIconProvider
             cloneGO.transform.SetParent(holder, false);
             cloneGO.transform.position = holder.position + (smr.transform.position - source.transform.position);
             cloneGO.transform.rotation = smr.transform.rotation;
+            // BakeMesh leaves the renderer's scale out, so the clone carries it as the mesh clones do.
+            cloneGO.transform.localScale = smr.transform.lossyScale;
 
             var cloneMF = cloneGO.AddComponent<MeshFilter>();
             cloneMF.sharedMesh = bakedMesh;
