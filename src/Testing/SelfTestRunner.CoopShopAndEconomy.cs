@@ -225,17 +225,17 @@ namespace RepoMarketHub.Testing
           // after ReplaceState and serves as the reference for the ticker count below.
           HubSnapshot coopSnap = MarketSync.Instance.CurrentState;
           coopSnap.Revision = 777;
-          for (int tickerCount = 0; tickerCount < 420; tickerCount++)
+          for (int tickerIndex = 0; tickerIndex < 420; tickerIndex++)
           {
             // Two GUIDs per entry keep the JSON random enough that gzip cannot shrink it below
             // 20000 bytes; the check requires at least two chunks.
             string suffix = $"{Guid.NewGuid():N}{Guid.NewGuid():N}";
             coopSnap.Ticker.Add(new TickerEntry
             {
-              TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + tickerCount,
-              MessageEn = $"COOP-CHUNK-{tickerCount}-{suffix}",
-              MessageRu = $"КУСОК-{tickerCount}-{suffix}",
-              DeltaPercent = tickerCount % 25
+              TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + tickerIndex,
+              MessageEn = $"COOP-CHUNK-{tickerIndex}-{suffix}",
+              MessageRu = $"КУСОК-{tickerIndex}-{suffix}",
+              DeltaPercent = tickerIndex % 25
             });
           }
           string json = JsonConvert.SerializeObject(coopSnap);
@@ -312,29 +312,29 @@ namespace RepoMarketHub.Testing
         {
           // Prefers a real qualified item in the scene. Otherwise it builds one with the free
           // marker and a value of 55, so a value of 0 afterwards proves the RPC zeroed it.
-          ItemAttributes? scene = UnityEngine.Object.FindObjectsByType<ItemAttributes>(
+          ItemAttributes? sceneItem = UnityEngine.Object.FindObjectsByType<ItemAttributes>(
               FindObjectsSortMode.None)
             .FirstOrDefault(i => i.GetComponent<BlackMarketFreeMarker>() != null);
           GameManager.instance?.SetGameMode(1);
 
-          if (scene != null)
+          if (sceneItem != null)
           {
-            scene.GetValueRPC(99, default);
-            coopFreeRewardPassed = scene.value == 0;
+            sceneItem.GetValueRPC(99, default);
+            coopFreeRewardPassed = sceneItem.value == 0;
             coopFreeRewardDetail = string.Format(
               "freeItem={0}, valueAfterClientRpc99={1}",
-              scene.itemAssetName,
-              scene.value);
+              sceneItem.itemAssetName,
+              sceneItem.value);
           }
           else
           {
             stage = new GameObject("SelfTestFreeItem");
-            ItemAttributes magnet = stage.AddComponent<ItemAttributes>();
+            ItemAttributes fallbackItem = stage.AddComponent<ItemAttributes>();
             stage.AddComponent<BlackMarketFreeMarker>();
-            magnet.value = 55;
-            magnet.GetValueRPC(99, default);
-            coopFreeRewardPassed = magnet.value == 0;
-            coopFreeRewardDetail = "fallbackFreeItem valueAfterRpc99=" + magnet.value;
+            fallbackItem.value = 55;
+            fallbackItem.GetValueRPC(99, default);
+            coopFreeRewardPassed = fallbackItem.value == 0;
+            coopFreeRewardDetail = "fallbackFreeItem valueAfterRpc99=" + fallbackItem.value;
           }
         }
         finally
