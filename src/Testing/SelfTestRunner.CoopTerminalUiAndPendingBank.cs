@@ -374,7 +374,7 @@ namespace RepoMarketHub.Testing
                 // PendingDollars must survive a JSON round trip with 275 intact.
                 var roundTripJson = JsonConvert.SerializeObject(fresh);
                 var roundTrip = JsonConvert.DeserializeObject<HubSnapshot>(roundTripJson);
-                var neuterInfo = roundTrip != null && roundTrip.PendingDollars == 275;
+                var roundTripOk = roundTrip != null && roundTrip.PendingDollars == 275;
 
                 // The profit case starts again from 10 K with nothing banked, so its numbers stand
                 // alone.
@@ -414,9 +414,9 @@ namespace RepoMarketHub.Testing
                              fresh.Warehouse.Count == 1 && fresh.Warehouse[0].Id == "prof_low";
 
                 AssertCheck("ExactDollarPricingAndPendingChangeBank",
-                    uiBefore && step1 && step2 && step3 && budget && neuterInfo && profit,
+                    uiBefore && step1 && step2 && step3 && budget && roundTripOk && profit,
                     $"uiBefore={uiBefore}, s1={step1}(cash={SemiFunc.StatGetRunCurrency()}, pend={fresh.PendingDollars}), " +
-                    $"s2={step2}, s3={step3}, budget={budget}, roundTrip={neuterInfo}, " +
+                    $"s2={step2}, s3={step3}, budget={budget}, roundTrip={roundTripOk}, " +
                     $"profit={profit}(info={profInfo.Item1}:${profInfo.Item2})");
             }
             finally
