@@ -398,8 +398,8 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             bool subsequentAllHydrated = true;
             for (int i = 1; i < fresh.Warehouse.Count; i++)
             {
-                Sprite card = terminal.WarehouseCards[i].IconImage.sprite;
-                if (card == null || card == fallback)
+                Sprite cardSprite = terminal.WarehouseCards[i].IconImage.sprite;
+                if (cardSprite == null || cardSprite == fallback)
                 {
                     subsequentAllHydrated = false;
                 }
