@@ -26,10 +26,10 @@ public sealed partial class SelfTestRunner : MonoBehaviour
     private IEnumerator VerifyCryptoCaseLevelCoroutine()
     {
         // --- 1) Embedded model + material present, mesh non-trivial
-        bool e01 = EmbeddedModelLoader.TryGetCryptoCaseVisuals(out var caseMesh, out var caseMat)
+        bool modelLoaded = EmbeddedModelLoader.TryGetCryptoCaseVisuals(out var caseMesh, out var caseMat)
                    && caseMesh != null && caseMat != null && caseMesh.triangles.Length > 300;
-        AssertCheck("CryptoCaseModelLoaded", e01,
-            e01 ? $"tris={caseMesh!.triangles.Length / 3}, tex={caseMat!.mainTexture != null}"
+        AssertCheck("CryptoCaseModelLoaded", modelLoaded,
+            modelLoaded ? $"tris={caseMesh!.triangles.Length / 3}, tex={caseMat!.mainTexture != null}"
                 : "Missing embedded Blender crypto case mesh/material");
 
         // --- 2) Crypto Case registered as a valuable (both pools + template)
@@ -37,8 +37,8 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         // Both pools must use the same key for the case.
         var spPool   = RunManager.instance.singleplayerPool.ContainsKey("Valuables/RepoMarket Crypto Case");
         var mpCache  = RunManager.instance.multiplayerPool.ResourceCache.ContainsKey("Valuables/RepoMarket Crypto Case");
-        bool e02 = CryptoCaseRegistry.TemplatePrefab != null && spPool && mpCache;
-        AssertCheck("CryptoCaseRegistered", e02,
+        bool caseRegistered = CryptoCaseRegistry.TemplatePrefab != null && spPool && mpCache;
+        AssertCheck("CryptoCaseRegistered", caseRegistered,
             $"template={(CryptoCaseRegistry.TemplatePrefab != null)}, spPool={spPool}, mpPool={mpCache}");
 
         // --- 3) Native-valuable spawner path works, reports sane properties
@@ -55,9 +55,9 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         var valObj = spawnedGo != null ? spawnedGo!.GetComponent<ValuableObject>() : null;
         // The case must carry no ValuableObject so it has no sale value, and it must use
         // NotValuableObject with at least 180 health.
-        bool e03 = cryptoObj != null && valObj == null   // NOT worth anything
+        bool spawnPropertiesOk = cryptoObj != null && valObj == null   // NOT worth anything
                    && notVal != null && notVal.hasHealth && notVal.healthMax >= 180;
-        AssertCheck("CryptoCaseSpawnProperties", e03,
+        AssertCheck("CryptoCaseSpawnProperties", spawnPropertiesOk,
             $"spawned={spawnedGo != null}, hasValuableComp={valObj != null}, healthMax={(notVal != null ? notVal.healthMax : -1)}");
         // Everything after this point needs the spawned case.
         if (cryptoObj == null) yield break;
@@ -116,8 +116,8 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         var warehouseCase = MarketSync.Instance.CurrentState.Warehouse
             .LastOrDefault(x => x.IsSealedCryptoCase);
         // The extracted case must land in the warehouse sell-locked.
-        bool e04 = extracted && badgeChanged && warehouseCase != null && warehouseCase.IsSellLocked;
-        AssertCheck("CryptoCaseExtractAndHudBadge", e04,
+        bool extractedToWarehouse = extracted && badgeChanged && warehouseCase != null && warehouseCase.IsSellLocked;
+        AssertCheck("CryptoCaseExtractAndHudBadge", extractedToWarehouse,
             $"extracted={extracted}, hudBadge={badgeChanged} ({prevElements}->{curElements}), warehouseId={warehouseCase?.Id ?? "null"}");
     }
 
@@ -142,7 +142,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             GameManager.instance?.SetGameMode(1);
             // This expects SetGameMode(1) alone to make the local side count as a non-master
             // multiplayer client.
-            bool flags = SemiFunc.IsMultiplayer() && !SemiFunc.IsMasterClient()
+            bool nonMasterClient = SemiFunc.IsMultiplayer() && !SemiFunc.IsMasterClient()
                 && !SemiFunc.IsMasterClientOrSingleplayer();
             clientShieldGo = RunManager.instance.multiplayerPool.Instantiate(
                 "Items/Item Shield Drone", Vector3.zero, Quaternion.identity);
@@ -163,10 +163,10 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 foreach (var view in crypto.GetComponentsInChildren<PhotonView>(true))
                     if (view.ObservedComponents != null && view.ObservedComponents.Any(c => c == null))
                         cleanObserved = false;
-            coldPoolOk = flags && inactiveContract && cleanObserved
+            coldPoolOk = nonMasterClient && inactiveContract && cleanObserved
                 && clientShieldGo?.GetComponent<ShieldBarrierDrone>() != null
                 && crypto?.GetComponent<SealedCryptoCaseObject>() != null;
-            poolDiag = $"mpFlags={flags}, inactiveContract={inactiveContract}, cleanObserved={cleanObserved}, " +
+            poolDiag = $"mpFlags={nonMasterClient}, inactiveContract={inactiveContract}, cleanObserved={cleanObserved}, " +
                        $"shield={clientShieldGo?.GetComponent<ShieldBarrierDrone>() != null}, crypto={crypto?.GetComponent<SealedCryptoCaseObject>() != null}";
         }
         finally
@@ -188,7 +188,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         {
             // Remote messages route by ViewId pairs.
             var shield = clientShieldGo != null ? clientShieldGo.GetComponent<ShieldBarrierDrone>() : null;
-            var drone = clientShieldGo != null ? clientShieldGo.GetComponent<PhotonView>() : null;
+            var droneView = clientShieldGo != null ? clientShieldGo.GetComponent<PhotonView>() : null;
             var anyValuable = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).FirstOrDefault();
             valPv = anyValuable != null ? anyValuable.GetComponent<PhotonView>() : null;
             valViewId = valPv != null ? valPv.ViewID : 0;
@@ -196,7 +196,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             const int CRYPTO_VIEW = 9902;
             // Fixed ViewIDs let the event payloads below name these views by number. The first
             // ValuableObject found serves as the hit target; its own ViewID is put back below.
-            if (drone != null) drone.ViewID = SHIELD_VIEW;
+            if (droneView != null) droneView.ViewID = SHIELD_VIEW;
             if (valPv != null) valPv.ViewID = CRYPTO_VIEW;
             // DontRequireReceiver keeps SendMessage from logging an error when no RegisterViewId
             // method exists.
