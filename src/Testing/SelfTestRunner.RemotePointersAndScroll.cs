@@ -212,7 +212,7 @@ namespace RepoMarketHub.Testing
                 MarketSync.Instance.ReplaceState(new HubSnapshot());
                 yield return null;
 
-                var wsGroup1 = MarketSync.BuildTerminalUiPayload(
+                var deferredWsPayload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.WarehouseScroll,
                     20, 2, "Павел",
                     0, 145f, 0f,
@@ -222,7 +222,7 @@ namespace RepoMarketHub.Testing
                     1, -1,
                     0f, 0f, false,
                     2, 0, 0, 0, 0, 0, false);
-                MarketSync.Instance.HandleMarketEventData(wsGroup1, 2);
+                MarketSync.Instance.HandleMarketEventData(deferredWsPayload, 2);
                 yield return null;
 
                 MarketSync.Instance.ReplaceState(JsonConvert.DeserializeObject<HubSnapshot>(
@@ -236,7 +236,7 @@ namespace RepoMarketHub.Testing
                     && slot.Root.anchoredPosition3D.z <= -13f;
                 // A hidden pointer named "P2" is applied first. The zero-width name that follows
                 // must show the same fallback on the same slot.
-                var nameZGroup = MarketSync.BuildTerminalUiPayload(
+                var hiddenP2Payload = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.Pointer,
                     0, 2, "P2",
                     0, 0f, 0f,
@@ -246,7 +246,7 @@ namespace RepoMarketHub.Testing
                     1, -1,
                     0f, 0f, false,
                     0, 13, 0, 0, 0, 0, false);
-                MarketSync.Instance.HandleMarketEventData(nameZGroup, 2);
+                MarketSync.Instance.HandleMarketEventData(hiddenP2Payload, 2);
                 terminal.InvokeUpdateRemotePointersForTest();
                 // A name made only of zero-width characters counts as blank. At 540, 320 the badge
                 // must flip to negative x and y offsets.
@@ -328,12 +328,12 @@ namespace RepoMarketHub.Testing
                     0f, 0f, false,
                     3, 0, 1, 0, 0, 0, false);
                 MarketSync.Instance.HandleMarketEventData(incomingDragWs, 2);
-                var dragAcceptsIncomingWs = terminal.IsDraggingScrollForTest
+                var dragBlocksIncomingWs = terminal.IsDraggingScrollForTest
                     && Mathf.Approximately(terminal.WarehouseScrollY, scrollDuringDrag);
 
                 // Once the lease is cleared, the next scroll to 0 (sequence 22) must be applied.
                 terminal.InvokeClearLocalScrollLeaseForTest();
-                var outOfOrderWs = MarketSync.BuildTerminalUiPayload(
+                var postLeaseWs = MarketSync.BuildTerminalUiPayload(
                     UiSyncMask.WarehouseScroll,
                     22, 2, "Павел",
                     0, 0f, 0f,
@@ -343,8 +343,8 @@ namespace RepoMarketHub.Testing
                     1, -1,
                     0f, 0f, false,
                     4, 0, 1, 0, 0, 0, false);
-                MarketSync.Instance.HandleMarketEventData(outOfOrderWs, 2);
-                var ignoredStaleWsOnLowerTag = terminal.WarehouseScrollY < 1f;
+                MarketSync.Instance.HandleMarketEventData(postLeaseWs, 2);
+                var wsAppliedAfterLeaseClear = terminal.WarehouseScrollY < 1f;
 
                 // Epoch 2 with sequence 30 must be accepted and raise ScreenEpoch to 2.
                 var epoch2Wh = MarketSync.BuildTerminalUiPayload(
@@ -397,8 +397,8 @@ namespace RepoMarketHub.Testing
                 var pass = badgeOk && emptyFallbackOk && richTagOk && staleScrollDropped
                     && scrollPreservedFromPointer && stalePtrDropped
                     && scrollPreservedFromSnapshot && nearEdgeOk && zDepthOk && zwspOk && edgeFlipOk
-                    && longNameOk && wheelAppliedNotWiped && dragAcceptsIncomingWs
-                    && ignoredStaleWsOnLowerTag && epoch2Resync && staleEpoch1Dropped && ackUpdates;
+                    && longNameOk && wheelAppliedNotWiped && dragBlocksIncomingWs
+                    && wsAppliedAfterLeaseClear && epoch2Resync && staleEpoch1Dropped && ackUpdates;
                 AssertCheck("RemotePointerBadgeAndScrollIsolation", pass,
                     $"cyrillicGlyphs={visibleGlyphs}, tagW={cyrillicBadgeWidth:F1}, "
                     + $"emptyFallback={emptyFallbackOk}, richTag={richTagOk}({richVisibleGlyphs}), "
@@ -406,7 +406,7 @@ namespace RepoMarketHub.Testing
                     + $"stalePtrDrop={stalePtrDropped}, snapScrollIso={scrollPreservedFromSnapshot}, "
                     + $"deferredScroll={nearEdgeOk}, zDepth={zDepthOk}, "
                     + $"zwsp={zwspOk}, edgeFlip={edgeFlipOk}, reuseWide={longNameOk}({longNameVisibleGlyphs}), "
-                    + $"wheel={wheelDelta:F1}, lease={dragAcceptsIncomingWs}->{ignoredStaleWsOnLowerTag}, "
+                    + $"wheel={wheelDelta:F1}, lease={dragBlocksIncomingWs}->{wsAppliedAfterLeaseClear}, "
                     + $"epoch={epoch2Resync}/{staleEpoch1Dropped}, ack={ackUpdates}");
             }
             finally
@@ -646,17 +646,17 @@ namespace RepoMarketHub.Testing
                 MarketSync.Instance.HandleMarketEventData(ws3Epoch3, 1);
                 yield return null;
 
-                var pass = terminal.ActiveTab == TerminalTab.Warehouse;
-                pass = pass
+                var epoch3SyncOk = terminal.ActiveTab == TerminalTab.Warehouse;
+                epoch3SyncOk = epoch3SyncOk
                     && Mathf.Abs(terminal.WarehouseScrollY - 20f) < 0.5f
                     && MarketSync.Instance.TerminalUiSyncedThisScene;
 
                 AssertCheck("ClientEpochTransitionResetsPendingScrolls",
                     zeroToNonZeroPreserved && nonZeroEpochResetOk && subsequentWhOk && deferredBmOk
-                    && subsequentBmOk && lateEpoch1Ignored && ptrResetOk && pass,
+                    && subsequentBmOk && lateEpoch1Ignored && ptrResetOk && epoch3SyncOk,
                     $"0->1Keep={zeroToNonZeroPreserved}, 1->2Reset={nonZeroEpochResetOk} (wh={terminal.WarehouseScrollY:F0}), "
                     + $"postWh={subsequentWhOk}, defBm={deferredBmOk}, postBm={subsequentBmOk} (bm={terminal.BlackMarketScrollY:F0}), "
-                    + $"lateEp1Drop={lateEpoch1Ignored}, 2->3PtrReset={ptrResetOk}/{pass}");
+                    + $"lateEp1Drop={lateEpoch1Ignored}, 2->3PtrReset={ptrResetOk}/{epoch3SyncOk}");
             }
             finally
             {
