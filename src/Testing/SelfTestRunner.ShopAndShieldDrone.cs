@@ -51,34 +51,34 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         }
 
         // 1) Shield Drone registry: StatsManager definition + level pool bootstrap + icon
-        var hasDronePool = StatsManager.instance.itemDictionary.TryGetValue("Item Shield Drone", out var droneRef) && droneRef != null;
+        var inItemDictionary = StatsManager.instance.itemDictionary.TryGetValue("Item Shield Drone", out var droneRef) && droneRef != null;
         // The pool keys carry the "Items/" prefix, while the dictionary key is the bare item name.
         var inLevelPool = RunManager.instance.singleplayerPool.ContainsKey("Items/Item Shield Drone");
         var inMultiPool = RunManager.instance.multiplayerPool.ResourceCache.ContainsKey("Items/Item Shield Drone");
-        var droneIcon = hasDronePool ? ItemIconProvider.GetOrCreateShopItemIcon(droneRef) : null;
-        AssertCheck("ShieldDroneRegistry", hasDronePool && inLevelPool && inMultiPool
+        var droneIcon = inItemDictionary ? ItemIconProvider.GetOrCreateShopItemIcon(droneRef) : null;
+        AssertCheck("ShieldDroneRegistry", inItemDictionary && inLevelPool && inMultiPool
             && ShieldDroneRegistry.TemplatePrefab != null && droneIcon != null,
-            $"dict={hasDronePool}, spPool={inLevelPool}, mpPool={inMultiPool}, icon={(droneIcon != null ? droneIcon.rect.size.ToString() : "null")}");
+            $"dict={inItemDictionary}, spPool={inLevelPool}, mpPool={inMultiPool}, icon={(droneIcon != null ? droneIcon.rect.size.ToString() : "null")}");
 
         // 4) Icon persistence: evict the in-memory sprite and its cache file, then rehydrate it
         ItemIconProvider.EvictValuableCacheForTest("SealedCryptoCase", deleteDiskCache: true);
         // The cache file was just deleted, so the icon must be rendered again; a sprite that was
         // loaded but not rendered fails through the hydrated flag.
-        var persistedOk = ItemIconProvider.TryHydrateValuableIcon("SealedCryptoCase", out var wbSprite, out var hydrated)
-            && wbSprite != null && wbSprite.texture != null;
+        var persistedOk = ItemIconProvider.TryHydrateValuableIcon("SealedCryptoCase", out var caseSprite, out var hydrated)
+            && caseSprite != null && caseSprite.texture != null;
         var visible = false;
         // GetPixels32 throws on a texture that is not readable, so pixels are inspected only when
         // isReadable is true.
-        if (persistedOk && wbSprite!.texture!.isReadable)
+        if (persistedOk && caseSprite!.texture!.isReadable)
         {
-            var pixels = wbSprite.texture.GetPixels32();
+            var pixels = caseSprite.texture.GetPixels32();
             // An alpha above 20 out of 255 means at least one pixel is visibly drawn. A blank
             // render leaves visible false.
             visible = pixels.Any(p => p.a > 20);
         }
 
         AssertCheck("ColdShopCryptoCaseIcon", persistedOk && hydrated && visible,
-            $"ok={persistedOk}, rendered={hydrated}, readable={persistedOk && wbSprite!.texture!.isReadable}, visiblePixels={visible}, templateLoaded={CryptoCaseRegistry.TemplatePrefab != null}");
+            $"ok={persistedOk}, rendered={hydrated}, readable={persistedOk && caseSprite!.texture!.isReadable}, visiblePixels={visible}, templateLoaded={CryptoCaseRegistry.TemplatePrefab != null}");
 
         // 3) Shop flow: tally the ItemAttributes spawned in the shop scene
         var shopItems = FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None)
@@ -151,10 +151,10 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 yield return null;
                 stand.SpawnNewUpgrades();
                 yield return null;
-                var talentUpgrades2 = string.Join(", ", FindObjectsByType<ItemUpgrade>(FindObjectsSortMode.None)
+                var rerollUpgradesAtZero = string.Join(", ", FindObjectsByType<ItemUpgrade>(FindObjectsSortMode.None)
                     .Select(u => u.GetComponent<ItemAttributes>()?.item?.name ?? "?")
                     .GroupBy(n => n, (n, g) => $"{n}x{g.Count()}"));
-                Plugin.Log.LogInfo($"[SelfTest] [ShopAudit] UpgradeStand Reroll @ $0K: {talentUpgrades2}");
+                Plugin.Log.LogInfo($"[SelfTest] [ShopAudit] UpgradeStand Reroll @ $0K: {rerollUpgradesAtZero}");
 
                 SemiFunc.StatSetRunCurrency(prevTotal);
             }
@@ -194,7 +194,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             var warehouseOnlyUpgrades = sm.potentialItemUpgrades.Count;
             // The warehouse value must raise the item pools without being written into
             // totalCurrency, so it must still read 0 here.
-            var vRestored = sm.totalCurrency == 0;
+            var totalCurrencyStillZero = sm.totalCurrency == 0;
             // Removed by Id before the real rebuild, so the restored shop never includes the mock
             // items.
             MarketSync.Instance.CurrentState.Warehouse.RemoveAll(x => tempIds.Contains(x.Id));
@@ -204,8 +204,8 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             // At a budget of $0K, 16 upgrades and 35 items can only be reached through the mocked
             // warehouse value.
             AssertCheck("WarehouseShopBudgetApplied",
-                vRestored && warehouseOnlyUpgrades >= 16 && warehouseOnlyCount >= 35,
-                $"$0K+Warehouse => items={warehouseOnlyCount}, upgrades={warehouseOnlyUpgrades}, totalCurrencyRestored={(vRestored ? "0" : sm.totalCurrency.ToString())}");
+                totalCurrencyStillZero && warehouseOnlyUpgrades >= 16 && warehouseOnlyCount >= 35,
+                $"$0K+Warehouse => items={warehouseOnlyCount}, upgrades={warehouseOnlyUpgrades}, totalCurrencyRestored={(totalCurrencyStillZero ? "0" : sm.totalCurrency.ToString())}");
         }
 
         // 2) Black Market wholesale purchase of the Shield Drone (real ExecutePurchase path)
