@@ -50,7 +50,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 (isoOk ? $"{terminal.ExpIsometricRoomImage.sprite.rect.width:F0}x{terminal.ExpIsometricRoomImage.sprite.rect.height:F0}" : "missing"));
         }
 
-        // 1) Shield Drone registry: StatsManager definition + level pool bootstrap + icon
+        // Shield Drone registry: StatsManager definition + level pool bootstrap + icon
         var inItemDictionary = StatsManager.instance.itemDictionary.TryGetValue("Item Shield Drone", out var droneRef) && droneRef != null;
         // The pool keys carry the "Items/" prefix, while the dictionary key is the bare item name.
         var inLevelPool = RunManager.instance.singleplayerPool.ContainsKey("Items/Item Shield Drone");
@@ -60,7 +60,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             && ShieldDroneRegistry.TemplatePrefab != null && droneIcon != null,
             $"dict={inItemDictionary}, spPool={inLevelPool}, mpPool={inMultiPool}, icon={(droneIcon != null ? droneIcon.rect.size.ToString() : "null")}");
 
-        // 4) Icon persistence: evict the in-memory sprite and its cache file, then rehydrate it
+        // Icon persistence: evict the in-memory sprite and its cache file, then rehydrate it
         ItemIconProvider.EvictValuableCacheForTest("SealedCryptoCase", deleteDiskCache: true);
         // The cache file was just deleted, so the icon must be rendered again; a sprite that was
         // loaded but not rendered fails through the hydrated flag.
@@ -80,7 +80,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         AssertCheck("ColdShopCryptoCaseIcon", persistedOk && hydrated && visible,
             $"ok={persistedOk}, rendered={hydrated}, readable={persistedOk && caseSprite!.texture!.isReadable}, visiblePixels={visible}, templateLoaded={CryptoCaseRegistry.TemplatePrefab != null}");
 
-        // 3) Shop flow: tally the ItemAttributes spawned in the shop scene
+        // Shop flow: tally the ItemAttributes spawned in the shop scene
         var shopItems = FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None)
             .Where(a => a != null && a.item != null).ToList();
         var itemDesc = string.Join(", ", shopItems.Select(a => $"{a.itemAssetName}(${a.value}K)"));
@@ -88,7 +88,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         AssertCheck("ShopPopulatedCleanly", shopItems.Count >= 4 && ShopManager.instance != null,
             $"spawned={shopItems.Count}, items=[{itemDesc}]");
 
-        // 5) Shop catalog balance audit: reads the game's own item pool and upgrade pricing
+        // Shop catalog balance audit: reads the game's own item pool and upgrade pricing
         if (ShopManager.instance != null)
         {
             var sm = ShopManager.instance;
@@ -208,7 +208,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 $"$0K+Warehouse => items={warehouseOnlyCount}, upgrades={warehouseOnlyUpgrades}, totalCurrencyRestored={(totalCurrencyStillZero ? "0" : sm.totalCurrency.ToString())}");
         }
 
-        // 2) Black Market wholesale purchase of the Shield Drone (real ExecutePurchase path)
+        // Black Market wholesale purchase of the Shield Drone (real ExecutePurchase path)
         MarketManager.Instance.UnlockBlackMarketByPayment("SelfTest");
         var offers = BlackMarketService.GetOffers();
         var shieldOffer = offers.FirstOrDefault(o => o.ItemAssetName == "Item Shield Drone");
@@ -229,7 +229,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             hasOffer && purchasedCount > 0 && currencyAfterBuy < currencyBeforeBuy && droneSpawned != null,
             $"offerPrice={(hasOffer ? shieldOffer.PriceK : -1)}K, currency {currencyBeforeBuy}->{currencyAfterBuy}, purchased={purchasedCount}, spawned={droneSpawned != null}");
 
-        // 6) GZip snapshot codec: padded payload must round-trip through CompressUtf8/DecompressUtf8
+        // GZip snapshot codec: padded payload must round-trip through CompressUtf8/DecompressUtf8
         var syntheticJson = Newtonsoft.Json.JsonConvert.SerializeObject(MarketSync.Instance.CurrentState);
         // 40000 repeated characters make the payload highly compressible, so the size check holds
         // even for a small state.
