@@ -1330,17 +1330,17 @@ namespace RepoMarketHub.Services
             int currentTier = ExpeditionRules.GetNextRunTier(State.Expeditions, expeditionType);
             int runsDone = RunManager.instance != null ? RunManager.instance.levelsCompleted : 0;
             // Extraction's cap depends on completed levels, while other nodes stop at tier 2.
-            int extractCap = expeditionType == ExpeditionNodeType.Extractions
+            int tierCap = expeditionType == ExpeditionNodeType.Extractions
                 ? ExpeditionRules.GetMaxAllowedExtractionTier(runsDone, 1f)
                 : 2;
-            if (currentTier >= extractCap)
+            if (currentTier >= tierCap)
             {
                 return;
             }
 
             // The optional level must be exactly the next tier, so a click based on an outdated
             // tier is dropped.
-            if (parts.Length >= 2 && int.TryParse(parts[1], out int fromLevel) && fromLevel != currentTier + 1)
+            if (parts.Length >= 2 && int.TryParse(parts[1], out int targetLevel) && targetLevel != currentTier + 1)
             {
                 return;
             }
