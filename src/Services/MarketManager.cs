@@ -1332,7 +1332,7 @@ namespace RepoMarketHub.Services
             // Extraction's cap depends on completed levels, while other nodes stop at tier 2.
             int tierCap = expeditionType == ExpeditionNodeType.Extractions
                 ? ExpeditionRules.GetMaxAllowedExtractionTier(runsDone, 1f)
-                : 2;
+                : ExpeditionRules.MaxNextRunTier;
             if (currentTier >= tierCap)
             {
                 return;
@@ -1381,10 +1381,10 @@ namespace RepoMarketHub.Services
 
             State.Expeditions ??= new ExpeditionState();
             // Escalation runs from 0 to 6.
-            int currentTier = Math.Clamp(State.Expeditions.EscalationLevel, 0, 6);
+            int currentTier = Math.Clamp(State.Expeditions.EscalationLevel, 0, ExpeditionRules.MaxEscalationLevel);
 
             // Запрещаем покупку сверх лимита
-            if (currentTier >= 6)
+            if (currentTier >= ExpeditionRules.MaxEscalationLevel)
             {
                 return;
             }
