@@ -318,10 +318,10 @@ public static class IsometricBlueprintArt
             // and their alpha drops from 0.61 through 0.47 to 0.33.
             for (int i = 1; i <= 3; i++)
             {
-                float z = baseZ + (float)i * 20f;
+                float z = baseZ + i * 20f;
                 Vector2 ring = Iso(cu, cv, z);
-                DrawIsoEllipse(buf, ring.x, ring.y, 18f - (float)i * 2.5f, 8.5f - (float)i * 1.1f,
-                    new Color(0.42f, 1f, 0.76f, 0.75f - (float)i * 0.14f), 1.3f);
+                DrawIsoEllipse(buf, ring.x, ring.y, 18f - i * 2.5f, 8.5f - i * 1.1f,
+                    new Color(0.42f, 1f, 0.76f, 0.75f - i * 0.14f), 1.3f);
             }
 
             // Three corner poles are drawn. The (-pole, -pole) corner is left bare, and would sit
@@ -338,7 +338,7 @@ public static class IsometricBlueprintArt
             // Pips are spaced 16 px apart starting 8 px left of centre: tier 1 gives one at -8,
             // tier 2 gives -8 and +8. They sit 84 px above the pad top, 8 px over the beam's top.
             // Tier 0 draws none.
-            float pipX = topC.x - 8f + (float)i * 16f;
+            float pipX = topC.x - 8f + i * 16f;
             FillCircle(buf, pipX, topC.y - 84f, 4.2f, new Color(0.4f, 1f, 0.72f, 1f));
         }
     }
