@@ -29,7 +29,7 @@ namespace RepoMarketHub.UI
         private const float BoardScale = 0.00192f;
 
         private static Sprite _reticleSprite;
-        private static Sprite _roundedPlaceholderSprite;
+        private static Sprite _fallbackIconSprite;
 
         /// <summary>
         /// The controller is added before building because every text and button created below
@@ -786,7 +786,7 @@ namespace RepoMarketHub.UI
                     float alpha = 0.0f;
                     float innerRadius = 0.22f;
                     float outerRadius = 0.56f;
-                    float crosshairHalfWidth = 0.82f;
+                    float ringOuterRadius = 0.82f;
 
                     // The core is tested first, then the ring, so the last branch only covers 0.22
                     // to 0.56, where alpha falls from about 0.085 to 0.
@@ -794,10 +794,10 @@ namespace RepoMarketHub.UI
                     {
                         alpha = 1.0f;
                     }
-                    else if (dist >= outerRadius && dist <= crosshairHalfWidth)
+                    else if (dist >= outerRadius && dist <= ringOuterRadius)
                     {
-                        float bandCenter = (outerRadius + crosshairHalfWidth) * 0.5f;
-                        float bandHalfWidth = (crosshairHalfWidth - outerRadius) * 0.5f;
+                        float bandCenter = (outerRadius + ringOuterRadius) * 0.5f;
+                        float bandHalfWidth = (ringOuterRadius - outerRadius) * 0.5f;
                         float normalized = Mathf.Abs(dist - bandCenter) / bandHalfWidth;
                         alpha = Mathf.Clamp01(1f - normalized * normalized) * 0.92f;
                     }
@@ -819,7 +819,7 @@ namespace RepoMarketHub.UI
 
         internal static Sprite GetFallbackIconSprite()
         {
-            if (_roundedPlaceholderSprite != null) return _roundedPlaceholderSprite;
+            if (_fallbackIconSprite != null) return _fallbackIconSprite;
 
             Texture2D tex = new Texture2D(32, 32, TextureFormat.RGBA32, false);
             for (int y = 0; y < 32; y++)
@@ -832,10 +832,10 @@ namespace RepoMarketHub.UI
                 }
             }
             tex.Apply();
-            _roundedPlaceholderSprite = Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+            _fallbackIconSprite = Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
             Object.DontDestroyOnLoad(tex);
-            Object.DontDestroyOnLoad(_roundedPlaceholderSprite);
-            return _roundedPlaceholderSprite;
+            Object.DontDestroyOnLoad(_fallbackIconSprite);
+            return _fallbackIconSprite;
         }
 
         /// <summary>
@@ -1048,9 +1048,9 @@ namespace RepoMarketHub.UI
                 var btnRect = btn.GetComponent<RectTransform>();
                 Image accent = CreatePanel(btnRect, "Accent", 0, 0, 161f, 4f, new Color(0.45f, 0.60f, 0.72f, 1f)).GetComponent<Image>();
                 var topText = CreateText(ctrl, btnRect, "Top", 4f, 5f, 153f, 32f, 24, FontStyles.Bold, Color.white, TextAlignmentOptions.Center, 19f, true);
-                var botText = CreateText(ctrl, btnRect, "Mid", 4f, 36f, 153f, 64f, 22, FontStyles.Bold, new Color(0.55f, 1f, 0.68f), TextAlignmentOptions.Center, 18f, true);
+                var bonusText = CreateText(ctrl, btnRect, "Mid", 4f, 36f, 153f, 64f, 22, FontStyles.Bold, new Color(0.55f, 1f, 0.68f), TextAlignmentOptions.Center, 18f, true);
                 var priceText = CreateText(ctrl, btnRect, "Bot", 4f, 100f, 153f, 30f, 24, FontStyles.Bold, new Color(1f, 0.8f, 0.35f), TextAlignmentOptions.Center, 18f, true);
-                ctrl.EscalationSteps.Add(new EscalationStepRefs { Step = s, Button = btn, AccentBar = accent, TitleText = topText, BonusText = botText, CostText = priceText });
+                ctrl.EscalationSteps.Add(new EscalationStepRefs { Step = s, Button = btn, AccentBar = accent, TitleText = topText, BonusText = bonusText, CostText = priceText });
             }
         }
 
