@@ -969,11 +969,10 @@ namespace RepoMarketHub.UI
         {
             // Uses the first of these shaders that Shader.Find locates.
             Shader shader = Shader.Find("Standard") ?? Shader.Find("Universal Render Pipeline/Lit") ?? Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default");
-            var mat = new Material(shader)
+            return new Material(shader)
             {
                 color = color
             };
-            return mat;
         }
 
         private static void BuildExpeditionsTab(HubTerminalController ctrl, RectTransform screenRect)
