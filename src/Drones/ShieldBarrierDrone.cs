@@ -264,12 +264,12 @@ namespace RepoMarketHub.Drones
                     IsBroken = false;
                 }
 
-                bool brokeHeld = wasBroken && !IsBroken;
-                bool fullyHeld = ShieldCharge >= MaxCharge;
+                bool recovered = wasBroken && !IsBroken;
+                bool reachedFull = ShieldCharge >= MaxCharge;
                 // Clearing the broken flag and reaching full charge are sent reliably. Progress in
                 // between goes out unreliably, at most every 0.25 s. Once full, this branch stops
                 // syncing.
-                if (brokeHeld || fullyHeld)
+                if (recovered || reachedFull)
                 {
                     SyncStateToClients(reliable: true);
                 }
