@@ -65,12 +65,12 @@ public sealed class ShieldRippleEffect : MonoBehaviour
 
         var shieldColor = shattered
             ? ShieldDroneRegistry.ShieldRedColor
-            : ShieldDroneRegistry.EvaluateShieldColor(chargePercent / 100f, false);
+            : ShieldDroneRegistry.EvaluateShieldColor(chargePercent / ShieldBarrierDrone.MaxCharge, false);
 
         var beamColor = shattered
             ? ShieldDroneRegistry.ShieldRedColor
             : preHitChargePercent >= 0f
-                ? ShieldDroneRegistry.EvaluateShieldColor(preHitChargePercent / 100f, false)
+                ? ShieldDroneRegistry.EvaluateShieldColor(preHitChargePercent / ShieldBarrierDrone.MaxCharge, false)
                 : shieldColor;
 
         var origin = worldContactPoint;
