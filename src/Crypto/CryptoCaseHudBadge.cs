@@ -31,13 +31,13 @@ public static class CryptoCaseHudBadge
 
         // Round teal/dark HUD badge, white chain circle, golden padlock body, red marker dot.
         var teal = new Color(0.08f, 0.13f, 0.19f, 0.96f);
-        var teal2 = new Color(0.16f, 0.88f, 0.96f, 1f);
-        var teal3 = new Color(0.06f, 0.34f, 0.44f, 1f);
+        var ringBright = new Color(0.16f, 0.88f, 0.96f, 1f);
+        var ringDark = new Color(0.06f, 0.34f, 0.44f, 1f);
         var chainWhite = new Color(0.76f, 0.82f, 0.88f, 1f);
         var chainDark = new Color(0.28f, 0.33f, 0.38f, 1f);
         var padlockGold = new Color(0.96f, 0.72f, 0.18f, 1f);
         var padlockDark = new Color(0.56f, 0.36f, 0.06f, 1f);
-        var corner = new Color(1f, 0.22f, 0.18f, 1f);
+        var markerRed = new Color(1f, 0.22f, 0.18f, 1f);
 
         for (var y = 0; y < size; y++)
         {
@@ -62,10 +62,10 @@ public static class CryptoCaseHudBadge
                 Color c;
                 if (r > 0.80f)
                 {
-                    // The ring peaks at r = 0.865. r = 0.80 gives 0 (teal3) and r = 0.865 gives 1
-                    // (teal2).
+                    // The ring peaks at r = 0.865. r = 0.80 gives 0 (ringDark) and r = 0.865 gives
+                    // 1 (ringBright).
                     var ring = 1f - Mathf.Abs(r - 0.865f) / 0.065f;
-                    c = Color.Lerp(teal3, teal2, Mathf.Clamp01(ring));
+                    c = Color.Lerp(ringDark, ringBright, Mathf.Clamp01(ring));
                 }
                 else
                 {
@@ -135,7 +135,7 @@ public static class CryptoCaseHudBadge
                     var hasMarker = Mathf.Sqrt((u - 0.22f) * (u - 0.22f) + (v + 0.07f) * (v + 0.07f)) < 0.055f;
                     if (hasMarker)
                     {
-                        c = corner;
+                        c = markerRed;
                     }
                     else if (hasCircle || hasSlot)
                     {
