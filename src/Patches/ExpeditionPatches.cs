@@ -229,7 +229,7 @@ internal static class ExpeditionPatches
         var origVeryTall2 = director.veryTallMaxAmountCurve2;
         bool applied = false;
 
-        int off0 = director.totalMaxAmount;
+        int origTotalMaxAmount = director.totalMaxAmount;
         try
         {
             // Curves are scaled only in the Normal debug mode; other modes run unchanged.
@@ -256,9 +256,9 @@ internal static class ExpeditionPatches
                 director.veryTallMaxAmountCurve2 = ScaleCurve(origVeryTall2, countMult);
                 // A zero or negative cap is left as is. A cap of 20 with countMult 1.25 becomes
                 // 25.
-                if (off0 > 0)
+                if (origTotalMaxAmount > 0)
                 {
-                    director.totalMaxAmount = Mathf.CeilToInt(off0 * countMult);
+                    director.totalMaxAmount = Mathf.CeilToInt(origTotalMaxAmount * countMult);
                 }
             }
 
