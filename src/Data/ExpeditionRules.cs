@@ -213,10 +213,10 @@ public static class ExpeditionRules
     // -----------------------------------------------------------------------
 
     /// <summary>+8% per Monsters node tier (0/8/16).</summary>
-    public static int GetMonsterLootValueBonusPercent(int tier) => Math.Clamp(tier, 0, 2) * 8;
+    public static int GetMonsterLootValueBonusPercent(int tier) => Math.Clamp(tier, 0, MaxNextRunTier) * 8;
 
     /// <summary>+4% per escalation step (0..24).</summary>
-    public static int GetEscalationLootValueBonusPercent(int step) => Math.Clamp(step, 0, 6) * 4;
+    public static int GetEscalationLootValueBonusPercent(int step) => Math.Clamp(step, 0, MaxEscalationLevel) * 4;
 
     public static float GetLootValueMultiplier(ExpeditionState state)
     {

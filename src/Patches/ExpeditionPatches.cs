@@ -122,7 +122,7 @@ internal static class ExpeditionPatches
                 if (!appliedPostStep0 && extraExtractions > 0)
                 {
                     appliedPostStep0 = true;
-                    gen.ExtractionAmount = Mathf.Clamp(vanillaDeadEnds + extraExtractions, vanillaDeadEnds, 4);
+                    gen.ExtractionAmount = Mathf.Clamp(vanillaDeadEnds + extraExtractions, vanillaDeadEnds, ExpeditionRules.MaxDeadEndExtractions);
                 }
 
                 yield return inner.Current;
