@@ -327,8 +327,7 @@ public static class ValuableCatalog
 
         // Up to 8 folders × 4 name forms = 32 loads, for example "Valuables/02 Small/Valuable -
         // Arctic Phone". The empty folder gives "Valuables/Arctic Phone".
-        var folders = ResourceValuableSubfolders;
-        foreach (var folder in folders)
+        foreach (var folder in ResourceValuableSubfolders)
         {
             foreach (var name in candidates)
             {
