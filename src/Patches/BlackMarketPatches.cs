@@ -32,7 +32,7 @@ namespace RepoMarketHub.Patches
 
             foreach (var data in view.InstantiationData)
             {
-                if (data is string label && label == "RMH_BLACK_MARKET_FREE")
+                if (data is string label && label == BlackMarketFreeMarker.InstantiationToken)
                 {
                     instance.gameObject.AddComponent<BlackMarketFreeMarker>();
                     return true;

@@ -206,7 +206,7 @@ namespace RepoMarketHub.Services
             {
                 // As a room object, the spawn belongs to the room rather than to the host. The
                 // instantiation data carries a free-item tag.
-                spawned = PhotonNetwork.InstantiateRoomObject(item.prefab.ResourcePath, spawnPos, spawnRot, 0, new object[] { "RMH_BLACK_MARKET_FREE" });
+                spawned = PhotonNetwork.InstantiateRoomObject(item.prefab.ResourcePath, spawnPos, spawnRot, 0, new object[] { BlackMarketFreeMarker.InstantiationToken });
             }
             else if (item.prefab.Prefab != null)
             {
