@@ -30,7 +30,7 @@ public static class ExpeditionRules
     // extraction_tier: 0 (base) | 1 (+1 dead-end extraction) | 2 (+2 dead-end extractions)
     // -----------------------------------------------------------------------
 
-    /// <summary>Max tier for the extraction map node.</summary>
+    /// <summary>Max next-run tier for the Extractions and Monsters nodes.</summary>
     public const int MaxNextRunTier           = 2;
 
     /// <summary>Max escalation step for the enemy escalation node.</summary>
