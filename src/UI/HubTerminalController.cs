@@ -1280,15 +1280,15 @@ namespace RepoMarketHub.UI
             // A light per-frame spring glides between received cursor samples.
             float t = 1f - Mathf.Exp(-24f * Mathf.Clamp(Time.unscaledDeltaTime, 0.001f, 0.05f));
 
-            foreach (var kvp in ui.RemotePointers.Values)
+            foreach (var pointer in ui.RemotePointers.Values)
             {
-                if (kvp.ActorNumber == localActor) continue;
-                if (!kvp.CursorActive) continue;
-                if (now - kvp.LastSeenUnscaledTime > staleSeconds) continue;
+                if (pointer.ActorNumber == localActor) continue;
+                if (!pointer.CursorActive) continue;
+                if (now - pointer.LastSeenUnscaledTime > staleSeconds) continue;
 
                 // Hovered ids are collected before the slot check. A player with no free pointer
                 // slot still highlights the button they aim at.
-                if (kvp.HoveredButtonSyncId >= 0) hoveredIds.Add(kvp.HoveredButtonSyncId);
+                if (pointer.HoveredButtonSyncId >= 0) hoveredIds.Add(pointer.HoveredButtonSyncId);
 
                 if (slot >= RemotePointers.Count) continue;
                 var refs = RemotePointers[slot++];
@@ -1302,9 +1302,9 @@ namespace RepoMarketHub.UI
 
                 // When a slot is reused for a different actor, its smoothed position is reset.
                 // Otherwise the new cursor would glide in from the previous player's spot.
-                if (refs.BoundActorNumber != kvp.ActorNumber)
+                if (refs.BoundActorNumber != pointer.ActorNumber)
                 {
-                    refs.BoundActorNumber = kvp.ActorNumber;
+                    refs.BoundActorNumber = pointer.ActorNumber;
                     refs.HasDisplayPos = false;
                     refs.LastMeasuredName = string.Empty;
                 }
@@ -1314,21 +1314,21 @@ namespace RepoMarketHub.UI
                 // dt clamped to 1–50 ms.
                 if (!shown || !refs.HasDisplayPos)
                 {
-                    refs.DisplayX = kvp.CursorX;
-                    refs.DisplayY = kvp.CursorY;
+                    refs.DisplayX = pointer.CursorX;
+                    refs.DisplayY = pointer.CursorY;
                     refs.HasDisplayPos = true;
                 }
                 else
                 {
-                    refs.DisplayX = Mathf.Lerp(refs.DisplayX, kvp.CursorX, t);
-                    refs.DisplayY = Mathf.Lerp(refs.DisplayY, kvp.CursorY, t);
+                    refs.DisplayX = Mathf.Lerp(refs.DisplayX, pointer.CursorX, t);
+                    refs.DisplayY = Mathf.Lerp(refs.DisplayY, pointer.CursorY, t);
                 }
 
                 refs.Root.anchoredPosition3D = new Vector3(refs.DisplayX, refs.DisplayY, -15f);
 
-                string safeName = SanitizeRemoteDisplayName(kvp.ActorName);
-                if (string.IsNullOrEmpty(safeName)) safeName = "P" + kvp.ActorNumber;
-                UpdateRemotePointerNameBadge(refs, safeName, kvp.ActorNumber);
+                string safeName = SanitizeRemoteDisplayName(pointer.ActorName);
+                if (string.IsNullOrEmpty(safeName)) safeName = "P" + pointer.ActorNumber;
+                UpdateRemotePointerNameBadge(refs, safeName, pointer.ActorNumber);
 
                 // Flip the badge to the other side near the right and top screen edges.
                 if (refs.NameTagRoot != null && refs.NameTagRoot.gameObject.activeSelf)
@@ -1457,9 +1457,9 @@ namespace RepoMarketHub.UI
             // Badge width is the measured text plus 24 px padding, clamped to 52–300 px. The text
             // box is 14 px narrower. Example: text 100 → badge 124, text 110. Above 284 px of text
             // the badge is at its 300 cap, so ellipsis is turned on.
-            float metaWidth = Mathf.Clamp(measuredWidth + 24f, 52f, 300f);
-            slot.NameTagRoot.sizeDelta = new Vector2(metaWidth, 32f);
-            slot.NameText.rectTransform.sizeDelta = new Vector2(metaWidth - 14f, 32f);
+            float badgeWidth = Mathf.Clamp(measuredWidth + 24f, 52f, 300f);
+            slot.NameTagRoot.sizeDelta = new Vector2(badgeWidth, 32f);
+            slot.NameText.rectTransform.sizeDelta = new Vector2(badgeWidth - 14f, 32f);
             LayoutRebuilder.ForceRebuildLayoutImmediate(slot.NameTagRoot);
 
             slot.NameText.overflowMode = measuredWidth > 284f ? TextOverflowModes.Ellipsis : TextOverflowModes.Overflow;
@@ -2018,15 +2018,15 @@ namespace RepoMarketHub.UI
                 bool isLocked = itemData.IsSellLocked;
                 bool isSealedCrypto = itemData.IsSealedCryptoCase && !itemData.IsSellLocked;
                 string cryptoRgb = !string.IsNullOrEmpty(itemData.CryptoColorHex) ? itemData.CryptoColorHex : "#66E6FF";
-                Color cryptoColor = ColorUtility.TryParseHtmlString(cryptoRgb, out Color cId) ? cId : new Color(0.4f, 0.9f, 1f, 1f);
+                Color cryptoColor = ColorUtility.TryParseHtmlString(cryptoRgb, out Color parsedColor) ? parsedColor : new Color(0.4f, 0.9f, 1f, 1f);
                 refs.TitleText.text = isSealedCrypto && !string.IsNullOrEmpty(itemData.CryptoAmountLabel)
                     ? $"<color={cryptoRgb}><b>{itemData.CryptoAmountLabel}</b></color> | {nameStr.Split('(')[0].Trim()}"
                     : nameStr;
-                float diff = MarketManager.Instance.GetEffectiveMultiplier(itemData);
-                string mColor = diff >= 1.15f ? "#55FF99" : diff >= 1.0f ? "#99EE99" : diff <= 0.85f ? "#FF6B6B" : "#E8D8A8";
-                string modTxt = diff >= 1.0f ? "▲" : diff <= 0.85f ? "▼" : "■";
+                float multiplier = MarketManager.Instance.GetEffectiveMultiplier(itemData);
+                string mColor = multiplier >= 1.15f ? "#55FF99" : multiplier >= 1.0f ? "#99EE99" : multiplier <= 0.85f ? "#FF6B6B" : "#E8D8A8";
+                string modTxt = multiplier >= 1.0f ? "▲" : multiplier <= 0.85f ? "▼" : "■";
 
-                string statusLineRu = itemData.HackStatus switch
+                string statusLine = itemData.HackStatus switch
                 {
                     HackStatus.Dud => "<color=#FF6B6B>" + ModLocalization.Get("status.dud") + "</color>",
                     HackStatus.Success => isSealedCrypto ? "<color=" + cryptoRgb + ">" + ModLocalization.Get("status.crypto_opened") + "</color>" : $"<color=#66F0FF>{ModLocalization.Get("status.success")}{itemData.HackValueMultiplier:F1}</color>",
@@ -2036,12 +2036,12 @@ namespace RepoMarketHub.UI
                 };
 
                 refs.MetaText.text = isLocked
-                    ? $"<color=#82A8BA>[{catStr}]</color> | <color=#66E6FF>{(isRu ? "ЗАКРЫТ" : "LOCKED")}</color>\n{statusLineRu}"
+                    ? $"<color=#82A8BA>[{catStr}]</color> | <color=#66E6FF>{(isRu ? "ЗАКРЫТ" : "LOCKED")}</color>\n{statusLine}"
                     : isSealedCrypto
-                        ? $"<color=#82A8BA>[{(isRu ? "Крипто" : "Crypto")}]</color> | {healthPercent}%\n{statusLineRu}"
-                        : string.IsNullOrEmpty(statusLineRu)
-                            ? $"<color=#82A8BA>[{catStr}]</color>\n<color={mColor}>x{diff:F2} {modTxt}</color> | {healthPercent}%"
-                            : $"<color=#82A8BA>[{catStr}]</color> | {healthPercent}%\n<color={mColor}>x{diff:F2} {modTxt}</color> | {statusLineRu}";
+                        ? $"<color=#82A8BA>[{(isRu ? "Крипто" : "Crypto")}]</color> | {healthPercent}%\n{statusLine}"
+                        : string.IsNullOrEmpty(statusLine)
+                            ? $"<color=#82A8BA>[{catStr}]</color>\n<color={mColor}>x{multiplier:F2} {modTxt}</color> | {healthPercent}%"
+                            : $"<color=#82A8BA>[{catStr}]</color> | {healthPercent}%\n<color={mColor}>x{multiplier:F2} {modTxt}</color> | {statusLine}";
 
                 int currentSellDollars = MarketManager.Instance.GetSellPriceDollars(itemData);
                 string dollarPriceStr = MarketManager.FormatDollars(currentSellDollars);
@@ -2049,9 +2049,9 @@ namespace RepoMarketHub.UI
                 refs.AccentBar.color = isLocked ? new Color(0.95f, 0.58f, 0.16f, 1f)
                     : (isSealedCrypto ? cryptoColor
                     : (itemData.HackStatus == HackStatus.Jackpot ? new Color(1f, 0.82f, 0.25f, 1f)
-                    : (diff >= 1.15f ? new Color(0.28f, 0.9f, 0.56f, 1f)
-                    : (diff >= 1.0f ? new Color(0.36f, 0.78f, 0.52f, 0.95f)
-                    : (diff <= 0.85f ? new Color(0.86f, 0.3f, 0.3f, 0.92f)
+                    : (multiplier >= 1.15f ? new Color(0.28f, 0.9f, 0.56f, 1f)
+                    : (multiplier >= 1.0f ? new Color(0.36f, 0.78f, 0.52f, 0.95f)
+                    : (multiplier <= 0.85f ? new Color(0.86f, 0.3f, 0.3f, 0.92f)
                     : new Color(0.18f, 0.62f, 0.76f, 0.85f))))));
 
                 string capturedId = itemData.Id;
@@ -2255,9 +2255,9 @@ namespace RepoMarketHub.UI
                     // Example: 1.23 shows "x1.23 (+23%)". The format string prints +23, −15 or 0.
                     float totalMult = Mathf.Max(Plugin.Instance.MinimumMarketMultiplier.Value, demand.BaseMultiplier + demand.HubDrift);
                     int pct = Mathf.RoundToInt((totalMult - 1f) * 100f);
-                    string prg = totalMult >= 1.12f ? "#55FF99" : totalMult <= 0.85f ? "#FF6B6B" : "#E0E6ED";
+                    string multColor = totalMult >= 1.12f ? "#55FF99" : totalMult <= 0.85f ? "#FF6B6B" : "#E0E6ED";
                     string mod = totalMult >= 1.05f ? "▲" : totalMult <= 0.85f ? "▼" : "■";
-                    card.MultiplierText.text = $"<color={prg}>x{totalMult:F2} ({pct:+#;-#;0}%) {mod}</color>";
+                    card.MultiplierText.text = $"<color={multColor}>x{totalMult:F2} ({pct:+#;-#;0}%) {mod}</color>";
                     card.Background.color = totalMult >= 1.18f ? new Color(0.08f, 0.24f, 0.16f, 0.95f) : totalMult <= 0.82f ? new Color(0.24f, 0.09f, 0.1f, 0.95f) : new Color(0.09f, 0.14f, 0.2f, 0.95f);
 
                     // Three or more recent sales shows "saturated" before the hot or cold check.
@@ -2352,11 +2352,11 @@ namespace RepoMarketHub.UI
                 string disp = isRu ? offer.DisplayNameRu : offer.DisplayNameEn;
                 string cat = isRu ? offer.CategoryTagRu : offer.CategoryTagEn;
 
-                int applyCount = StatsManager.instance?.itemsPurchased.GetValueOrDefault(offer.ItemAssetName, 0) ?? 0;
+                int purchasedCount = StatsManager.instance?.itemsPurchased.GetValueOrDefault(offer.ItemAssetName, 0) ?? 0;
                 int persisted = state.BlackMarketPurchases.GetValueOrDefault(offer.ItemAssetName, 0);
                 // The owned count is the larger of the game's purchase stat and the count stored
                 // in the hub state.
-                int ownCount = Math.Max(applyCount, persisted);
+                int ownCount = Math.Max(purchasedCount, persisted);
 
                 refs.TitleText.text = $"<color=#FFCC33>[{cat}]</color>\n{disp}";
                 refs.OwnedText.text = $"{ModLocalization.Get("blackmarket.owned")}: {ownCount} | x{offer.Markup:F1}";
@@ -2410,9 +2410,9 @@ namespace RepoMarketHub.UI
             float escalationFillWidth = escalationLevel <= 1 ? 0f : (escalationLevel - 1) * 179.2f;
             ExpEscalationFill.sizeDelta = new Vector2(escalationFillWidth, 10f);
 
-            foreach (var steWidget in EscalationSteps)
+            foreach (var stepWidget in EscalationSteps)
             {
-                int step = steWidget.Step;
+                int step = stepWidget.Step;
                 // Steps at or below the current level are active. Only the next one can be bought.
                 // Later steps stay locked.
                 bool isActiveStep = step <= escalationLevel;
@@ -2421,30 +2421,30 @@ namespace RepoMarketHub.UI
                 bool canBuy = isNextPurchase && cashK >= costK;
 
                 int bonusVal = ExpeditionRules.GetEscalationLootValueBonusPercent(step);
-                steWidget.TitleText.text = $"LV.{step}";
+                stepWidget.TitleText.text = $"LV.{step}";
 
                 // A temporary state at this step gives the speed bonus that step alone would give.
                 var tempState = new ExpeditionState { EscalationLevel = step };
                 int speedPct = Mathf.RoundToInt((ExpeditionRules.GetEnemySpeedMultiplier(tempState) - 1f) * 100f);
-                steWidget.BonusText.text = isRu
+                stepWidget.BonusText.text = isRu
                     ? $"ЛУТ +{bonusVal}%\nСКР +{speedPct}%"
                     : $"LOOT +{bonusVal}%\nSPD +{speedPct}%";
 
                 if (isActiveStep)
                 {
-                    steWidget.AccentBar.color = new Color(0.32f, 0.96f, 0.56f, 1f);
-                    steWidget.CostText.text = isRu ? "<color=#55FF99>АКТИВНО</color>" : "<color=#55FF99>ACTIVE</color>";
+                    stepWidget.AccentBar.color = new Color(0.32f, 0.96f, 0.56f, 1f);
+                    stepWidget.CostText.text = isRu ? "<color=#55FF99>АКТИВНО</color>" : "<color=#55FF99>ACTIVE</color>";
                 }
                 else if (isNextPurchase)
                 {
-                    steWidget.AccentBar.color = new Color(1f, 0.72f, 0.22f, 1f);
-                    string cPrg = canBuy ? "#FFCC44" : "#FF6B6B";
-                    steWidget.CostText.text = $"<color={cPrg}>${costK}K</color>";
+                    stepWidget.AccentBar.color = new Color(1f, 0.72f, 0.22f, 1f);
+                    string costColor = canBuy ? "#FFCC44" : "#FF6B6B";
+                    stepWidget.CostText.text = $"<color={costColor}>${costK}K</color>";
                 }
                 else
                 {
-                    steWidget.AccentBar.color = new Color(0.32f, 0.40f, 0.48f, 0.75f);
-                    steWidget.CostText.text = $"<color=#7B8E9C>${costK}K [..]</color>";
+                    stepWidget.AccentBar.color = new Color(0.32f, 0.40f, 0.48f, 0.75f);
+                    stepWidget.CostText.text = $"<color=#7B8E9C>${costK}K [..]</color>";
                 }
 
                 var frameCol = new Color(0.24f, 0.16f, 0.08f, 1f);
@@ -2453,7 +2453,7 @@ namespace RepoMarketHub.UI
                     : new Color(0.09f, 0.12f, 0.16f, 0.72f);
 
                 int capturedStep = step;
-                steWidget.Button.Configure(
+                stepWidget.Button.Configure(
                     () => MarketSync.Instance.SendToMaster(MarketNetOp.RequestBuyEscalationStep, capturedStep.ToString()),
                     canBuy, frameCol, uiCol,
                     onHover: (hovered) => {
@@ -2549,14 +2549,14 @@ namespace RepoMarketHub.UI
             {
                 if (isMaxed)
                 {
-                    string padMax = node == ExpeditionNodeType.Extractions && maxTier < 2 ? "МАКС 5/5 (1 ЗАБЕГ)" : "МАКС (НА 1 ЗАБЕГ)";
-                    string padMaxEn = node == ExpeditionNodeType.Extractions && maxTier < 2 ? "MAX 5/5 (NEXT RUN)" : "MAXED (NEXT RUN)";
-                    refs.CostText.text = "<color=#55FF99>" + (isRu ? padMax : padMaxEn) + "</color>";
+                    string maxedTextRu = node == ExpeditionNodeType.Extractions && maxTier < 2 ? "МАКС 5/5 (1 ЗАБЕГ)" : "МАКС (НА 1 ЗАБЕГ)";
+                    string maxedTextEn = node == ExpeditionNodeType.Extractions && maxTier < 2 ? "MAX 5/5 (NEXT RUN)" : "MAXED (NEXT RUN)";
+                    refs.CostText.text = "<color=#55FF99>" + (isRu ? maxedTextRu : maxedTextEn) + "</color>";
                 }
                 else
                 {
-                    string costPrg = canBuy ? "#FFCC44" : "#FF6B6B";
-                    refs.CostText.text = $"<color={costPrg}>{(isRu ? "УЛУЧШ." : "BUY")} -${nextCostK}K</color>";
+                    string costColor = canBuy ? "#FFCC44" : "#FF6B6B";
+                    refs.CostText.text = $"<color={costColor}>{(isRu ? "УЛУЧШ." : "BUY")} -${nextCostK}K</color>";
                 }
             }
 
@@ -2759,9 +2759,9 @@ namespace RepoMarketHub.UI
                 {
                     float totalMult = Mathf.Max(Plugin.Instance.MinimumMarketMultiplier.Value, demand.BaseMultiplier + demand.HubDrift);
                     int pct = Mathf.RoundToInt((totalMult - 1f) * 100f);
-                    string prg = totalMult >= 1.12f ? "#55FF99" : totalMult <= 0.85f ? "#FF6B6B" : "#DDE6ED";
+                    string multColor = totalMult >= 1.12f ? "#55FF99" : totalMult <= 0.85f ? "#FF6B6B" : "#DDE6ED";
                     string mod = totalMult >= 1.05f ? "▲" : totalMult <= 0.85f ? "▼" : "■";
-                    tile.PercentText.text = $"<color={prg}>{mod} {pct:+#;-#;0}%</color>";
+                    tile.PercentText.text = $"<color={multColor}>{mod} {pct:+#;-#;0}%</color>";
                     tile.MultText.text = $"x{totalMult:F2}";
                     tile.Background.color = totalMult >= 1.15f ? new Color(0.06f, 0.22f, 0.14f, 0.95f) : totalMult <= 0.85f ? new Color(0.24f, 0.08f, 0.09f, 0.95f) : new Color(0.08f, 0.12f, 0.17f, 0.95f);
                 }
