@@ -2246,8 +2246,7 @@ namespace RepoMarketHub.UI
 
             foreach (CategoryCardRefs card in CategoryCards)
             {
-                string localizedCat = MarketManager.GetCategoryName(card.Category, ModLocalization.CurrentLanguage);
-                card.NameText.text = localizedCat;
+                card.NameText.text = MarketManager.GetCategoryName(card.Category, ModLocalization.CurrentLanguage);
 
                 if (state.CategoryDemands.TryGetValue(card.Category, out var demand))
                 {
@@ -2753,8 +2752,7 @@ namespace RepoMarketHub.UI
             BoardTitleText.text = ModLocalization.Get("board.title");
             foreach (var tile in BoardTiles)
             {
-                string locCat = MarketManager.GetCategoryName(tile.Category, ModLocalization.CurrentLanguage);
-                tile.NameText.text = locCat;
+                tile.NameText.text = MarketManager.GetCategoryName(tile.Category, ModLocalization.CurrentLanguage);
                 if (state.CategoryDemands.TryGetValue(tile.Category, out var demand))
                 {
                     float totalMult = Mathf.Max(Plugin.Instance.MinimumMarketMultiplier.Value, demand.BaseMultiplier + demand.HubDrift);
