@@ -1200,7 +1200,7 @@ namespace RepoMarketHub.UI
                 {
                     var newKind = (ExpeditionInspectKind)Mathf.Clamp(ui.ExpInspectKind, 0, 2);
                     var newNode = (ExpeditionNodeType)ui.ExpInspectNode;
-                    int newStep = Mathf.Clamp(ui.ExpInspectStep, 1, 6);
+                    int newStep = Mathf.Clamp(ui.ExpInspectStep, 1, ExpeditionRules.MaxEscalationLevel);
                     bool inspectChanged = _expInspectKind != newKind || _expInspectNode != newNode || _expInspectStep != newStep;
                     // A received inspect target takes ownership away from this client, so its own
                     // unhover handler will not clear what another player is showing.
@@ -1791,7 +1791,7 @@ namespace RepoMarketHub.UI
             TabBlackMarketLabel.text = ModLocalization.Get("tab.blackmarket") + " " + bmStatus;
 
             // The escalation level is clamped to 0–6. The tab shows [+N] only above 0.
-            int expeditionLevel = Mathf.Clamp(state.Expeditions?.EscalationLevel ?? 0, 0, 6);
+            int expeditionLevel = Mathf.Clamp(state.Expeditions?.EscalationLevel ?? 0, 0, ExpeditionRules.MaxEscalationLevel);
             TabExpeditionsLabel.text = expeditionLevel > 0
                 ? $"{ModLocalization.Get("tab.expeditions")} [+{expeditionLevel}]"
                 : ModLocalization.Get("tab.expeditions");
@@ -2395,7 +2395,7 @@ namespace RepoMarketHub.UI
             ConfigureSchematicNode(ExpMonstersNode, ExpeditionNodeType.Monsters, exp, cashK, isRu,
                 new Color(0.36f, 0.11f, 0.08f, 0.14f), new Color(0.42f, 0.16f, 0.1f, 0.22f));
 
-            int escalationLevel = Mathf.Clamp(exp.EscalationLevel, 0, 6);
+            int escalationLevel = Mathf.Clamp(exp.EscalationLevel, 0, ExpeditionRules.MaxEscalationLevel);
             ExpEscalationHeaderText.text = ModLocalization.Get("exp.escalation_title");
             int hpBonusPct = Mathf.RoundToInt((ExpeditionRules.GetEnemyHpMultiplier(exp) - 1f) * 100f);
             int speedBonusPct = Mathf.RoundToInt((ExpeditionRules.GetEnemySpeedMultiplier(exp) - 1f) * 100f);
@@ -2483,7 +2483,7 @@ namespace RepoMarketHub.UI
             // of 0 or less locks the node.
             int maxTier = node == ExpeditionNodeType.Extractions
                 ? ExpeditionRules.GetMaxAllowedExtractionTier(completedLoops)
-                : 2;
+                : ExpeditionRules.MaxNextRunTier;
 
             bool isLocked = node == ExpeditionNodeType.Extractions && maxTier <= 0;
             bool isMaxed = nextRunTier >= maxTier;
@@ -2519,8 +2519,8 @@ namespace RepoMarketHub.UI
             }
 
             // The extraction preview is capped at the game's 5 extraction points.
-            int extPlus1 = Math.Min(5, baseQuotaVis + 1);
-            int extPlus2 = Math.Min(5, baseQuotaVis + 2);
+            int extPlus1 = Math.Min(ExpeditionRules.MaxTotalExtractions, baseQuotaVis + 1);
+            int extPlus2 = Math.Min(ExpeditionRules.MaxTotalExtractions, baseQuotaVis + 2);
 
             refs.SummaryText.text = node switch
             {
@@ -2628,7 +2628,7 @@ namespace RepoMarketHub.UI
             int baseQuotaVis = ExpeditionRules.GetVanillaTotalExtractions(completedLoops);
             int maxTier = node == ExpeditionNodeType.Extractions
                 ? ExpeditionRules.GetMaxAllowedExtractionTier(completedLoops)
-                : 2;
+                : ExpeditionRules.MaxNextRunTier;
 
             bool isLocked = node == ExpeditionNodeType.Extractions && maxTier <= 0;
             bool isMaxed = currentTier >= maxTier;
@@ -2681,8 +2681,8 @@ namespace RepoMarketHub.UI
                 return;
             }
 
-            int extPlus1 = Math.Min(5, baseQuotaVis + 1);
-            int extPlus2 = Math.Min(5, baseQuotaVis + 2);
+            int extPlus1 = Math.Min(ExpeditionRules.MaxTotalExtractions, baseQuotaVis + 1);
+            int extPlus2 = Math.Min(ExpeditionRules.MaxTotalExtractions, baseQuotaVis + 2);
             int monValBonus = ExpeditionRules.GetMonsterLootValueBonusPercent(displayTargetTier);
             // The quota estimate is 35% of the value bonus, rounded. Example: 40% → about 14%.
             int monQuotaBlendBonus = Mathf.RoundToInt(monValBonus * 0.35f);
@@ -2706,7 +2706,7 @@ namespace RepoMarketHub.UI
 
         private void PopulateEscalationInspector(ExpeditionState exp, int step, int cashK, bool isRu)
         {
-            int currentLevel = Mathf.Clamp(exp.EscalationLevel, 0, 6);
+            int currentLevel = Mathf.Clamp(exp.EscalationLevel, 0, ExpeditionRules.MaxEscalationLevel);
             int costK = ExpeditionRules.GetEscalationStepCostK(step);
             bool isActive = step <= currentLevel;
             bool isPurchase = step == currentLevel + 1;
