@@ -653,7 +653,7 @@ namespace RepoMarketHub.Networking
             {
                 TerminalUi.ExpInspectKind = expInspectKind;
                 TerminalUi.ExpInspectNode = expInspectNode;
-                TerminalUi.ExpInspectStep = Mathf.Clamp(expInspectStep, 1, 6);
+                TerminalUi.ExpInspectStep = Mathf.Clamp(expInspectStep, 1, ExpeditionRules.MaxEscalationLevel);
             }
             if ((mask & UiSyncMask.WarehouseSort) != 0)
             {
