@@ -73,7 +73,7 @@ namespace RepoMarketHub.Patches
         private static void MultiplayerPoolInstantiatePrefix(string prefabId)
         {
             // This id must match the path passed to InstantiateRoomObject in SpawnAtVolume.
-            if (prefabId == "Valuables/RepoMarket Crypto Case")
+            if (prefabId == CryptoCaseRegistry.ResourcePath)
             {
                 CryptoCaseRegistry.EnsureRegistered(ValuableDirector.instance);
             }
@@ -183,7 +183,7 @@ namespace RepoMarketHub.Patches
             // it. Otherwise the template is instantiated locally.
             GameObject go = (GameManager.instance != null && GameManager.instance.gameMode != 0)
                 ? PhotonNetwork.InstantiateRoomObject(
-                    "Valuables/RepoMarket Crypto Case",
+                    CryptoCaseRegistry.ResourcePath,
                     vol.transform.position,
                     vol.transform.rotation)
                 : UnityEngine.Object.Instantiate(template, vol.transform.position, vol.transform.rotation);

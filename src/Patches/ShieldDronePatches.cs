@@ -73,7 +73,7 @@ public static class ShieldDronePatches
     [HarmonyPrefix]
     private static void MultiplayerPool_Instantiate_Prefix(string prefabId)
     {
-        if (prefabId == "Items/Item Shield Drone")
+        if (prefabId == ShieldDroneRegistry.ResourcePath)
         {
             ShieldDroneRegistry.EnsureRegistered(null);
         }
@@ -102,8 +102,8 @@ public static class ShieldDronePatches
         }
 
         // Matched by asset name or by item object name, so both must stay "Item Shield Drone".
-        var isShieldDrone = attrs.itemAssetName == "Item Shield Drone"
-            || (attrs.item != null && attrs.item.name == "Item Shield Drone");
+        var isShieldDrone = attrs.itemAssetName == ShieldDroneRegistry.ItemAssetName
+            || (attrs.item != null && attrs.item.name == ShieldDroneRegistry.ItemAssetName);
 
         if (!isShieldDrone)
         {
