@@ -72,7 +72,7 @@ namespace RepoMarketHub.Networking
         public event Action<UiSyncMask> OnTerminalUiDeltaReceived;
         public event Action OnTerminalUiEpochReset;
 
-        /// <summary>Последний shared-участковыйное исходящее sequence этого клиента (была отправлена хосту/всем).</summary>
+        /// <summary>Последний исходящий shared sequence этого клиента (отправлен хосту/всем).</summary>
         internal int LocalSharedOutSeq => _localSharedOutSeq;
         /// <summary>Наибольший подтверждённый хостом shared sequence этого клиента.</summary>
         internal int LastAckedSharedOutSeq => _lastAckedSharedOutSeq;

@@ -4,12 +4,12 @@ using UnityEngine;
 namespace RepoMarketHub.Patches;
 
 /// <summary>
-/// ขยายขนาดรัน (ห้อง, ของ, ศัตรู) ตามการลงทุนของการสำรวจ
+/// Grows the run (rooms, loot, enemies) by the expedition investments
 /// </summary>
 [HarmonyLib.HarmonyPatch]
 internal static class ExpeditionPatches
 {
-    /// <summary>ตัวนับซ้อน: ข้ามการปรับเป้าของ StartRoundLogic เมื่อถูกเรียกจากภายใน StartRoundRPC</summary>
+    /// <summary>Nesting counter: skips the StartRoundLogic goal change when it is called from inside StartRoundRPC</summary>
     private static int _startRoundRpcDepth;
 
     /// <summary>
@@ -30,7 +30,7 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// ขยายกริดของรันก่อนสร้างห้อง และเพิ่มจุดดึงออกที่ทางตัน
+    /// Enlarges the run's grid before the rooms are built, and adds extraction points at dead ends
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(LevelGenerator), nameof(LevelGenerator.TileGeneration))]
     [HarmonyLib.HarmonyPostfix]
@@ -139,7 +139,7 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// ขยายจำนวนของและงบค่าของใน ValuableDirector.SetupHost ตามตัวคูณใน ExpeditionRules
+    /// Scales the valuable count and value budget in ValuableDirector.SetupHost by the multipliers in ExpeditionRules
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(ValuableDirector), nameof(ValuableDirector.SetupHost))]
     [HarmonyLib.HarmonyPostfix]
@@ -313,7 +313,7 @@ internal static class ExpeditionPatches
         }
     }
 
-    /// <summary>จำไว้ว่าค่าของถูกตั้งไปแล้วหรือยังก่อนเรียก DollarValueSetLogic</summary>
+    /// <summary>Remembers whether the valuable's value was already set before DollarValueSetLogic is called</summary>
     [HarmonyLib.HarmonyPatch(typeof(ValuableObject), nameof(ValuableObject.DollarValueSetLogic))]
     [HarmonyLib.HarmonyPrefix]
     private static void DollarValueSetLogicPrefix(ValuableObject __instance, out bool __state)
@@ -351,7 +351,7 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// ลดเป้าเงินของรอบให้เข้ากับตัวคูณค่าของ: เป้าเพิ่มขึ้นเพียง 35% ของส่วนที่ค่าของเพิ่ม
+    /// Lowers the round's haul goal to match the loot value multiplier: the goal grows by only 35% of the value's growth
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(RoundDirector), nameof(RoundDirector.StartRoundRPC))]
     [HarmonyLib.HarmonyPrefix]
@@ -404,8 +404,8 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// เพิ่มสล็อตศัตรูหลัง EnemyDirector.AmountSetup ตามระดับความยาก (ถ้าระดับสูงไม่มีให้ลดลงมา)
-    /// และลดเวลารอการเกิดใหม่ของศัตรู
+    /// Adds enemy slots after EnemyDirector.AmountSetup by difficulty tier (falling back to a lower tier when a higher one has none)
+    /// and shortens the enemies' respawn wait
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(EnemyDirector), nameof(EnemyDirector.AmountSetup))]
     [HarmonyLib.HarmonyPostfix]
@@ -459,7 +459,7 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// เลือกศัตรูหนึ่งตัวจาก pool; ถ้าได้ค่า null ให้ถอนออกแล้วถือว่าไม่สำเร็จ
+    /// Picks one enemy from the pool; a null pick is removed again and counts as a failure
     /// </summary>
     private static bool TryPickEnemy(EnemyDirector director, System.Collections.Generic.List<EnemySetup> pool)
     {
@@ -488,7 +488,7 @@ internal static class ExpeditionPatches
         return director.enemyListCurrent.Count > before;
     }
 
-    /// <summary>คูณ HP ของศัตรูก่อน Awake</summary>
+    /// <summary>Multiplies the enemy's HP before Awake</summary>
     [HarmonyLib.HarmonyPatch(typeof(EnemyHealth), "Awake")]
     [HarmonyLib.HarmonyPrefix]
     private static void EnemyHealthAwakePrefix(EnemyHealth __instance)
@@ -514,7 +514,7 @@ internal static class ExpeditionPatches
     }
 
     /// <summary>
-    /// คูณความเร็วของศัตรูจาก DefaultSpeed หลัง Awake
+    /// Multiplies the enemy's speed from DefaultSpeed after Awake
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(EnemyNavMeshAgent), "Awake")]
     [HarmonyLib.HarmonyPostfix]
@@ -541,7 +541,7 @@ internal static class ExpeditionPatches
             return;
         }
 
-        // ตั้งความเร็วใหม่เมื่อเกมคืนค่ากลับเป็น DefaultSpeed
+        // Sets the speed again when the game puts it back to DefaultSpeed
         float mult = ExpeditionRules.GetEnemySpeedMultiplier(ActiveExpeditionState);
         // The speed is reapplied only when no override is running and the speed is back at
         // DefaultSpeed. Once scaled, the speed no longer matches DefaultSpeed, so it is not
@@ -553,7 +553,7 @@ internal static class ExpeditionPatches
         }
     }
 
-    /// <summary>คูณความเร็วและความเร่งที่ส่งให้ OverrideAgent</summary>
+    /// <summary>Multiplies the speed and acceleration passed to OverrideAgent</summary>
     [HarmonyLib.HarmonyPatch(typeof(EnemyNavMeshAgent), "OverrideAgent")]
     [HarmonyLib.HarmonyPrefix]
     private static void OverrideAgentPrefix(ref float speed, ref float acceleration)
@@ -573,7 +573,7 @@ internal static class ExpeditionPatches
         }
     }
 
-    /// <summary>คูณความเร็วและความเร่งที่ส่งให้ UpdateAgent</summary>
+    /// <summary>Multiplies the speed and acceleration passed to UpdateAgent</summary>
     [HarmonyLib.HarmonyPatch(typeof(EnemyNavMeshAgent), "UpdateAgent")]
     [HarmonyLib.HarmonyPrefix]
     private static void UpdateAgentPrefix(ref float speed, ref float acceleration)

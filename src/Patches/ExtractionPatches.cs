@@ -2,12 +2,12 @@ using RepoMarketHub.Services;
 
 namespace RepoMarketHub.Patches;
 
-/// <summary>ดักการดึงของออกจากจุดดึงออก: เก็บรายการของที่ส่งออก และระงับการตั้งเงินของรันระหว่างขั้นคืนภาษี/จบจุด</summary>
+/// <summary>Hooks extraction at extraction points: records the extracted items and holds back setting the run currency during the tax-return/complete steps</summary>
 [HarmonyLib.HarmonyPatch]
 internal static class ExtractionPatches
 {
     /// <summary>
-    /// ระงับ StatSetRunCurrency ระหว่าง StateTaxReturn และ StateComplete ของจุดดึงออกที่ไม่ใช่ร้านค้า
+    /// Holds back StatSetRunCurrency between StateTaxReturn and StateComplete of an extraction point that is not the shop's
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(ExtractionPoint), nameof(ExtractionPoint.StateTaxReturn))]
     [HarmonyLib.HarmonyPrefix]
@@ -72,7 +72,7 @@ internal static class ExtractionPatches
         return false;
     }
 
-    /// <summary>การดึงออก: จับของที่ถูกทำลายระหว่าง DestroyFirst/AllPhysObjectsInHaulList แล้วส่งรายการเมื่อจบ</summary>
+    /// <summary>Extraction: catches the items destroyed during DestroyFirst/AllPhysObjectsInHaulList, then sends the list when done</summary>
     [HarmonyLib.HarmonyPatch(typeof(ExtractionPoint), nameof(ExtractionPoint.DestroyTheFirstPhysObjectsInHaulList))]
     [HarmonyLib.HarmonyPrefix]
     private static void DestroyFirstHaulPrefix(ExtractionPoint __instance)
@@ -125,7 +125,7 @@ internal static class ExtractionPatches
 
     private static int _capturingHaulDepth;
 
-    /// <summary>บันทึกของมีค่าหรือกล่องของมีค่าที่ถูกทำลายระหว่างการดึงออก</summary>
+    /// <summary>Records a valuable or valuable box destroyed during extraction</summary>
     [HarmonyLib.HarmonyPatch(typeof(PhysGrabObject), nameof(PhysGrabObject.DestroyPhysGrabObject))]
     [HarmonyLib.HarmonyPrefix]
     private static void PhysGrabObjectDestroyPrefix(PhysGrabObject __instance)
@@ -152,7 +152,7 @@ internal static class ExtractionPatches
         }
     }
 
-    /// <summary>บันทึกของมีค่าที่กล่องดูดเข้าไปลงในรายการของกล่อง</summary>
+    /// <summary>Records a valuable that the box absorbs in the box's list</summary>
     [HarmonyLib.HarmonyPatch(typeof(ItemValuableBox), nameof(ItemValuableBox.StartAbsorbLocal))]
     [HarmonyLib.HarmonyPrefix]
     private static void ValuableBoxStartAbsorbPrefix(ItemValuableBox __instance, PhysGrabObject target)
@@ -175,7 +175,7 @@ internal static class ExtractionPatches
     }
 
     /// <summary>
-    /// แจ้งตลาดเมื่อวัตถุคอสเมติกถูกดึงออก
+    /// Tells the market when a cosmetic object is extracted
     /// </summary>
     [HarmonyLib.HarmonyPatch(typeof(CosmeticWorldObject), nameof(CosmeticWorldObject.Extract))]
     [HarmonyLib.HarmonyPrefix]

@@ -42,7 +42,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
 
         try
         {
-            // === A. キリル・フォールバック・補完網＋プール非破壊バッジ検証 ===
+            // === A. Cyrillic fallback coverage and pool-safe badge check ===
             IReadOnlyList<ValuableClassification> presets = ValuableCatalog.GetAllGameValuables();
 
             // With no remote pointers, part A is skipped and CyrillicFontAndFallbackCoverage is
@@ -64,7 +64,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
 
                 Locale originalLocale = LocalizationSettings.SelectedLocale;
 
-                // 私的メソッド UpdateRemotePointerNameBadge を Reflection で取得
+                // Gets the private method UpdateRemotePointerNameBadge through reflection
                 MethodInfo badgeMethod = typeof(HubTerminalController).GetMethod(
                     "UpdateRemotePointerNameBadge",
                     BindingFlags.NonPublic | BindingFlags.Static);
@@ -124,7 +124,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                                     visibleCharCount++;
                                 }
 
-                                // 空白以外の文字がすべて可視としてメッシュ展開されていることを保証
+                                // Ensures every non-blank character is laid out in the mesh as visible
                                 if (!char.IsWhiteSpace(charInfo.character) && !charInfo.isVisible)
                                 {
                                     // This runs for every locale, including English, so any
@@ -147,7 +147,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                         }
                     }
 
-                    // 原状回復
+                    // Put back the original state
                     ModLocalization.RefreshLanguage(originalLocale);
                     terminal.ApplyFonts();
 
@@ -163,7 +163,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 }
             }
 
-            // === B. 完全アイコン解決網＋孤立カメラレイヤー・アルファ境界検証 ===
+            // === B. Full icon resolution, isolated camera layer and alpha edge check ===
             GameObject[] gameValuableAssets = Resources.LoadAll<GameObject>("Valuables");
             List<string> resolvedIcons = new();
             List<string> failedIcons = new();
@@ -196,13 +196,13 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             AssertCheck("ExhaustiveAllIconsResolved", failedIcons.Count == 0 && resolvedIcons.Count >= 400,
                 $"ok={resolvedIcons.Count}, failed=[{string.Join(", ", failedIcons)}]");
 
-            // Layer 31 分離＆ポインター撮影汚染ゼロの確認
+            // Layer 31 is isolated and no pointer leaks into the captures
             bool layerIsolated = string.IsNullOrEmpty(LayerMask.LayerToName(31))
                 && !UnityEngine.Object.FindObjectsByType<Renderer>(
                     FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Any(r => r != null && r.gameObject.layer == 31);
 
-            // 分離撮影の完全身元特定と透過度の合格検証
+            // Each isolated capture is told apart from the others and passes the transparency check
             HashSet<string> distinctFingerprints = new(StringComparer.Ordinal);
             List<string> transparencyBad = new();
             string[] sampleKeys = new string[]
@@ -283,7 +283,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 layerIsolated && transparencyBad.Count == 0 && distinctFingerprints.Count == sampleKeys.Length,
                 $"layer31Clean={layerIsolated}, distinct={distinctFingerprints.Count}/{sampleKeys.Length}, bad=[{string.Join(", ", transparencyBad)}]");
 
-            // === C. バイオーム一流/二流・直接結び付け と hydration が UI を返却する非ブロッキング検証 ===
+            // === C. Biome tier 1/2 and direct bindings, and non-blocking hydration that hands icons back to the UI ===
             string[] directPrefabKeys = new string[] { "Enemy Valuable - Small", "Enemy Valuable - Medium", "Enemy Valuable - Big", "Enemy Valuable Big", "SealedCryptoCase" };
             List<string> resolvedDirect = new();
             List<string> failedDirect = new();
@@ -295,7 +295,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 else failedDirect.Add(key);
             }
 
-            // バイオーム別 Arctic / Desert カタログからサンプル抽出
+            // Samples from the Arctic and Desert biome catalogues
             string[] biomeTier1Tier2 = new string[]
             {
                 "Arctic Sample", "Arctic Eraser", "Arctic Cryo Pod", "Arctic Coffee Cup",
@@ -326,7 +326,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
                 else failedDirect.Add(sampleKey);
             }
 
-            // 一時 WarehouseItem を用意（不正PrefabKeyのフォールバック画像表示テスト含む）
+            // Temporary WarehouseItems, including one with an invalid PrefabKey to test the fallback image
             HubSnapshot fresh = new HubSnapshot();
             fresh.BlackMarketUnlocked = true;
             fresh.Warehouse.Add(new WarehouseItem
@@ -355,7 +355,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
             {
                 if (i == 1)
                 {
-                    // 2件目のキャッシュを破棄し、後続フレームでのヒドレーションを再現
+                    // Drops the second item's cache so its hydration happens in a later frame
                     ItemIconProvider.EvictValuableCacheForTest(biomeSamples[i], deleteDiskCache: true);
                 }
                 fresh.Warehouse.Add(new WarehouseItem
@@ -446,7 +446,7 @@ public sealed partial class SelfTestRunner : MonoBehaviour
         }
         finally
         {
-            // 原状回復
+            // Put back the original state
             var saved = JsonConvert.DeserializeObject<HubSnapshot>(savedSnapshotJson);
             // If the saved JSON deserializes to null, an empty snapshot is used instead.
             MarketSync.Instance.ReplaceState(saved ?? new HubSnapshot());
