@@ -2379,7 +2379,6 @@ namespace RepoMarketHub.UI
             int completedLoops = RunManager.instance != null ? RunManager.instance.levelsCompleted : 0;
             int vanillaLimitVis = ExpeditionRules.GetVanillaTotalExtractions(completedLoops);
             int totalSimulated = ExpeditionRules.GetEffectiveTotalExtractions(exp, completedLoops);
-            int maxAllowed = ExpeditionRules.GetMaxAllowedExtractionTier(completedLoops);
             string quotaStr = totalSimulated > vanillaLimitVis
                 ? (isRu ? $"{vanillaLimitVis}->{totalSimulated}/5 ЭКСТР." : $"{vanillaLimitVis}->{totalSimulated}/5 EXT")
                 : (isRu ? $"{vanillaLimitVis}/5 ЭКСТР." : $"{vanillaLimitVis}/5 EXT");
