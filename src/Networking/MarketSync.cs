@@ -486,8 +486,7 @@ namespace RepoMarketHub.Networking
             int actorNumber = GetLocalActorNumber();
             string actorName = GetLocalActorName();
 
-            // Same bits as SharedFieldsMask.
-            UiSyncMask shared = mask & (UiSyncMask.Tab | UiSyncMask.WarehouseScroll | UiSyncMask.BlackMarketScroll | UiSyncMask.DismissHack | UiSyncMask.Inspect | UiSyncMask.WarehouseSort | UiSyncMask.HackAllArm);
+            UiSyncMask shared = mask & SharedFieldsMask;
             bool hasSharedMask = shared != UiSyncMask.None;
             bool hasPointerMask = (mask & UiSyncMask.Pointer) != 0;
 
@@ -670,7 +669,7 @@ namespace RepoMarketHub.Networking
                 TerminalUi.HackAllArmed = TerminalUi.ActiveTab == 0 && hackAllArmed;
             // LastUpdatedByActor changes only when a shared field is in the mask. Pointer-only
             // input never changes it.
-            if ((mask & (UiSyncMask.Tab | UiSyncMask.WarehouseScroll | UiSyncMask.BlackMarketScroll | UiSyncMask.DismissHack | UiSyncMask.Inspect | UiSyncMask.WarehouseSort | UiSyncMask.HackAllArm)) != 0)
+            if ((mask & SharedFieldsMask) != 0)
                 TerminalUi.LastUpdatedByActor = actorNumber;
         }
 
@@ -760,7 +759,7 @@ namespace RepoMarketHub.Networking
             bool hackAllArmed = data.Length >= 23 && data[22] is bool haa && haa;
 
             UiSyncMask mask = (UiSyncMask)maskByte;
-            UiSyncMask shared = mask & (UiSyncMask.Tab | UiSyncMask.WarehouseScroll | UiSyncMask.BlackMarketScroll | UiSyncMask.DismissHack | UiSyncMask.Inspect | UiSyncMask.WarehouseSort | UiSyncMask.HackAllArm);
+            UiSyncMask shared = mask & SharedFieldsMask;
             bool hasPointer = (mask & UiSyncMask.Pointer) != 0;
 
             if (PhotonNetwork.InRoom && SemiFunc.IsMasterClient())

@@ -1011,8 +1011,7 @@ namespace RepoMarketHub.UI
 
             // Any bit besides Pointer goes through the full apply. Pointer-only traffic is
             // frequent and only needs the cursor redraw.
-            bool heavy = (deltaMask & (UiSyncMask.Tab | UiSyncMask.WarehouseScroll | UiSyncMask.BlackMarketScroll
-                | UiSyncMask.DismissHack | UiSyncMask.Inspect | UiSyncMask.WarehouseSort | UiSyncMask.HackAllArm)) != 0;
+            bool heavy = (deltaMask & MarketSync.SharedFieldsMask) != 0;
             if (!heavy)
             {
                 // Pointer-only deltas just update the remote pointer visuals instead of
